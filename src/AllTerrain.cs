@@ -22,7 +22,7 @@ internal static class AllTerrain
     private static readonly AccessTools.FieldRef<PlayerMovement, bool> wading = Ref<bool>("isWadingInWater");
     private static readonly AccessTools.FieldRef<PlayerMovement, bool> grounded = Ref<bool>("isGrounded");
     private static readonly AccessTools.FieldRef<PlayerMovement, float> drag = Ref<float>("horizontalDrag");
-    private static readonly AccessTools.FieldRef<PlayerMovement, GroundTerrainType> terrain = Ref<GroundTerrainType>("groundTerrainType");
+    private static readonly AccessTools.FieldRef<PlayerMovement, TerrainType> terrain = Ref<TerrainType>("groundTerrainType");
     private static readonly AccessTools.FieldRef<PlayerMovement, TerrainLayer> layer = Ref<TerrainLayer>("groundTerrainDominantGlobalLayer");
     private static readonly AccessTools.FieldRef<PlayerMovement, DivingState> diving = Ref<DivingState>("divingState");
     private static readonly AccessTools.FieldRef<PlayerMovement, UnityEngine.Rigidbody> body = Ref<UnityEngine.Rigidbody>("rigidbody");
@@ -43,7 +43,7 @@ internal static class AllTerrain
         l = default;
         if (layer == null || terrain == null || grounded == null) return false;
         // Airborne, or standing on no terrain, gives no layer.
-        if (!grounded(m) || terrain(m) == GroundTerrainType.None) return false;
+        if (!grounded(m) || terrain(m) == TerrainType.None) return false;
         l = layer(m);
         return true;
     }
@@ -56,7 +56,8 @@ internal static class AllTerrain
         {
             TerrainLayer.Rough or
             TerrainLayer.Sand or
-            TerrainLayer.GlobalRough or
+            TerrainLayer.RoughLush or
+            TerrainLayer.RoughOld or
             TerrainLayer.GlobalSand or
             TerrainLayer.GlobalTrapSand => true,
             _ => false,

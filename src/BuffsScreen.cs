@@ -278,7 +278,7 @@ internal static class BuffsScreen
         var dot = new Rect(r.x + Px(22), r.y + Px(12), dd, dd);
         // Class colour behind the card's item sprite; fall back to the card's own
         // icon when there is no item or no sprite for it.
-        if (def.Item != Item.NONE && Ui.ItemSprite(def.Item) != null)
+        if (def.Item != ItemType.None && Ui.ItemSprite(def.Item) != null)
         {
             Ui.Tex(dot, Ui.Circle, Color.Lerp(tc, Color.white, 0.6f));
             Ui.SpriteIn(new Rect(dot.x + dd * 0.15f, dot.y + dd * 0.15f, dd * 0.7f, dd * 0.7f), Ui.ItemSprite(def.Item));
@@ -302,7 +302,7 @@ internal static class BuffsScreen
         // A group name takes precedence over the item name. The item name is added only for
         // Uncommon cards, the tier that carries item effects.
         if (def.ItemGroup != null) sub += $" · {Buffs.GroupName(def.ItemGroup)} card";
-        else if (def.Tier == CardTier.Uncommon && def.Item != Item.NONE) sub += $" · {ItemOdds.Pretty(def.Item)} card";
+        else if (def.Tier == CardTier.Uncommon && def.Item != ItemType.None) sub += $" · {ItemOdds.Pretty(def.Item)} card";
         if (def.Experimental) sub += " · experimental";
         var name = Ui.Style(23, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, false);
         GUI.Label(new Rect(textRect.x, textRect.y, textRect.width, Px(30)),

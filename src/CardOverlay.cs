@@ -214,7 +214,7 @@ internal static class CardOverlay
             title = "LEGENDARY PICK";
             sub = "Only Legendary cards this round. You keep it for the rest of the course, so choose carefully.";
         }
-        else if (offer.Kind == OfferKind.StarterClass)
+        else if (offer.Kind == OfferKind.Starter)
         {
             title = "Your first card";
             // If the starter class is not found, the name becomes null and the sentence is left
@@ -236,9 +236,9 @@ internal static class CardOverlay
         if (r.CardPower > 1) sub += $"   ·   Each card gives {r.CardPower} levels";
         Ui.Text(textRect, ref y, title, Ui.Style(legendary ? 50 : 44, FontStyle.Bold,
             legendary ? Color.Lerp(Ui.LegendaryColor, Ui.Ink, 0.45f) : Ui.Ink,
-            TextAnchor.MiddleCenter, center: true));
+            TextAnchor.MiddleCenter));
         y += Px(4f);
-        Ui.Text(textRect, ref y, sub, Ui.Style(19, legendary ? FontStyle.Bold : FontStyle.Normal, Ui.Muted, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(textRect, ref y, sub, Ui.Style(19, legendary ? FontStyle.Bold : FontStyle.Normal, Ui.Muted, TextAnchor.MiddleCenter));
 
         // Card rect
         int n = cards.Count;
@@ -332,7 +332,7 @@ internal static class CardOverlay
             ? def.ClassInfo?.Name + " + " + Buffs.GetClass(def.Class2)?.Name + "  ·  Duo"
             : def.ClassInfo?.Name + "  ·  " + Ui.TierName(tier) + "  ·  " + what;
         Ui.Text(new Rect(content.x, 0, content.width, 0), ref y, classLine.ToUpper(),
-            Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Bold, Color.Lerp(tierDrk, Color.black, 0.15f), TextAnchor.UpperCenter, center: true));
+            Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Bold, Color.Lerp(tierDrk, Color.black, 0.15f), TextAnchor.UpperCenter));
         y += Px(6f * k);
 
         float ritual = Mathf.Min(inner.width * 0.36f, Px(118f * k));
@@ -376,22 +376,22 @@ internal static class CardOverlay
         var area = new Rect(body.x + innerPad, 0, body.width - 2 * innerPad, 0);
         float ytxt = body.y + innerPad;
         Ui.Text(area, ref ytxt, def.Description,
-            Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperCenter, center: true));
+            Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperCenter));
         if (!string.IsNullOrEmpty(def.Flavor))
         {
             ytxt += Px(8f * k);
             Ui.Text(area, ref ytxt, "“" + def.Flavor + "”",
                 Ui.Style(Mathf.RoundToInt(18f * k), FontStyle.Italic, Color.Lerp(classCol, Ui.Ink, 0.45f),
-                    TextAnchor.UpperCenter, center: true));
+                    TextAnchor.UpperCenter));
         }
         // Level line and notes sit at the bottom of the body.
         int curLv = Buffs.Level(def.Id), gain = Buffs.GainFor(def, rules.CardPower);
         var lines = new List<(string text, GUIStyle style)>();
         // The font size is taken from LeftX, so changing the HUD's left margin also resizes this
         // line.
-        var gStyle = Ui.Style(Mathf.RoundToInt(LeftX * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter, center: true);
-        var bStyle = Ui.Style(Mathf.RoundToInt(19f * k), FontStyle.Bold, Color.Lerp(tierDrk, Ui.Ink, 0.2f), TextAnchor.UpperCenter, center: true);
-        var sStyle = Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter, center: true);
+        var gStyle = Ui.Style(Mathf.RoundToInt(LeftX * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter);
+        var bStyle = Ui.Style(Mathf.RoundToInt(19f * k), FontStyle.Bold, Color.Lerp(tierDrk, Ui.Ink, 0.2f), TextAnchor.UpperCenter);
+        var sStyle = Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter);
         // One-time cards show no level line. Others show the gain, for example level 2 with gain 2
         // reads "Level 2 → 4".
         if (def.OneTime) lines.Add((legendaryCard ? "One pick · no levels" : "One-time card", gStyle));
@@ -436,7 +436,7 @@ internal static class CardOverlay
         var p = Panel(false);
         float y = p.y + p.height * 0.035f;
         var d = new Rect(p.x + Px(60f), y, p.width - Px(120f), 0);
-        Ui.Text(d, ref y, "How Focus works", Ui.Style(46, FontStyle.Bold, Ui.Ink, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(d, ref y, "How Focus works", Ui.Style(46, FontStyle.Bold, Ui.Ink, TextAnchor.MiddleCenter));
         y += Px(8f);
 
         string fi = $"You'll pick {r.ClassCount} class{(r.ClassCount > 1 ? "es" : "")} (the first now"
@@ -444,10 +444,10 @@ internal static class CardOverlay
             + "<b>Focus is optional.</b> Take a class's orange <b>Challenge</b> card to unlock the <b>Focus bar</b> "
             + "for that class, then play its way to fill it. "
             + $"The bar has 5 pegs (even with two Challenges), and each one makes your <b>Common</b> cards <b>{r.FocusPct}% stronger</b> right away.";
-        Ui.Text(d, ref y, fi, Ui.Style(21, FontStyle.Normal, Ui.Ink, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(d, ref y, fi, Ui.Style(21, FontStyle.Normal, Ui.Ink, TextAnchor.MiddleCenter));
         y += Px(4f);
         Ui.Text(d, ref y, "Focus never drops during a hole. When a new hole starts you lose half (rounded up).",
-            Ui.Style(19, FontStyle.Normal, new Color(0.64f, 0.23f, 0.16f), TextAnchor.MiddleCenter, center: true));
+            Ui.Style(19, FontStyle.Normal, new Color(0.64f, 0.23f, 0.16f), TextAnchor.MiddleCenter));
         y += Px(14f);
 
         // Grid, three per row
@@ -482,12 +482,12 @@ internal static class CardOverlay
             BuffDef cdef = Buffs.Get(Buffs.ChallengeId(c.Id));
             if (cdef != null)
             {
-                Ui.Text(bullets, ref bulletY, "<b>Challenge: " + cdef.Name + "</b>", Ui.Style(16, FontStyle.Normal, Ui.ChallengeDark, TextAnchor.UpperLeft, center: true));
+                Ui.Text(bullets, ref bulletY, "<b>Challenge: " + cdef.Name + "</b>", Ui.Style(16, FontStyle.Normal, Ui.ChallengeDark, TextAnchor.UpperLeft));
                 bulletY += Px(2f);
             }
             foreach (string gain in c.Gains)
             {
-                Ui.Text(bullets, ref bulletY, "• " + gain, Ui.Style(16, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, center: true));
+                Ui.Text(bullets, ref bulletY, "• " + gain, Ui.Style(16, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft));
                 bulletY += Px(2f);
             }
         }
@@ -515,16 +515,16 @@ internal static class CardOverlay
         string title = r.ClassCount > 1
             ? (n == 1 ? "Choose your first class" : n == 2 ? "Choose your second class" : "Choose your third class")
             : "Choose your class";
-        Ui.Text(d, ref y, title, Ui.Style(46, FontStyle.Bold, Ui.Ink, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(d, ref y, title, Ui.Style(46, FontStyle.Bold, Ui.Ink, TextAnchor.MiddleCenter));
         y += Px(6f);
         string have = n == 1
             ? $"You'll play {r.ClassCount} class{(r.ClassCount > 1 ? "es" : "")} this course"
                 + (r.ClassCount > 1 ? " (the next one before hole 2)" : "") + ". Your cards and item boxes come from your classes."
             : "Your classes:  " + Offers.ClassSummary() + ".  Your new class adds its cards and items.";
         string sched = (intro ? "You pick a Common card right after this.  " : "") + Offers.ScheduleText();
-        Ui.Text(d, ref y, have, Ui.Style(20, FontStyle.Normal, Ui.Ink, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(d, ref y, have, Ui.Style(20, FontStyle.Normal, Ui.Ink, TextAnchor.MiddleCenter));
         y += Px(2f);
-        Ui.Text(d, ref y, sched, Ui.Style(18, FontStyle.Normal, Ui.Muted, TextAnchor.MiddleCenter, center: true));
+        Ui.Text(d, ref y, sched, Ui.Style(18, FontStyle.Normal, Ui.Muted, TextAnchor.MiddleCenter));
 
         // Card row
         int count = choices.Count;
@@ -600,12 +600,12 @@ internal static class CardOverlay
             Ui.Icon(c.Icon), Color.white);
         yy = ritualRect.yMax + Px(10f);
 
-        Ui.Text(body, ref yy, c.Name, Ui.Style(Mathf.RoundToInt(38f * k), FontStyle.Bold, Ui.Ink, TextAnchor.UpperCenter, center: true));
-        Ui.Text(body, ref yy, c.Mechanic, Ui.Style(Mathf.RoundToInt(24f * k), FontStyle.BoldAndItalic, Color.Lerp(col, Ui.Ink, 0.3f), TextAnchor.UpperCenter, center: true));
+        Ui.Text(body, ref yy, c.Name, Ui.Style(Mathf.RoundToInt(38f * k), FontStyle.Bold, Ui.Ink, TextAnchor.UpperCenter));
+        Ui.Text(body, ref yy, c.Mechanic, Ui.Style(Mathf.RoundToInt(24f * k), FontStyle.BoldAndItalic, Color.Lerp(col, Ui.Ink, 0.3f), TextAnchor.UpperCenter));
         yy += Px(8f);
 
         var gainPill = new Rect(body.x, yy, body.width, 0);
-        var gstyle = Ui.Style(Mathf.RoundToInt(18f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperCenter, center: true);
+        var gstyle = Ui.Style(Mathf.RoundToInt(18f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperCenter);
         // The gains are joined into sentences ending in a full stop.
         string gains = string.Join(".  ", c.Gains) + ".";
         // The pill height is measured at the width the text gets after the 10 px side insets, plus
@@ -634,10 +634,10 @@ internal static class CardOverlay
         // Odds as the current values, not a fixed recipe
         RuleSet odds = Settings.Active;
         Ui.Text(body, ref yy, $"Item boxes add {ItemOdds.Pretty(c.CommonItem)} ({odds.CommonItemPct}%) and {ItemOdds.Pretty(c.UncommonItem)} ({odds.UncommonItemPct}%)",
-            Ui.Style(Mathf.RoundToInt(15f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter, center: true));
+            Ui.Style(Mathf.RoundToInt(15f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter));
         yy += Px(10f);
 
-        var ls = Ui.Style(Mathf.RoundToInt(15f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, center: true);
+        var ls = Ui.Style(Mathf.RoundToInt(15f * k), FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft);
         foreach (CardTier tier in new[] { CardTier.Common, CardTier.Uncommon, CardTier.Legendary })
         {
             // A tier with no cards for this class still shows its label, followed by an empty

@@ -107,6 +107,27 @@ namespace HoleBuffs
             hipState[rig] = new ValueTuple<bool, Vector3, Vector3>(true, hips.localPosition, off);
         }
 
+        /// <summary>
+        /// The head, hips, arms and legs found among the body's skinned bones, cached per player.
+        /// A body with no bones yet is tried again a second later.
+        /// </summary>
+        static Rig RigOf(PlayerCosmeticsSwitcher cos)
+        {
+            if (rigs.TryGetValue(cos, out var rig)) return rig;
+            if (rigRetry.TryGetValue(cos, out float retryAt) && Time.time < retryAt) return null;
+            var bones = cos.bodyRenderer != null ? cos.bodyRenderer.bones : null;
+            if (bones == null || bones.Length == 0) { rigRetry[cos] = Time.time + 1f; return null; }
+            LogBones(cos);
+            Transform Named(params string[] words) => bones.FirstOrDefault(b => b != null && words.Any(w => b.name.ToLowerInvariant().Contains(w)));
+            rig = new Rig { head = Named("head"), hips = Named("hips", "pelvis"), arms = Chain(bones, "arm"), legs = Chain(bones, "leg", "thigh") };
+            // The leg's length: from its top bone down to the lowest bone below it.
+            if (rig.legs.Length > 1 && rig.legs[1] != null)
+                rig.legLen = rig.legs[1].position.y - rig.legs[1].GetComponentsInChildren<Transform>().Min(t => t.position.y);
+            Plugin.Log.LogInfo("[HoleBuffs] Body rig: arms " + Names(rig.arms) + ", legs " + Names(rig.legs) + ".");
+            rigs[cos] = rig;
+            return rig;
+        }
+
         static string Names(Transform[] ts) { return ts.Length == 0 ? "none" : string.Join("/", ts.Select(t => t.name)); }
 
         /// <summary>

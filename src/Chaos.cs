@@ -144,9 +144,9 @@ namespace HoleBuffs
         // Called when you are hit. lightning = struck by lightning, which floats you if the attacker has Helium.
         public static void FromHit(PlayerInfo attacker, ItemType item, bool ballOrItem, bool lightning)
         {
-            // Noodle arms come from an umbrella or shield hit by a player with the card. Each hit
+            // Noodle arms come from an explosion (rocket, mine or shield) by a player with the card. Each hit
             // restarts the 20s, and the notice shows only when it is newly applied.
-            if ((item == ItemType.Umbrella || item == ItemType.Shield) &&
+            if ((item == ItemType.Rocket || item == ItemType.Landmine || item == ItemType.Shield) &&
                 BuffSync.StacksFor(attacker, "d_shellshock") > 0)
             {
                 if (!Wobbly) Minigames.Notice("Noodle Arms! You'll flop over after your next swing");
@@ -169,7 +169,7 @@ namespace HoleBuffs
                 Minigames.Notice("Wild Shot! Your next shot hooks hard left or right");
                 BuffSync.PublishLocal();
             }
-            if (item == ItemType.Ice && !iceNext && BuffSync.StacksFor(attacker, "z_coldsnap") > 0)
+            if (item == ItemType.FreezeBomb && !iceNext && BuffSync.StacksFor(attacker, "z_coldsnap") > 0)
             {
                 iceNext = true;
                 Minigames.Notice("Ice Ball! Your next shot is iced over");

@@ -130,7 +130,7 @@ internal static class CourseEffects
                 var target = Fx.ByGuid(System.Linq.Enumerable.FirstOrDefault(above, g => g != owner.PlayerId.Guid));
                 if (target == null || owner.Inventory == null) continue;
                 ThunderstormManager.ServerCreateThunderstorm(Fx.Pos(target), owner.Inventory,
-                    Fx.BonusId(owner, ItemType.Thunderstorm, crit: false));
+                    Fx.BonusId(owner, ItemType.Thunderstorm, soft: false));
                 Plugin.Log.LogInfo($"[HoleBuffs] Eye of the Storm: {owner.PlayerId?.PlayerName} summons a storm over {target.PlayerId?.PlayerName}");
             }
         }
@@ -147,9 +147,9 @@ internal static class CourseEffects
             // Breakfast: a Power Drink every hole, a Temper Balloon every third
             if (BuffSync.StacksFor(p, "a_breakfast") > 0)
             {
-                Give(p, ItemType.PowerDrink);
+                Give(p, ItemType.Coffee);
                 // Hole indices 2, 5, 8 and so on.
-                if (holeIndex % 3 == 2) Give(p, ItemType.TemperAddBalloon);
+                if (holeIndex % 3 == 2) Give(p, ItemType.FlashCamera);
             }
         }
     }

@@ -26,7 +26,7 @@ namespace HoleBuffs
             if (depth != 1) return;
             if (!__instance.isLocalPlayer) return;
 
-            ItemType item = ItemType.Invalid;
+            ItemType item = ItemType.None;
             try { if (index >= 0 && index < __instance.slots.Count) item = __instance.slots[index].itemType; }
             catch { }
 

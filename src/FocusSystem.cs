@@ -161,8 +161,7 @@ namespace HoleBuffs
             try
             {
                 MatchState m = CourseManager.MatchState;
-                if (m != MatchState.WaitingForNextHole && m != MatchState.CourseInProgress
-                    && m != MatchState.HoleInProgress && m != MatchState.WaitingForOwnBall) return false;
+                if (m != MatchState.Preround && m != MatchState.Ongoing) return false;
 
                 // Not after I hole out.
                 PlayerGolfer g = Fx.Me != null ? Fx.Me.AsGolfer : null;
@@ -446,7 +445,7 @@ namespace HoleBuffs
         {
             try
             {
-                if (CourseManager.MatchState == MatchState.WaitingForNextHole) return true;
+                if (CourseManager.MatchState == MatchState.Preround) return true;
                 // No strokes yet counts as the tee. If the state can't be read, the green check
                 // decides.
                 if (CourseManager.GetLocalPlayerState().matchStrokes == 0) return true;
@@ -607,7 +606,7 @@ namespace HoleBuffs
 
             if (item != ItemType.GolfCart) Stormrider.End("used an item");
 
-            if (item == ItemType.AntidoteSword && Buffs.Has("d_blastbrew") && BrewArmed == false)
+            if (item == ItemType.Coffee && Buffs.Has("d_blastbrew") && BrewArmed == false)
             {
                 BrewArmed = true;
                 Say("Loaded Brew: your next hit is loaded");
@@ -633,11 +632,11 @@ namespace HoleBuffs
             if (grit > 0 && mv != null && MeOnShortGrass) SpeedBoost.GiveDirect(mv, 2f + grit);
 
             int photo = Buffs.Stacks("c_midnight");
-            if (photo > 0 && Alone && item != ItemType.Smokebomb)
+            if (photo > 0 && Alone && item != ItemType.Smoke)
                 Fx.Vanish(2f + photo);
 
             int catalyst = Buffs.Stacks("a_photofinish");
-            if (catalyst > 0 && item == ItemType.Rocket && mv != null)
+            if (catalyst > 0 && item == ItemType.FlashCamera && mv != null)
                 SpeedBoost.GiveDirect(mv, 1f + catalyst);
 
             // Gadget Belt: every third non-free use earns a gadget.
@@ -668,7 +667,7 @@ namespace HoleBuffs
             {
                 // Cleared in finally so an exception from the activation can't leave the flag set.
                 Fx.ActivatingBonusSmoke = true;
-                me.LocalPlayerActivateSmokeBomb(Fx.BonusId(me, ItemType.Smokebomb));
+                me.LocalPlayerActivateSmokeBomb(Fx.BonusId(me, ItemType.Smoke));
                 if (wolfOn == false) { wolfOn = true; wolfStarted = Time.time; Say("Lone Wolf: you vanish"); }
             }
             catch (Exception e) { Plugin.Log.LogWarning("[HoleBuffs] Lone Wolf: " + e.Message); }
@@ -784,7 +783,7 @@ namespace HoleBuffs
 
         private static bool IsLightning(ItemType t)
         {
-            return t == ItemType.LightningShot || t == ItemType.LightningPutter || t == ItemType.LightningSpeedEffect;
+            return t == ItemType.Thunderstorm;
         }
 
         public static void RecordHitOnMe(PlayerInfo attacker, ItemType item, bool ballOrItem)
@@ -1021,7 +1020,7 @@ namespace HoleBuffs
             try
             {
                 PlayerInventory inv = me.Inventory;
-                if (inv != null) foreach (var slot in inv.slots) if (slot.itemType != ItemType.Nothing) n++;
+                if (inv != null) foreach (var slot in inv.slots) if (slot.itemType != ItemType.None) n++;
             }
             catch { }
             return n;
@@ -1084,7 +1083,7 @@ namespace HoleBuffs
             {
                 PlayerInventory inv = me.Inventory;
                 if (inv == null) return false;
-                foreach (var slot in inv.slots) if (slot.itemType != ItemType.Nothing) return true;
+                foreach (var slot in inv.slots) if (slot.itemType != ItemType.None) return true;
             }
             catch { }
             return false;

@@ -108,7 +108,7 @@ namespace HoleBuffs
             try
             {
                 ThunderstormManager.ServerCreateLightningStrike(
-                    position, null, owner != null ? owner.Inventory : null, BonusId(owner, ItemType.StormBall));
+                    position, null, owner != null ? owner.Inventory : null, BonusId(owner, ItemType.Thunderstorm));
             }
             catch (Exception e) { Plugin.Log.LogError("[HoleBuffs] Lightning strike failed: " + e); }
         }
@@ -126,7 +126,7 @@ namespace HoleBuffs
         {
             PlayerInfo owner = Me;
             if (owner == null || owner.Inventory == null) return;
-            ItemUseId id = BonusId(owner, ItemType.RocketBall, soft);
+            ItemUseId id = BonusId(owner, ItemType.Rocket, soft);
             foreach (PlayerInfo p in Players())
             {
                 if (p == owner) continue;
@@ -142,7 +142,7 @@ namespace HoleBuffs
                 try
                 {
                     Transform t = h.transform;
-                    h.HitWithItem(ItemType.RocketBall, id,
+                    h.HitWithItem(ItemType.Rocket, id,
                         t.InverseTransformPoint(at),
                         (at - center).normalized,
                         t.InverseTransformPoint(center),
@@ -190,7 +190,7 @@ namespace HoleBuffs
                     // reaches can tell a bonus from a real smoke bomb. The finally block clears it
                     // even when the call throws.
                     ActivatingBonusSmoke = true;
-                    me.LocalPlayerActivateSmokeBomb(BonusId(me, ItemType.SmokeBomb));
+                    me.LocalPlayerActivateSmokeBomb(BonusId(me, ItemType.Smoke));
                     ourVanish = true;
                 }
                 catch (Exception e) { Plugin.Log.LogError("[HoleBuffs] Vanish failed: " + e); }
@@ -230,7 +230,7 @@ namespace HoleBuffs
                 try
                 {
                     ActivatingBonusShield = true;
-                    me.LocalPlayerActivateElectromagnetShield(BonusId(me, ItemType.Magnet));
+                    me.LocalPlayerActivateElectromagnetShield(BonusId(me, ItemType.Shield));
                 }
                 catch (Exception e) { Plugin.Log.LogError("[HoleBuffs] Shield failed: " + e); }
                 finally { ActivatingBonusShield = false; }

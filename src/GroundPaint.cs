@@ -39,7 +39,7 @@ public static class GroundPaint
     /// Global layer painted onto ground that is not fairway, tee or green. It is the first of
     /// fairway, tee or green that the level has.
     /// </summary>
-    private static TerrainLayer fairwayLayer = TerrainLayer.FairwayTiles;
+    private static TerrainLayer fairwayLayer = TerrainLayer.Fairway;
     /// <summary>
     /// -1 means the level has no such slot, and level-index lookups are then left unchanged.
     /// </summary>
@@ -78,8 +78,8 @@ public static class GroundPaint
         l == TerrainLayer.IOBTiles;
 
     static bool IsFairwayOrGreen(TerrainLayer l) =>
-        l is TerrainLayer.FairwayTiles or TerrainLayer.TeeTiles or TerrainLayer.GreenTiles or
-        TerrainLayer.DynamicFairway1 or TerrainLayer.DynamicGreen1 or TerrainLayer.DynamicFairway2;
+        l is TerrainLayer.Fairway or TerrainLayer.TeeTiles or TerrainLayer.Tee_1 or TerrainLayer.Green or
+        TerrainLayer.FairwayYardage or TerrainLayer.GreenOld or TerrainLayer.FairwayLush or TerrainLayer.GreenLush;
 
     /// <summary>
     /// Out of bounds stays as it is. Ice replaces every other layer, greens included. Fairway paint
@@ -101,7 +101,7 @@ public static class GroundPaint
         scanned = name;
         iceLevelIndex = -1;
         fairwayLevelIndex = -1;
-        fairwayLayer = TerrainLayer.FairwayTiles;
+        fairwayLayer = TerrainLayer.Fairway;
         var seen = new Dictionary<TerrainLayer, int>();
         var map = new List<TerrainLayer>();
         // At most 24 slots are read, and the first one that throws ends the list.
@@ -115,9 +115,9 @@ public static class GroundPaint
         }
         levelMap = map.ToArray();
         // Fairway is preferred, then tee, then green. With none of them, fairwayLayer stays
-        // FairwayTiles and fairwayLevelIndex stays -1.
-        foreach (var c in new[] { TerrainLayer.FairwayTiles, TerrainLayer.TeeTiles,
-                                  TerrainLayer.GreenTiles })
+        // Fairway and fairwayLevelIndex stays -1.
+        foreach (var c in new[] { TerrainLayer.Fairway, TerrainLayer.TeeTiles,
+                                  TerrainLayer.Green })
             if (seen.TryGetValue(c, out int at)) { fairwayLayer = c; fairwayLevelIndex = at; break; }
         if (seen.TryGetValue(TerrainLayer.IceTiles, out int iceAt)) iceLevelIndex = iceAt;
     }

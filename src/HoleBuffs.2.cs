@@ -194,8 +194,8 @@ namespace HoleBuffs
                 return true;
             }
 
-            if (knockoutType == KnockoutType.MagicalSandTrap ||
-                knockoutType == KnockoutType.MagicalWaterTrap)
+            if (knockoutType == KnockoutType.Thunderstorm ||
+                knockoutType == KnockoutType.Railgun)
             {
                 if (Buffs.Has("s_rod"))
                 {

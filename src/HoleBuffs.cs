@@ -302,7 +302,7 @@ namespace HoleBuffs
             int n = Buffs.Stacks("a_sugar");
             // Bonus-spawned item uses and hits on yourself never trigger the boost. The boost
             // strength is 1 + stacks, so 3 with two stacks.
-            if (n <= 0 || itemType != ItemType.DuelingPistol || Fx.IsBonus(itemUseId)
+            if (n <= 0 || itemType != ItemType.Pistol || Fx.IsBonus(itemUseId)
                 || itemUser == null || !itemUser.isLocalPlayer) return;
             Entity e = __instance.AsEntity;
             if (e == null || !e.IsPlayer || Fx.IsMe(e.PlayerInfo)) return;
@@ -581,7 +581,7 @@ namespace HoleBuffs
                 PlayerInfo shooter = itemUser.PlayerInfo;
                 if (target == null || shooter == null || target == shooter) return true;
 
-                if (!isReflected && itemType == ItemType.Golferang)
+                if (!isReflected && itemType == ItemType.Railgun)
                 {
                     int hive = BuffSync.StacksFor(shooter, "s_arc");
                     if (hive > 0 && Fx.Ready("arc", shooter, target, 1f))
@@ -593,7 +593,7 @@ namespace HoleBuffs
                     }
                 }
 
-                if (!isReflected && itemType == ItemType.DuelingPistol)
+                if (!isReflected && itemType == ItemType.Pistol)
                 {
                     int dead = BuffSync.StacksFor(shooter, "s_caller");
                     // The chance is 35% with one stack and capped at 70% from two stacks on.

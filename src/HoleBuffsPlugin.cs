@@ -114,9 +114,9 @@ namespace HoleBuffs
             MatchState state;
             try { state = CourseManager.MatchState; }
             catch { return null; }
-            // Waiting ends once the match leaves Ongoing or the hole index moves past the hole
+            // Waiting ends once the match leaves HoleResults or the hole index moves past the hole
             // that was picked for.
-            if (state != MatchState.Ongoing || CourseManager.CurrentHoleCourseIndex + 1 != waitingForHole)
+            if (state != MatchState.HoleResults || CourseManager.CurrentHoleCourseIndex + 1 != waitingForHole)
             {
                 waitingForHole = 0;
                 return null;
@@ -175,6 +175,12 @@ namespace HoleBuffs
             // Queued behind any open picker; the cards are rolled when it is shown.
             Instance.Enqueue(delegate { Instance.OpenOffer(Offers.Roll(holeNumber)); });
         }
+
+        /// <summary>
+        /// Whether the player behind this name tag shares the local player's picks. The plug-in
+        /// has no team play, so nobody does: every player reads their own cards.
+        /// </summary>
+        internal static bool SharedWithTeammate(PlayerNameTag tag) => false;
 
         private void Awake()
         {
@@ -253,16 +259,16 @@ namespace HoleBuffs
             {
                 StartCourse("missed the start (" + current + ")");
             }
-            if (current == MatchState.InHole)
+            if (current == MatchState.Preround)
             {
                 CourseEffects.HostGrantStartItems(holeIndex);
             }
-            if (current == MatchState.HoleResults)
+            if (current == MatchState.Ongoing)
             {
                 CourseEffects.OnOngoing();
             }
             // No pick is offered after the last hole.
-            if (current == MatchState.Ongoing && !PickWait.IsLastHole(holeIndex + 1))
+            if (current == MatchState.HoleResults && !PickWait.IsLastHole(holeIndex + 1))
             {
                 int nextHole = holeIndex + 1;
                 PickWait.HoleEndedAt = Time.time;
@@ -271,7 +277,7 @@ namespace HoleBuffs
                 {
                     int classPicksLeft = Settings.Active.ClassCount - Buffs.MyClasses.Count - CountQueuedClassPicks();
                     // At most one class pick is added per hole, even with several slots open.
-                    // Subtracting picks already queued or on screen keeps a repeated Ongoing event
+                    // Subtracting picks already queued or on screen keeps a repeated HoleResults event
                     // from stacking extras. For example, ClassCount 3 with one class owned and one
                     // pick queued gives 3 - 1 - 1 = 1, so one more is queued.
                     for (int i = 0; i < classPicksLeft && i < 1; i++)
@@ -529,7 +535,7 @@ namespace HoleBuffs
         {
             if (offer == null || Offers.RerollsLeft <= 0) return;
             Offer fresh;
-            if (offer.Kind == OfferKind.ClassStarter)
+            if (offer.Kind == OfferKind.Starter)
             {
                 fresh = Offers.RollStarter(offer.StarterClass);
             }

@@ -48,11 +48,11 @@ namespace HoleBuffs
             }
 
             // The blast fires on every pogo landing, including the last one that doesn't bounce.
-            Fx.LocalBlast(mv.transform.position, 4.5f, affectsSelf: true, "pogo");
+            Fx.LocalBlast(mv.transform.position, 4.5f, soft: true, "pogo");
 
             bool okToBounce = bouncesLeft > 0
                 && !mv.IsKnockedOutOrRecovering
-                && mv.DivingState == PlayerMovement.DivingStateEnum.NotDiving;
+                && mv.DivingState == DivingState.None;
             if (!okToBounce)
             {
                 bouncesLeft = 0;
@@ -160,7 +160,7 @@ namespace HoleBuffs
                     body.position = to;
                 }
                 me.transform.position = to;
-                Focus.Say("Phantom Step", speak: false);
+                Focus.Say("Phantom Step");
                 return true;
             }
             catch (Exception e)
@@ -284,7 +284,7 @@ namespace HoleBuffs
             evergreen = Buffs.Has("z_evergreen") && Focus.MeOnShortGrass;
             if (evergreen)
             {
-                Focus.Say("Evergreen: the shield holds while you stay on the short grass", speak: false);
+                Focus.Say("Evergreen: the shield holds while you stay on the short grass");
             }
 
             if (Buffs.Has("a_lunchbox"))
@@ -300,7 +300,7 @@ namespace HoleBuffs
                     {
                         // The shield's own slot counts as free, because using the shield empties
                         // it.
-                        if (inv.slots[i].itemType == ItemType.NONE || inv.slots[i].itemType == ItemType.ELECTROMAGNET_SHIELD)
+                        if (inv.slots[i].itemType == ItemType.None || inv.slots[i].itemType == ItemType.Shield)
                         {
                             FreeSlots.Add(i);
                         }
@@ -310,7 +310,7 @@ namespace HoleBuffs
                 {
                 }
                 BuffSync.PublishLocal();
-                Focus.Say("Packed Lunch!", speak: false);
+                Focus.Say("Packed Lunch!");
             }
         }
 
@@ -349,7 +349,7 @@ namespace HoleBuffs
             {
                 if (me.IsElectromagnetShieldActive)
                 {
-                    Focus.Say("Evergreen: off the short grass", speak: false);
+                    Focus.Say("Evergreen: off the short grass");
                 }
                 evergreen = false;
             }
@@ -360,7 +360,7 @@ namespace HoleBuffs
                 {
                     PlayerInventory inv = me.Inventory;
                     // Marked slots that are now empty or out of range are unmarked.
-                    FreeSlots.RemoveWhere(i => i < 0 || i >= inv.slots.Count || inv.slots[i].itemType == ItemType.NONE);
+                    FreeSlots.RemoveWhere(i => i < 0 || i >= inv.slots.Count || inv.slots[i].itemType == ItemType.None);
                 }
                 catch
                 {
@@ -442,8 +442,8 @@ namespace HoleBuffs
             try
             {
                 responsible.Inventory.ServerTryAddItem(
-                    mine ? ItemType.TRIPLE_MINE_KIT : ItemType.ROCK,
-                    mine ? 3 : MaxUses(ItemType.ROCK));
+                    mine ? ItemType.Landmine : ItemType.Rocket,
+                    mine ? 3 : MaxUses(ItemType.Rocket));
             }
             catch
             {
@@ -511,7 +511,7 @@ namespace HoleBuffs
                     ItemType t = ItemOdds.Pick(ItemOdds.TableFor(p));
                     try
                     {
-                        p.Inventory.ServerTryAddItem(t, t == ItemType.TRIPLE_MINE_KIT ? 3 : MaxUses(t));
+                        p.Inventory.ServerTryAddItem(t, t == ItemType.Landmine ? 3 : MaxUses(t));
                     }
                     catch
                     {
@@ -610,13 +610,13 @@ namespace HoleBuffs
 
         private static void GivePistolBack(PlayerInfo p)
         {
-            if (HasItem(p.Inventory, ItemType.DUELING_PISTOL))
+            if (HasItem(p.Inventory, ItemType.Pistol))
             {
                 return;
             }
             try
             {
-                if (p.Inventory.ServerTryAddItem(ItemType.DUELING_PISTOL, 1))
+                if (p.Inventory.ServerTryAddItem(ItemType.Pistol, 1))
                 {
                     Plugin.Log.LogInfo("[HoleBuffs] Hidden Hand: " + p.PlayerId.PlayerNameNoRichText + " keeps their pistol.");
                 }
@@ -646,7 +646,7 @@ namespace HoleBuffs
         {
             // The shield itself stays out of the lunch.
             List<(ItemType, float)> pool = ItemOdds.TableFor(p)
-                .Where(t => t.Item1 != ItemType.ELECTROMAGNET_SHIELD)
+                .Where(t => t.Item1 != ItemType.Shield)
                 .ToList();
             if (pool.Count == 0)
             {
@@ -763,7 +763,7 @@ namespace HoleBuffs
         private static void Prefix(Hittable __instance, ItemType itemType, PlayerInventory itemUser)
         {
             // Only hits made by the local player's own shot are counted.
-            if (!ItemLegends.InShot || itemType != ItemType.DUELING_PISTOL || itemUser == null || !itemUser.isLocalPlayer)
+            if (!ItemLegends.InShot || itemType != ItemType.Pistol || itemUser == null || !itemUser.isLocalPlayer)
             {
                 return;
             }
@@ -797,7 +797,7 @@ namespace HoleBuffs
             try
             {
                 int at = __instance.EquippedItemIndex;
-                if (at < 0 || at >= __instance.slots.Count || __instance.slots[at].itemType != ItemType.DUELING_PISTOL)
+                if (at < 0 || at >= __instance.slots.Count || __instance.slots[at].itemType != ItemType.Pistol)
                 {
                     return true;
                 }
@@ -810,7 +810,7 @@ namespace HoleBuffs
             if (Time.time > nextToast)
             {
                 nextToast = Time.time + 1f;
-                Focus.Say(string.Format("Reloading... {0:0.0}s", ItemLegends.ReloadUntil - Time.time), speak: false);
+                Focus.Say(string.Format("Reloading... {0:0.0}s", ItemLegends.ReloadUntil - Time.time));
             }
             // Returning false skips the original, and the use is reported as failed.
             __result = false;
@@ -839,7 +839,7 @@ namespace HoleBuffs
         {
             // This only ever raises the uses, never lowers them, and only during a box give or a
             // packed lunch.
-            if (itemToAdd == ItemType.TRIPLE_MINE_KIT && (Minigames.InBoxGive || ItemLegends.Packing) && remainingUses < 3)
+            if (itemToAdd == ItemType.Landmine && (Minigames.InBoxGive || ItemLegends.Packing) && remainingUses < 3)
             {
                 remainingUses = 3;
             }

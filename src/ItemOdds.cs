@@ -23,8 +23,8 @@ namespace HoleBuffs
         // drop only spring boots.
         public static ConfigEntry<bool> aheadSpringBoots;
         const string DefaultBalance =
-            "Thunderstorm=0.8, JumboBurger=0.8, Landmine=1, SmokeBomb=1, GolfCart=1, Airhorn=1.25, " +
-            "FreezeBomb=1, Railgun=1, RocketLauncher=1, ElephantGun=1, RocketDriver=1, FlashCamera=1.25";
+            "Thunderstorm=0.8, Landmine=1, Smoke=1, GolfCart=1, Airhorn=1.25, " +
+            "FreezeBomb=1, Railgun=1, Rocket=1, ElephantGun=1, RocketDriver=1, FlashCamera=1.25";
 
         public static void Init(ConfigFile config)
         {
@@ -113,20 +113,22 @@ namespace HoleBuffs
         /// </summary>
         public static string Pretty(ItemType t) => t switch
         {
-            ItemType.ActiveShield => "Shield",
+            ItemType.Shield => "Shield",
             ItemType.Pistol => "Pistol",
+            ItemType.Smoke => "Smoke Bomb",
+            ItemType.Rocket => "Rocket Launcher",
             _ => Regex.Replace(t.ToString(), "(?<=[a-z])(?=[A-Z])", " "),
         };
 
         // Depot: on any item roll, 40% of the time roll one of two
-        // fighter-only items (ice rocket launcher or rocket fists) instead.
+        // items (Rocket Launcher or Landmine) instead.
         public static bool DepotRoll(PlayerInfo player, out ItemType item)
         {
             item = ItemType.None;
             // Without the depot card no random number is drawn. With it, each fighter item comes
             // up 20% of the time.
             if (BuffSync.StacksFor(player, "d_depot") <= 0 || rng.NextDouble() >= 0.4) return false;
-            item = rng.Next(2) == 0 ? ItemType.FreezeRocketMissile : ItemType.RocketPunch;
+            item = rng.Next(2) == 0 ? ItemType.Rocket : ItemType.Landmine;
             return true;
         }
 
@@ -173,7 +175,7 @@ namespace HoleBuffs
                 if (ItemOdds.aheadSpringBoots != null && ItemOdds.aheadSpringBoots.Value &&
                     hasAheadPool != null && hasAheadPool.Invoke(__instance) &&
                     player.AsGolfer != null && player.AsGolfer.IsAheadOfBall)
-                { __result = ItemType.SoccerShoes; return false; }
+                { __result = ItemType.SpringBoots; return false; }
                 // Checked before the mode test, so the depot applies in every mode, not just
                 // Classes.
                 if (ItemOdds.DepotRoll(player, out ItemType depot)) { __result = depot; return false; }

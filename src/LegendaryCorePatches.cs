@@ -97,8 +97,8 @@ static class StickyFairwayPatch
             if (t < 0.4f) return;
 
             var layer = TerrainManager.GetDominantGlobalLayerAtPoint(__instance.transform.position);
-            if (layer == TerrainLayer.BunkerSand0 || layer == TerrainLayer.Rough0
-                || layer == TerrainLayer.RoughSpotBase)
+            if (layer == TerrainLayer.Fairway || layer == TerrainLayer.FairwayYardage
+                || layer == TerrainLayer.FairwayLush)
             {
                 // Clearing both linear and angular velocity stops the ball dead where it landed.
                 rb.linearVelocity = Vector3.zero;

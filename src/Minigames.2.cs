@@ -211,7 +211,7 @@ namespace HoleBuffs
                         var inv = p.Inventory; if (inv == null) continue;
                         try
                         {
-                            if (hostGame == MiniGame.CartRace || hostGame == MiniGame.BumperCarts || hostGame == MiniGame.CoinRush) inv.ServerTryAddItem(ItemType.MinigolfCart, 1);
+                            if (hostGame == MiniGame.CartRace || hostGame == MiniGame.BumperCarts || hostGame == MiniGame.CoinRush) inv.ServerTryAddItem(ItemType.GolfCart, 1);
                             if (hostGame == MiniGame.Showdown) { inv.ServerTryAddItem(ItemType.Pistol, 1); inv.ServerTryAddItem(ItemType.Bullet, 1); }
                         }
                         catch (Exception e) { Plugin.Log.LogWarning("[HoleBuffs] Minigame items: " + e.Message); }
@@ -323,7 +323,7 @@ namespace HoleBuffs
                 // Set first so the next hole or test end is started only once.
                 hostEnding = true;
                 if (testFromLobby) { EndTestRun(); }
-                else if (state != MatchState.ServerLoadingNextLevel) StartNextHole();
+                else if (state != MatchState.EnteringLevel) StartNextHole();
             }
         }
 

@@ -29,12 +29,12 @@ namespace HoleBuffs
         private static bool OnFairway(Vector3 p)
         {
             // Only this check snaps to the ground first.
-            try { var l = TerrainManager.GetDominantGlobalLayerAtPoint(Ground(p)); return l == TerrainLayer.Fairway || l == TerrainLayer.Tee || l == TerrainLayer.Tee_1; }
+            try { var l = TerrainManager.GetDominantGlobalLayerAtPoint(Ground(p)); return l == TerrainLayer.Fairway || l == TerrainLayer.TeeTiles || l == TerrainLayer.Tee_1; }
             catch { return false; }
         }
         private static bool OnGreen(Vector3 p)
         {
-            try { var l = TerrainManager.GetDominantGlobalLayerAtPoint(p); return l == TerrainLayer.Green || l == TerrainLayer.Green_1 || l == TerrainLayer.PuttingGreen; }
+            try { var l = TerrainManager.GetDominantGlobalLayerAtPoint(p); return l == TerrainLayer.Green || l == TerrainLayer.GreenOld || l == TerrainLayer.GreenLush; }
             catch { return false; }
         }
 
@@ -166,7 +166,7 @@ namespace HoleBuffs
             if (Settings.IsHost && !active && Time.unscaledTime >= nextWaterScan)
             {
                 nextWaterScan = Time.unscaledTime + 2f;
-                try { if (CourseManager.MatchState == MatchState.InProgress) ScanForWater(); } catch { }
+                try { if (CourseManager.MatchState == MatchState.Ongoing) ScanForWater(); } catch { }
             }
 
             if (!active) return;
@@ -184,7 +184,7 @@ namespace HoleBuffs
             MatchState state; try { state = CourseManager.MatchState; } catch { return; }
             // A negative ongoingAt means the match hasn't started. Every rule check below waits
             // for it.
-            if (state == MatchState.InProgress && ongoingAt < 0f) ongoingAt = Time.time;   // a fresh (re)match
+            if (state == MatchState.Ongoing && ongoingAt < 0f) ongoingAt = Time.time;   // a fresh (re)match
             EnsureVisuals();
             TrySpawnTeleport(me, state);
 
@@ -351,7 +351,7 @@ namespace HoleBuffs
         // host's shared spawn point.
         private static void TrySpawnTeleport(PlayerInfo me, MatchState state)
         {
-            if (spawnDone || (state != MatchState.Preround && state != MatchState.InProgress)) return;
+            if (spawnDone || (state != MatchState.Preround && state != MatchState.Ongoing)) return;
             // Once the match has run past 4 s, the player keeps their current place.
             if (ongoingAt > 0f && Time.time - ongoingAt > 4f) { spawnDone = true; return; }   // too late to take the spot - stay where you are
             if (UsesRing(game))

@@ -177,7 +177,7 @@ namespace HoleBuffs
                 foreach (var l in UnityEngine.Resources.FindObjectsOfTypeAll(layerType))
                 {
                     string label = layerProp?.GetValue(l)?.ToString() ?? "";
-                    if (label != "Fairway" && label != "DryFairway" && label != "SnowFairway")
+                    if (label != "Fairway" && label != "FairwayYardage" && label != "FairwayLush")
                         continue;
                     var asset = assetProp?.GetValue(l) as UnityEngine.Object;
                     if (asset == null) continue;

@@ -75,10 +75,10 @@ namespace HoleBuffs
             closeAfter = n[4];
             return true;
         }
-        static (string name, ulong guid, string mode) WinData()
+        static (string round, ulong winner, string winnerName) WinData()
         {
             var p = (Lobby(KeyWin) ?? "").Split('|');
-            // Expects "name|guid|mode". A bad guid yields empty strings and guid 0.
+            // Expects "round|winner guid|winner name". A bad guid yields empty strings and guid 0.
             if (p.Length < 3 || !ulong.TryParse(p[1], out var guid)) return ("", 0, "");
             return (p[0], guid, p[2]);
         }
@@ -358,7 +358,7 @@ namespace HoleBuffs
                     // non-zero direction.
                     if (d.sqrMagnitude < 0.0001f) continue;
                     Block((p1 + p2) / 2f + Vector3.up * 0.15f, Quaternion.LookRotation(d.normalized, Vector3.up),
-                        new Vector3(0.6f, 0.3f, d.magnitude + 0.1f), Danger, blocker: false, penalty: false);
+                        new Vector3(0.6f, 0.3f, d.magnitude + 0.1f), Danger, solid: false, textured: false);
                 }
                 float lo = c.y - 40f, hi = c.y + 60f;
                 // Hoops every 6 from 40 below to 60 above center: 17 of them.
@@ -370,7 +370,7 @@ namespace HoleBuffs
                 {
                     var a = i * Mathf.PI * 2f / sides;
                     Block(new Vector3(c.x + Mathf.Cos(a) * r, (lo + hi) / 2f, c.z + Mathf.Sin(a) * r),
-                        Quaternion.identity, new Vector3(0.25f, hi - lo, 0.25f), Danger, blocker: false, penalty: false);
+                        Quaternion.identity, new Vector3(0.25f, hi - lo, 0.25f), Danger, solid: false, textured: false);
                 }
             }
             else if (game == MiniGame.CoinRush)
@@ -404,7 +404,7 @@ namespace HoleBuffs
                     mid.y = (minY + maxY) / 2f;
                     Block(mid, Quaternion.LookRotation(d.normalized, Vector3.up),
                         new Vector3(1f, maxY - minY, d.magnitude + 0.3f), new Color(0.35f, 0.38f, 0.55f),
-                        blocker: true, penalty: false);
+                        solid: true, textured: false);
                 }
                 for (int i = 0; i < posts; i++)
                 {
@@ -415,7 +415,7 @@ namespace HoleBuffs
                     var d = p2 - p1;
                     if (d.sqrMagnitude < 0.0001f) continue;
                     Block((p1 + p2) / 2f + Vector3.up * 0.1f, Quaternion.LookRotation(d.normalized, Vector3.up),
-                        new Vector3(0.5f, 0.2f, d.magnitude + 0.1f), Danger, blocker: false, penalty: false);
+                        new Vector3(0.5f, 0.2f, d.magnitude + 0.1f), Danger, solid: false, textured: false);
                 }
                 // Six hoops, from 10 to 40 above center.
                 for (float y = c.y + 10f; y <= c.y + 40f; y += 6f)
@@ -454,7 +454,7 @@ namespace HoleBuffs
                 var d = p2 - p1;
                 if (d.sqrMagnitude < 0.0001f) continue;
                 Block((p1 + p2) / 2f + Vector3.up * 0.06f, Quaternion.LookRotation(d.normalized, Vector3.up),
-                    new Vector3(width, 0.08f, d.magnitude + 0.05f), col, blocker: false, penalty: false);
+                    new Vector3(width, 0.08f, d.magnitude + 0.05f), col, solid: false, textured: false);
             }
         }
 

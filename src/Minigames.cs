@@ -523,9 +523,9 @@ namespace HoleBuffs
                 }
                 return;
             }
-            MatchState ms; try { ms = CourseManager.MatchState; } catch { ms = MatchState.WaitingForMatch; }
+            MatchState ms; try { ms = CourseManager.MatchState; } catch { ms = MatchState.Warmup; }
             Toast("Launching " + Title(g) + "...", true);
-            if (ms != MatchState.Putting)
+            if (ms != MatchState.EnteringLevel)
                 StartNextHole();
         }
 
@@ -611,7 +611,7 @@ namespace HoleBuffs
             // The lobby counts as ready, because the launcher can start a match from there.
             if (InLobby()) return false;
             // A failed read counts as no course.
-            try { return CourseManager.MatchState == MatchState.WaitingForMatch && CourseManager.CurrentHoleCourseIndex < 0; }
+            try { return CourseManager.MatchState == MatchState.Warmup && CourseManager.CurrentHoleCourseIndex < 0; }
             catch { return true; }
         }
 

@@ -279,7 +279,7 @@ namespace HoleBuffs
 
         public static void OnPicked(BuffDef card)
         {
-            double gain = Buffs.GainFor(card, Rules.CardPower);
+            int gain = Buffs.GainFor(card, Rules.CardPower);
             Buffs.Add(card, gain);
         }
 

@@ -558,7 +558,7 @@ namespace HoleBuffs
             bool bonus = Fx.IsBonus(itemUseId);
             // Drops the local player's own bonus item hits on themselves before any dodge roll.
             if (bonus && attacker != null && HitContext.IsMyPlayer(__instance) && Fx.IsMe(attacker)) return false;
-            if (bonus && itemType == ItemType.OrbitalLaser && Minigames.Game == MiniGame.Showdown) return false;
+            if (bonus && itemType == ItemType.Thunderstorm && Minigames.Game == MiniGame.Showdown) return false;
             if (HitContext.MirrorBlocks(__instance)) return false;
 
             if (HitContext.IsMyPlayer(__instance))
@@ -586,8 +586,8 @@ namespace HoleBuffs
             if (HitContext.MirrorBlocks(__instance)) return false;
 
             if (HitContext.IsMyPlayer(__instance))
-                Focus.RecordHitOnMe(attacker, ItemType.RocketLauncher, true);
-            HitContext.Set(attacker, ItemType.RocketLauncher, backBlast: true);
+                Focus.RecordHitOnMe(attacker, ItemType.Rocket, true);
+            HitContext.Set(attacker, ItemType.Rocket, backBlast: true);
             return true;
         }
 
@@ -645,7 +645,7 @@ namespace HoleBuffs
 
         private static bool IsExplosion(ItemType t)
         {
-            return t == ItemType.RocketLauncher || t == ItemType.Landmine;
+            return t == ItemType.Rocket || t == ItemType.Landmine;
         }
 
         private static void Postfix(Hittable __instance, ref Vector3 __result)
@@ -696,13 +696,13 @@ namespace HoleBuffs
 
                 if (!HitContext.Bonus)
                 {
-                    if (item == ItemType.RocketLauncher && !HitContext.IsBackBlast) offense *= 1f + 0.2f * BuffSync.StacksFor(attacker, "d_smart");
-                    if (item == ItemType.DuelingPistol) offense *= BuffSync.MultFor(attacker, "d_rounds");
+                    if (item == ItemType.Rocket && !HitContext.IsBackBlast) offense *= 1f + 0.2f * BuffSync.StacksFor(attacker, "d_smart");
+                    if (item == ItemType.Pistol) offense *= BuffSync.MultFor(attacker, "d_rounds");
                     if (item == ItemType.ElephantGun) offense *= BuffSync.MultFor(attacker, "a_biggame");
                 }
 
                 // Doubles the hit only when the attacker marked this victim.
-                if ((item == ItemType.OrbitalLaser || item == ItemType.Airstrike) && Focus.IsMarkedBy(attacker, victim))
+                if (item == ItemType.Thunderstorm && Focus.IsMarkedBy(attacker, victim))
                     offense *= 2f;
 
                 if (HitContext.SoftBonus) offense *= 0.5f;

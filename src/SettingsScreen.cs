@@ -109,7 +109,7 @@ static class SettingsScreen
 
         // A 3px frame drawn behind the button as its border.
         Ui.Round(new Rect(r.x - Ui.Px(3), r.y - Ui.Px(3), r.width + Ui.Px(6), r.height + Ui.Px(6)), Ui.RoundSmall, Ui.PanelEdge);
-        if (Ui.Button(r, "Hole Buffs Settings", Ui.Panel, Ui.Ink, 24, bold: true))
+        if (Ui.Button(r, "Hole Buffs Settings", Ui.Panel, Ui.Ink, 24))
             Open();
     }
 
@@ -144,7 +144,7 @@ static class SettingsScreen
         foreach (var o in options)
         {
             bool on = o.value == value;
-            if (Ui.Button(new Rect(bx, rowY + Ui.Px(4), bw, h - Ui.Px(8)), o.name, on ? Ui.Ink : Ui.Card, on ? Ui.Panel : Ui.Ink, 20, bold: true))
+            if (Ui.Button(new Rect(bx, rowY + Ui.Px(4), bw, h - Ui.Px(8)), o.name, on ? Ui.Ink : Ui.Card, on ? Ui.Panel : Ui.Ink, 20))
                 value = o.value;
             bx += bw + Ui.Px(8);
         }
@@ -327,7 +327,7 @@ static class SettingsScreen
                 bool on = draft.MinigameOn(g);
                 if (Ui.Button(new Rect(area.x + (gi % 3) * (mw + mg), rowY + (gi / 3) * (mh + mg), mw, mh),
                               Minigames.Title(g) + (on ? "" : " (off)"),
-                              on ? Ui.Ink : Ui.Card, on ? Ui.Panel : Ui.Muted, 16, bold: true))
+                              on ? Ui.Ink : Ui.Card, on ? Ui.Panel : Ui.Muted, 16))
                     draft.MinigamesOff ^= 1 << (int)g;                       // toggle this round on/off
             }
             // Rounds up to whole rows of three. 9 rounds take 3 rows and 10 take 4.
@@ -348,7 +348,7 @@ static class SettingsScreen
         string[] tabs = { "Classes", "Schedule", $"Cards ({enabledCount}/{Buffs.Pool.Count})" };
         for (int i = 0; i < 3; i++)
             if (Ui.Button(new Rect(area.x + i * (wTab + Ui.Px(10)), rowY, wTab, Ui.Px(44)), tabs[i],
-                          tab == i ? Ui.Ink : Ui.Card, tab == i ? Ui.Panel : Ui.Ink, 18, bold: true))
+                          tab == i ? Ui.Ink : Ui.Card, tab == i ? Ui.Panel : Ui.Ink, 18))
                 tab = i;
         rowY += Ui.Px(58);
 
@@ -360,11 +360,11 @@ static class SettingsScreen
         float bw = Ui.Px(200), bh = Ui.Px(54);
         float bx = panel.center.x - (bw * 3 + Ui.Px(40)) / 2;
         float by = panel.yMax - Ui.Px(80);
-        if (Ui.Button(new Rect(bx, by, bw, bh), "Save", new Color(0.18f, 0.55f, 0.32f), Color.white, 24, bold: true))
+        if (Ui.Button(new Rect(bx, by, bw, bh), "Save", new Color(0.18f, 0.55f, 0.32f), Color.white, 24))
         { draft.Clamp(); Close(true); return; }
-        if (Ui.Button(new Rect(bx + bw + Ui.Px(20), by, bw, bh), "Cancel", Ui.Ink, Ui.Panel, 24, bold: true))
+        if (Ui.Button(new Rect(bx + bw + Ui.Px(20), by, bw, bh), "Cancel", Ui.Ink, Ui.Panel, 24))
         { Close(false); return; }
-        if (Ui.Button(new Rect(bx + 2 * (bw + Ui.Px(20)), by, bw, bh), "Defaults", Ui.PanelEdge, Ui.Ink, 24, bold: true))
+        if (Ui.Button(new Rect(bx + 2 * (bw + Ui.Px(20)), by, bw, bh), "Defaults", Ui.PanelEdge, Ui.Ink, 24))
             draft = new RuleSet();
     }
 

@@ -50,7 +50,7 @@ namespace HoleBuffs
             if (attacker == null || Minigames.CardsOff) return;
             // Per-instance chance procs, per hit (ambush = a close-quarters hit)
             try { Chaos.FromHit(attacker, item, ballOrItem, lightning); } catch { }
-            if (ambush && item == ItemType.Ball && BuffSync.StacksFor(attacker, "p_hiddenhand") > 0)
+            if (ambush && item == ItemType.Pistol && BuffSync.StacksFor(attacker, "p_hiddenhand") > 0)
                 Chaos.Flashbang(3f);
             // DESIGN: Shock Therapy — on a lightning zap
             int sh = lightning ? BuffSync.StacksFor(attacker, "s_shock") : 0;
@@ -62,11 +62,11 @@ namespace HoleBuffs
             // One stack gives 1.4 (40% faster) and two give 1.6. There is no upper bound.
             if (sp > 0) Jitter(SpookMult(sp));
             // DESIGN: Sticky — when they're ON their ball
-            int st = ballOrItem && item != ItemType.Item ? BuffSync.StacksFor(attacker, "a_sticky") : 0;
+            int st = ballOrItem && item != ItemType.None ? BuffSync.StacksFor(attacker, "a_sticky") : 0;
             // The duration is 1 + stacks seconds, e.g. one stack gives 0.7 speed for 2s.
             if (st > 0) SlowAfterGettingUp(StickyMult, 1f + st);
             // DESIGN: Cube Ball — a charge banked for the next shot
-            if (ballOrItem && item != ItemType.Item && !CubeNext
+            if (ballOrItem && item != ItemType.None && !CubeNext
                 && BuffSync.StacksFor(attacker, "a_cube") > 0)
             { CubeNext = true; Minigames.Notice("Cube Ball! Your next shot is a cube"); }
         }
@@ -283,8 +283,8 @@ namespace HoleBuffs
                 if (!cache.TryGetValue(__instance, out (float, bool) hit) || Time.time - hit.Item1 > 0.2f)
                 {
                     TerrainLayer layer = TerrainManager.GetDominantGlobalLayerAtPoint(__instance.transform.position);
-                    // Only Rough, ThickRough and Fairway get the multiplier.
-                    hit = (Time.time, layer == TerrainLayer.Rough || layer == TerrainLayer.ThickRough || layer == TerrainLayer.Fairway);
+                    // Only the rough (Rough, RoughLush, RoughOld) gets the multiplier.
+                    hit = (Time.time, layer == TerrainLayer.Rough || layer == TerrainLayer.RoughLush || layer == TerrainLayer.RoughOld);
                     cache[__instance] = hit;
                 }
                 if (hit.Item2) __result *= BuffSync.MultFor(p, "g_roughrider");

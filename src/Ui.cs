@@ -39,6 +39,10 @@ internal static class Ui
     public static readonly Color UncommonColor = new Color(0.2f, 0.62f, 0.4f);
     public static readonly Color LegendaryColor = new Color(0.85f, 0.62f, 0.12f);
     public static readonly Color ComboColor = new Color(0.66f, 0.33f, 0.78f);
+    // Darker tier shades, for tier text and stripes on the light card colour.
+    public static readonly Color CommonDark = Color.Lerp(CommonColor, Color.black, 0.35f);
+    public static readonly Color UncommonDark = Color.Lerp(UncommonColor, Color.black, 0.35f);
+    public static readonly Color ChallengeDark = new Color(0.75f, 0.38f, 0.08f);
 
     public static Color Panel => Hex(panelHex, "#F3E7CF");
     public static Color PanelEdge => Hex(panelEdgeHex, "#D8C39A");
@@ -261,7 +265,7 @@ internal static class Ui
         Round(panel, RoundPanel, Panel);
     }
 
-    public static GUIStyle Style(int size, FontStyle fs, Color col, TextAnchor anchor, bool wrap = true)
+    public static GUIStyle Style(int size, FontStyle fs, Color col, TextAnchor anchor = TextAnchor.UpperLeft, bool wrap = true)
     {
         // The key covers every input including the RGBA colour, so each distinct combination gets
         // its own cached style, and the cache is cleared on resolution change because fontSize
@@ -332,6 +336,20 @@ internal static class Ui
             default: return CommonColor;
         }
     }
+
+    public static Color TierDark(CardTier t)
+    {
+        switch (t)
+        {
+            case CardTier.Uncommon: return UncommonDark;
+            case CardTier.Challenge: return ChallengeDark;
+            case CardTier.Common: return CommonDark;
+            default: return Color.Lerp(TierColor(t), Color.black, 0.35f);
+        }
+    }
+
+    /// <summary>"#RRGGBBAA", for rich-text colour tags.</summary>
+    public static string HexOf(Color c) => "#" + ColorUtility.ToHtmlStringRGBA(c);
 
     public static string TierName(CardTier t)
     {
