@@ -186,12 +186,9 @@ public partial class Hittable : NetworkBehaviour
         _ => 1f,
     };
 
-    internal static KnockoutType KnockoutFor(ItemType t) => t switch
-    {
-        ItemType.Thunderstorm => KnockoutType.Thunderstorm,
-        ItemType.Railgun => KnockoutType.Railgun,
-        _ => KnockoutType.PowershotHit,
-    };
+    // An item's knockout is the knockout type of the same name (Thunderstorm, Railgun); other items knock out like a power shot.
+    internal static KnockoutType KnockoutFor(ItemType t) =>
+        System.Enum.TryParse(t.ToString(), out KnockoutType k) ? k : KnockoutType.PowershotHit;
 
     public void HitWithRocketLauncherBackBlast(Vector3 direction, PlayerInventory rocketLauncherUser) =>
         HitWithRocketLauncherBackBlastInternal(direction, rocketLauncherUser);
