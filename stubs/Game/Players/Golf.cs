@@ -279,7 +279,7 @@ public partial class GolfBall : NetworkBehaviour
         IsGrounded = found;
         GroundData = new BallGroundData
         {
-            groundTerrainType = found && ground.collider.gameObject.name.Contains("BoundaryWall") ? TerrainType.BoundaryWall : TerrainType.None,
+            groundTerrainType = !found ? TerrainType.None : ground.collider.gameObject.name.Contains("BoundaryWall") ? TerrainType.BoundaryWall : TerrainType.Terrain,
             terrainDominantGlobalLayer = found ? TerrainManager.GetDominantGlobalLayerAtPoint(ground.point) : default,
         };
         // Resting on the ground, not sunk into it.

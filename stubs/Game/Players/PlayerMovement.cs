@@ -140,7 +140,7 @@ public partial class PlayerMovement : NetworkBehaviour
 
     // Ground that belongs to the course's boundary walls reports as such.
     static TerrainType TerrainTypeOf(Collider c) =>
-        c.gameObject.name.Contains("BoundaryWall") ? TerrainType.BoundaryWall : TerrainType.None;
+        c.gameObject.name.Contains("BoundaryWall") ? TerrainType.BoundaryWall : TerrainType.Terrain;
 
     static float YawOf(Quaternion rotation)
     {

@@ -3,7 +3,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum TerrainType { None, BoundaryWall }
+// Terrain: ordinary ground (the plug-in names only None and BoundaryWall).
+public enum TerrainType { None, BoundaryWall, Terrain }
 
 public enum TerrainLayer
 {
