@@ -38,13 +38,21 @@ namespace HoleBuffs.Tests
             StandIn.Frame();
         }
 
-        /// <summary>Clicks the first button with this text drawn after the label, in its row (a stepper's "−" / "+").</summary>
-        static void ClickRow(string label, string button)
+        /// <summary>What was drawn after the label in its row, in drawing order (a stepper's "−", value, "+").</summary>
+        static (string text, Rect rect)[] Row(string label)
         {
             var drawn = IMGUIDriver.Drawn.ToList();
             int at = drawn.FindLastIndex(d => d.text == label);
             Rect row = drawn[at].rect;
-            IMGUIDriver.Click(drawn.Skip(at).First(d => d.text == button && d.rect.center.y > row.y && d.rect.center.y < row.yMax).rect.center);
+            return drawn.Skip(at + 1).Where(d => d.rect.center.y > row.y && d.rect.center.y < row.yMax).ToArray();
+        }
+
+        static string RowValue(string label) => Row(label)[1].text;
+
+        /// <summary>Clicks the first button with this text drawn after the label, in its row.</summary>
+        static void ClickRow(string label, string button)
+        {
+            IMGUIDriver.Click(Row(label).First(d => d.text == button).rect.center);
             StandIn.Frame();
         }
 
@@ -63,6 +71,7 @@ namespace HoleBuffs.Tests
             Assert.Contains("Hole Buffs Settings", Drawn);
 
             Click("Regular");
+            Click("3 levels");
             ClickRow("Cards offered", "+");
             ClickRow("Cards you can pick", "+");
             ClickRow("Time to pick", "+");
@@ -79,7 +88,8 @@ namespace HoleBuffs.Tests
             Assert.False(SettingsScreen.IsOpen);
             Assert.True(events.enabled);
             RuleSet saved = Settings.Local;
-            Assert.Equal((GameMode.Regular, 4, 2, 35, true, 4), (saved.Mode, saved.CardsOffered, saved.PicksPerOffer, saved.PickTime, saved.Minigames, saved.MinigameEvery));
+            Assert.Equal((GameMode.Regular, 3, 4, 2, 35), (saved.Mode, saved.CardPower, saved.CardsOffered, saved.PicksPerOffer, saved.PickTime));
+            Assert.Equal((true, 4), (saved.Minigames, saved.MinigameEvery));
             Assert.False(saved.MinigameOn(MiniGame.Sumo));
             Assert.True(saved.MinigameOn(MiniGame.Frogger));
             Assert.Equal(135, saved.Disabled.Count);
@@ -100,20 +110,19 @@ namespace HoleBuffs.Tests
         {
             var host = NewHost();
             new GameObject("MainMenu").AddComponent<MainMenu>();
-            StandIn.Frame();
+            StandIn.Seconds(1f);
             Assert.DoesNotContain("Hole Buffs Settings", Drawn);
             Assert.True(Host.RunUntil(() => Drawn.Contains("Hole Buffs Settings"), 5f));
 
             Click("Hole Buffs Settings");
             Assert.True(SettingsScreen.IsOpen);
             ClickRow("Cards offered", "+");
-            Assert.Contains("4", IMGUIDriver.Drawn.Select(d => d.text));
+            Assert.Equal("4", RowValue("Cards offered"));
             Host.Press(Key.Escape);
-            StandIn.Frame();
             Assert.False(SettingsScreen.IsOpen);
 
             Click("Hole Buffs Settings");
-            Assert.Equal("3", IMGUIDriver.Drawn.First(d => d.rect.y > Find("Cards offered").y && d.text.Length == 1 && char.IsDigit(d.text[0])).text);
+            Assert.Equal("3", RowValue("Cards offered"));
             ClickRow("Cards offered", "+");
             Click("Cancel");
             Assert.False(SettingsScreen.IsOpen);
@@ -129,7 +138,7 @@ namespace HoleBuffs.Tests
             ClickRow("Cards offered", "+");
             // Classes mode: the course start opens the intro class pick, which closes settings unsaved.
             CourseManager.StandInStartCourse();
-            Assert.True(Host.RunUntil(() => Plugin.AnyPickOpen), Host.Log);
+            Assert.True(Host.RunUntil(() => Plugin.AnyPickOpen));
             Assert.False(SettingsScreen.IsOpen);
             Assert.Equal(3, Settings.Local.CardsOffered);
             Host.Press(Key.F7);
@@ -139,13 +148,15 @@ namespace HoleBuffs.Tests
         [Fact]
         public void Steppers_keep_picks_within_cards_offered_and_map_the_top_reroll_step_to_unlimited()
         {
-            NewHost(rules: r => { r.CardsOffered = 2; r.PicksPerOffer = 2; r.Rerolls = 10; });
+            // Bonus rounds off: their "every N holes" stepper is not drawn, so only Save's clamp bounds it.
+            NewHost(rules: r => { r.CardsOffered = 2; r.PicksPerOffer = 2; r.Rerolls = 10; r.MinigameEvery = 20; });
             Host.Press(Key.F7);
             ClickRow("Cards offered", "−");
+            Assert.Equal("1", RowValue("Cards you can pick"));
             ClickRow("Rerolls per course", "+");
-            Assert.Contains("Unlimited", Drawn);
+            Assert.Equal("Unlimited", RowValue("Rerolls per course"));
             Click("Save");
-            Assert.Equal((1, 1, 99), (Settings.Local.CardsOffered, Settings.Local.PicksPerOffer, Settings.Local.Rerolls));
+            Assert.Equal((1, 1, 99, 9), (Settings.Local.CardsOffered, Settings.Local.PicksPerOffer, Settings.Local.Rerolls, Settings.Local.MinigameEvery));
 
             Host.Press(Key.F7);
             ClickRow("Rerolls per course", "−");
@@ -154,10 +165,13 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Schedule_and_class_tabs_edit_the_draft_and_Defaults_resets_it()
+        public void Schedule_classes_and_cards_tabs_edit_the_draft_and_Defaults_resets_it()
         {
-            NewHost();
+            NewHost(rules: r => r.Disabled.Add(Buffs.Pool[0].Id));
             Host.Press(Key.F7);
+            Click("Cards (135/136)");
+            Click("All on");
+            Assert.Contains("Cards (136/136)", Drawn);
             Click("Schedule");
             Assert.Contains("18 holes:", Drawn);
             Click("Manual");
@@ -167,6 +181,7 @@ namespace HoleBuffs.Tests
             ClickRow("Common item chance", "−");
             Click("Save");
             Assert.Equal((false, 6, 3, 9), (Settings.Local.AutoSchedule, Settings.Local.LegendaryAt1, Settings.Local.ClassCount, Settings.Local.CommonItemPct));
+            Assert.Empty(Settings.Local.Disabled);
 
             Host.Press(Key.F7);
             Click("Defaults");
@@ -253,6 +268,111 @@ namespace HoleBuffs.Tests
             Assert.False(BuffsScreen.IsOpen);
             Host.Press(Key.F5);
             Assert.False(BuffsScreen.IsOpen);
+        }
+
+        // ---- 8. Tuner panel ----
+
+        /// <summary>Clicks a tuner row's slider (under its label, across the row) at a share of its width.</summary>
+        static void Slide(string label, float share)
+        {
+            Rect r = Find(label);
+            IMGUIDriver.Click(new Vector2(r.x + r.width / 0.7f * share, r.y + 37f));
+            StandIn.Frame();
+        }
+
+        static BepInEx.Configuration.ConfigEntry<float> Tuning(Host host, string key) => host.Plugin.Config.Bind("Tuning", key, 0f, "");
+
+        [Fact]
+        public void Tuner_F2_edits_values_the_host_publishes_and_copies_and_a_client_follows_them()
+        {
+            var host = NewHost();
+            Host.Press(Key.F2);
+            Assert.Contains("Tuning (F2)", Drawn);
+            Click("Golf cart");
+            Slide("Top speed x", 0.5f);
+            Assert.Contains("1.65", IMGUIDriver.Drawn.Select(d => d.text));
+            Assert.Contains("SpeedX = 1.65", ConfigText(host));
+            Assert.True(Host.RunUntil(() => Chaos.Lobby("hb_tune") == "SpeedX=1.65", 2f));
+
+            Click("Copy values (paste to Claude)");
+            Assert.Contains("SpeedX=1.65, AccelX=1,", GUIUtility.systemCopyBuffer);
+            Assert.True(Host.Logged(GUIUtility.systemCopyBuffer));
+
+            // This machine as the other lobby member, its own config saying otherwise.
+            Steamworks.SteamClient.SteamId = Host.OtherId;
+            Tuning(host, "SpeedX").Value = 0.5f;
+            Tuning(host, "HeadScale").Value = 3f;
+            Assert.True(Host.RunUntil(() => Tuner.V("SpeedX") == 1.65f, 2f));
+            Assert.Equal(2.1f, Tuner.V("HeadScale"));
+            Assert.False(Tuner.IsOpen);
+        }
+
+        [Fact]
+        public void Tuner_opens_only_for_the_host_or_outside_a_lobby_and_Reset_this_tab_restores_only_that_tab()
+        {
+            var host = NewHost();
+            Steamworks.SteamClient.SteamId = Host.OtherId;
+            Host.Press(Key.F2);
+            Assert.False(Tuner.IsOpen);
+            Assert.Contains("Only the host can open the tuning panel", Drawn);
+
+            host = NewHost(lobby: false);
+            Host.Press(Key.F2);
+            Click("Lowrider & cart games");
+            Slide("Center of mass height (fraction)", 0.999f);
+            Click("Character");
+            Slide("Big Head size", 0f);
+            ClickRow("Preview Big Head on me", "off");
+            Assert.Contains("ON", IMGUIDriver.Drawn.Select(d => d.text));
+            Click("Reset this tab");
+            Assert.Equal((2.1f, 0f), (Tuning(host, "HeadScale").Value, Tuning(host, "PreviewHead").Value));
+            Assert.Equal(1f, Tuner.V("LR_Com"));
+            Host.Press(Key.Escape);
+            Assert.False(Tuner.IsOpen);
+        }
+
+        // ---- 28. UI look ----
+
+        [Fact]
+        public void UI_config_colours_and_font_style_the_screens_and_blank_icons_draw_nothing()
+        {
+            var host = NewHost();
+            var font = new Font { name = "Serif Display" };
+            host.Plugin.Config.Bind("UI", "FontName", "", "").Value = "Serif Display";
+            host.Plugin.Config.Bind("UI", "TextColor", "", "").Value = "#102030";
+            host.Plugin.Config.Bind("UI", "PanelColor", "", "").Value = "cream";
+            // The font is looked up when the first screen draws after the game starts: start afresh.
+            typeof(Ui).GetField("loggedFonts", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(Ui).GetField("builtForHeight", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
+
+            Host.Press(Key.F6);
+            IMGUIDriver.Scroll(new Vector2(960f, 600f), 1e6f);
+            StandIn.Frame();
+            Assert.True(Host.Logged("Fonts available for [UI] FontName: Serif Display"));
+            GUIStyle title = Ui.Style(26, FontStyle.Bold, Ui.Ink, TextAnchor.UpperCenter, true);
+            Assert.Same(font, title.font);
+            Assert.Equal("102030FF", ColorUtility.ToHtmlStringRGBA(title.normal.textColor));
+            Assert.Equal("F3E7CFFF", ColorUtility.ToHtmlStringRGBA(Ui.Panel));
+            Assert.Null(Ui.Icon(Buffs.Classes[0].Icon));
+            Assert.Empty(StandIn.Errors);
+        }
+
+        [Fact]
+        public void Icon_inflates_its_alpha_mask_to_a_128px_texture_transparent_where_the_data_ends()
+        {
+            var packed = new MemoryStream();
+            using (var deflate = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionLevel.Optimal, true))
+                deflate.Write(Enumerable.Repeat((byte)200, 128 * 64).ToArray());
+            IconData.Alpha["test_half"] = Convert.ToBase64String(packed.ToArray());
+            try
+            {
+                Texture2D tex = Ui.Icon("test_half");
+                Color32[] px = tex.GetPixels32();
+                Assert.Equal((128, 128), (tex.width, tex.height));
+                Assert.Equal((200, 0), (px[0].a, px[128 * 64].a));
+                Assert.Same(tex, Ui.Icon("test_half"));
+            }
+            finally { IconData.Alpha.Remove("test_half"); }
         }
 
         static void Press(UnityEngine.InputSystem.Controls.ButtonControl button) { InputDriver.Press(button); StandIn.Frame(); }
