@@ -56,6 +56,8 @@ namespace HoleBuffs.Tests
             StandIn.Frame();
         }
 
+        static void Press(UnityEngine.InputSystem.Controls.ButtonControl button) { InputDriver.Press(button); StandIn.Frame(); }
+
         static string ConfigText(Host host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
 
         // ---- 6. Settings screen ----
@@ -199,7 +201,7 @@ namespace HoleBuffs.Tests
             Assert.Equal((GameMode.Regular, 99, true), (Settings.Local.Mode, Settings.Local.Rerolls, Settings.Local.Minigames));
             Assert.Equal(new[] { "a", "b" }, Settings.Local.Disabled.OrderBy(s => s));
         }
-    
+
         // ---- 7. Buffs screen ----
 
         [Fact]
@@ -374,7 +376,5 @@ namespace HoleBuffs.Tests
             }
             finally { IconData.Alpha.Remove("test_half"); }
         }
-
-        static void Press(UnityEngine.InputSystem.Controls.ButtonControl button) { InputDriver.Press(button); StandIn.Frame(); }
     }
 }
