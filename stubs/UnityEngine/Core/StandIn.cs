@@ -152,7 +152,8 @@ namespace UnityEngine
         // Sets the name the active scene reports.
         public static void LoadScene(string name) => SceneManagement.SceneManager.activeSceneName = name;
 
-        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start.
+        // Destroys every object and puts randomness, screen, cursor, scene and physics back to their start. Time runs
+        // on, as it does in the game between matches: the plug-in's static timers must never lie in the future.
         public static void Reset(int seed = 12345)
         {
             foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parent is null).ToArray()) Object.Destroy(go);
@@ -162,9 +163,6 @@ namespace UnityEngine
             pendingDestroys.Clear();
             Errors.Clear();
             fixedAccumulator = 0f;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
-            Time.timeAsDouble = 0;
-            Time.frameCount = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
