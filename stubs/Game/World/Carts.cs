@@ -94,7 +94,29 @@ public partial class GolfCartMovement : NetworkBehaviour
         return go.AddComponent<WheelCollider>();
     }
 
-    bool IsGrounded => body != null && Physics.Raycast(body.position, Vector3.down, 0.7f, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+    // Half the body's height: the wheels hold its centre this far above the ground.
+    float RideHeight => GetComponent<Collider>() is Collider box ? box.bounds.extents.y : 0.5f;
+
+    // The nearest ground under the cart (not its own body) within the wheels' reach.
+    bool GroundBelow(out RaycastHit ground)
+    {
+        ground = default;
+        bool found = false;
+        if (body == null) return false;
+        foreach (var hit in Physics.RaycastAll(body.position, Vector3.down, RideHeight + 0.2f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
+            if (hit.collider.GetComponentInParent<GolfCartMovement>() != this && (!found || hit.distance < ground.distance)) { ground = hit; found = true; }
+        return found;
+    }
+
+    bool IsGrounded => GroundBelow(out _);
+
+    // The wheels carry the cart at its ride height while it is on the ground.
+    void FixedUpdate()
+    {
+        if (body == null || body.isKinematic || body.linearVelocity.y > 0f || !GroundBelow(out var ground)) return;
+        body.position = new Vector3(body.position.x, ground.point.y + RideHeight, body.position.z);
+        body.linearVelocity = new Vector3(body.linearVelocity.x, 0f, body.linearVelocity.z);
+    }
 
     void Update() { OnBUpdate(); }
 
