@@ -292,12 +292,11 @@ public partial class GolfBall : NetworkBehaviour
         if (found && !was)
         {
             sideSpin = 0f;
-            // Landing fast bounces back up.
+            // Landing fast bounces back up: the ball touches the ground in this step and leaves it in the next.
             Vector3 v = Rigidbody.linearVelocity;
             if (lastVerticalSpeed < -Settings.MinBounceSpeed)
             {
                 Rigidbody.linearVelocity = new Vector3(v.x, -lastVerticalSpeed * Settings.Bounciness, v.z);
-                IsGrounded = false;
                 groundIgnoredUntil = Time.time + 0.05f;
             }
         }
