@@ -250,7 +250,7 @@ namespace HoleBuffs
                 started += dt * (1f - speed);
             else if (elapsed >= fullCharge && sweetHeld < sweet)
             {
-                started += dt;
+                started = Time.timeAsDouble - fullCharge;   // the meter stays at exactly 100%
                 sweetHeld += dt;
             }
             timestamp.SetValue(__instance, started);
