@@ -111,8 +111,9 @@ namespace HoleBuffs.Tests
             var m = host.Me.Movement;
             Pick("s_ionbrew");
             m.InformDrankCoffee();
+            StandIn.Seconds(1.9f);                                   // 1 + 1 s, as its value line says
             Assert.True(host.Me.IsElectromagnetShieldActive);
-            StandIn.Seconds(2.1f);                                   // 1 + 1 s, as its value line says
+            StandIn.Seconds(0.2f);
             Assert.False(host.Me.IsElectromagnetShieldActive);
             Buffs.Clear();
             Pick("z_greentea");
