@@ -152,7 +152,8 @@ namespace UnityEngine
         // Sets the name the active scene reports.
         public static void LoadScene(string name) => SceneManagement.SceneManager.activeSceneName = name;
 
-        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start.
+        // Destroys every object and puts randomness, screen, cursor, scene and physics back to their start. Time runs on,
+        // a minute on (as in one game process between two sessions), so times a plug-in keeps in statics lie in the past.
         public static void Reset(int seed = 12345)
         {
             foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parent is null).ToArray()) Object.Destroy(go);
@@ -162,9 +163,10 @@ namespace UnityEngine
             pendingDestroys.Clear();
             Errors.Clear();
             fixedAccumulator = 0f;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
-            Time.timeAsDouble = 0;
-            Time.frameCount = 0;
+            Time.timeAsDouble += 60;
+            Time.time = (float)Time.timeAsDouble;
+            Time.unscaledTime += 60f;
+            Time.realtimeSinceStartup += 60f;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
