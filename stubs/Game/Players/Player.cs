@@ -284,6 +284,29 @@ public partial class PlayerInfo : NetworkBehaviour
         head.transform.SetParent(looks.transform, false);
         head.transform.localPosition = new Vector3(0f, 0.8f, 0f);
         cosmetics.headRoot = head.transform;
+        // The body's skeleton (bones named as a humanoid rig names them), posed by its animator every frame.
+        looks.AddComponent<Animator>().isHuman = true;
+        Transform Bone(string boneName, Transform parent, float x, float y)
+        {
+            var bone = new GameObject(boneName).transform;
+            bone.SetParent(parent, false);
+            bone.localPosition = new Vector3(x, y, 0f);
+            return bone;
+        }
+        var bones = new List<Transform> { Bone("Hips", looks.transform, 0f, 0f) };
+        bones.Add(Bone("Spine", bones[0], 0f, 0.3f));
+        bones.Add(Bone("Head", bones[1], 0f, 0.45f));
+        foreach (float side in new[] { -1f, 1f })
+        {
+            string s = side < 0f ? "Left" : "Right";
+            bones.Add(Bone(s + "Shoulder", bones[1], 0.1f * side, 0.35f));
+            bones.Add(Bone(s + "Arm", bones[bones.Count - 1], 0.12f * side, 0f));
+            bones.Add(Bone(s + "ForeArm", bones[bones.Count - 1], 0.25f * side, 0f));
+            bones.Add(Bone(s + "UpLeg", bones[0], 0.1f * side, -0.05f));
+            bones.Add(Bone(s + "Leg", bones[bones.Count - 1], 0f, -0.2f));
+            bones.Add(Bone(s + "Foot", bones[bones.Count - 1], 0f, -0.22f));
+        }
+        cosmetics.bodyRenderer.bones = bones.ToArray();
         var hand = new GameObject("RightHand");
         hand.transform.SetParent(looks.transform, false);
         hand.transform.localPosition = new Vector3(0.4f, 0.2f, 0f);

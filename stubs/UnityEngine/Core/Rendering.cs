@@ -275,6 +275,20 @@ namespace UnityEngine
     public partial class Animator : Behaviour
     {
         public bool isHuman { get; set; }
+        List<(Transform bone, Vector3 position, Quaternion rotation)> pose;
+
+        // The engine's animation pass (after Update, before LateUpdate): the skinned bones below each animator take their pose again.
+        internal static void StandInAnimateAll()
+        {
+            foreach (var a in FindObjectsOfType<Animator>())
+            {
+                if (!a.isActiveAndEnabled) continue;
+                a.pose ??= a.GetComponentsInChildren<SkinnedMeshRenderer>(true).SelectMany(r => r.bones).Where(b => b != null)
+                    .Select(b => (b, b.localPosition, b.localRotation)).ToList();
+                foreach (var (bone, position, rotation) in a.pose)
+                    if (bone != null) { bone.localPosition = position; bone.localRotation = rotation; }
+            }
+        }
     }
 
     public partial class Camera : Behaviour

@@ -86,9 +86,12 @@ namespace UnityEngine
             Record(position, (style ?? GUIStyle.none).Visible(content?.text));
         }
 
-        // Textures carry no text, so they are not recorded.
+        // Textures carry no text: they are recorded apart, with the colour they are tinted with.
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
+        {
+            if (Event.current.type == EventType.Repaint && image != null) IMGUIDriver.RecordTexture(image, ToScreen(position), color);
+        }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
         // A click inside the bar sets the value at that point.
@@ -204,8 +207,9 @@ namespace UnityEngine
             }
             Pass(new Event { kind = EventType.Layout, screenMouse = MousePosition }, callAll);
             building = new List<(string text, Rect rect)>();
+            buildingTextures = new List<(Texture, Rect, Color)>();
             try { Pass(new Event { kind = EventType.Repaint, screenMouse = MousePosition }, callAll); }
-            finally { drawn = building; building = null; }
+            finally { drawn = building; building = null; drawnTextures = buildingTextures; buildingTextures = null; }
         }
 
         static void Pass(Event e, Action callAll)
@@ -217,6 +221,11 @@ namespace UnityEngine
         }
 
         internal static void Record(string text, Rect screenRect) => building?.Add((text, screenRect));
+
+        // The textures the last Repaint pass drew: each with its screen rect and tint, in drawing order.
+        public static IReadOnlyList<(Texture texture, Rect rect, Color color)> DrawnTextures => drawnTextures;
+        static List<(Texture texture, Rect rect, Color color)> drawnTextures = new List<(Texture, Rect, Color)>(), buildingTextures;
+        internal static void RecordTexture(Texture texture, Rect screenRect, Color color) => buildingTextures?.Add((texture, screenRect, color));
 
         // A left click (MouseDown then MouseUp) at a screen point, handled in the next frame.
         public static void Click(Vector2 screenPoint)
@@ -245,6 +254,7 @@ namespace UnityEngine
         {
             queued.Clear();
             drawn = new List<(string text, Rect rect)>();
+            drawnTextures = new List<(Texture, Rect, Color)>();
             MousePosition = new Vector2(-1000f, -1000f);
             Event.current = new Event();
         }
