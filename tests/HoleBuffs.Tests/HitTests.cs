@@ -383,18 +383,22 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void After_Noodle_Arms_and_a_Wild_Shot_my_next_swing_hooks_and_I_flop_over()
+        public void After_Noodle_Arms_a_Wild_Shot_and_an_Ice_Ball_my_next_swing_hooks_iced_and_I_flop_over()
         {
-            var host = Play("d_shellshock:1,s_crosswind:1");
+            var host = Play("d_shellshock:1,s_crosswind:1,z_coldsnap:1");
             Item(host.Other, host.Me, ItemType.Rocket);
+            Item(host.Other, host.Me, ItemType.FreezeBomb);
             Ball(host.Other, host.Me, 4f);
             Assert.True(Recover(host.Me));
             host.Me.transform.position = new Vector3(0f, 0.5f, -1f);  // back behind my ball
             SwingMyBall(host, 0.5f);
             Assert.DoesNotContain("fx_wild", Mine(host));
+            Assert.Contains("fx_iceball:1", Mine(host));
             StandIn.Seconds(0.6f);
             Assert.Equal(DivingState.Diving, host.Me.Movement.DivingState);
-            Assert.True(Mathf.Abs(host.Me.AsGolfer.OwnBall.Rigidbody.linearVelocity.x) > 0.5f);
+            GolfBall ball = host.Me.AsGolfer.OwnBall;
+            Assert.True(Mathf.Abs(ball.Rigidbody.linearVelocity.x) > 0.5f);
+            Assert.Contains(ball.GetComponentsInChildren<Transform>(), t => t.name == "HoleBuffs ice shell");
         }
 
         [Fact]
