@@ -10,7 +10,7 @@ using Xunit;
 
 namespace HoleBuffs.Tests
 {
-    /// <summary>Jobs 17, 18 and 22: knockback and knockout protection, host-side reactions to hits, chaos cards.</summary>
+    // Jobs 17, 18 and 22: knockback and knockout protection, host-side reactions, chaos cards.
     public class HitTests
     {
         // A full hit (strength 1) pushes 12 along the hit and 5 up; the hits below all come along +z.
@@ -103,7 +103,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Rocket_Jump_launches_me_off_my_own_back_blast_while_another_players_blast_still_pushes()
+        public void Rocket_Jump_launches_me_off_my_own_back_blast_but_not_off_another_players()
         {
             var host = Play();
             Own("d_rocketjump");
@@ -122,7 +122,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Bumper_Car_and_a_shielded_Force_Field_Bumper_send_run_over_players_farther_but_not_the_carts_owner()
+        public void Bumper_Car_and_a_shielded_Force_Field_Bumper_send_run_over_players_farther_but_not_the_owner()
         {
             var host = Play("g_bumper:1");
             PlayerInfo me = host.Me;
@@ -175,7 +175,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Untouchable_blocks_one_item_knockout_every_20s_on_a_good_lie_and_Lightning_Rod_turns_lightning_into_speed()
+        public void Untouchable_blocks_an_item_knockout_every_20s_and_Lightning_Rod_turns_lightning_into_speed()
         {
             var host = Play();
             PlayerMovement m = host.Me.Movement;
@@ -312,7 +312,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Gale_Force_blows_full_wind_for_10s_from_a_real_Thunderstorm_and_the_casters_ball_ignores_it()
+        public void Gale_Force_blows_full_wind_for_10s_from_a_real_Thunderstorm_that_the_casters_ball_ignores()
         {
             var host = Play("s_gale:1");
             var wind = UnityEngine.Object.FindObjectOfType<WindManager>();
@@ -383,7 +383,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void After_Noodle_Arms_a_Wild_Shot_and_an_Ice_Ball_my_next_swing_hooks_iced_and_I_flop_over()
+        public void After_Noodle_Arms_a_Wild_Shot_and_an_Ice_Ball_my_next_swing_hooks_iced_and_I_flop()
         {
             var host = Play("d_shellshock:1,s_crosswind:1,z_coldsnap:1");
             Item(host.Other, host.Me, ItemType.Rocket);
