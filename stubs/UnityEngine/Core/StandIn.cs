@@ -132,6 +132,7 @@ namespace UnityEngine
 
             Each("Update");
             StepCoroutines(false);
+            Animator.StandInAnimateAll();
             Each("LateUpdate");
             UnityEngine.IMGUIDriver.RunOnGUI(() => Each("OnGUI"));
             StepCoroutines(true);
