@@ -152,7 +152,9 @@ namespace UnityEngine
         // Sets the name the active scene reports.
         public static void LoadScene(string name) => SceneManagement.SceneManager.activeSceneName = name;
 
-        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start.
+        // Destroys every object and puts randomness, screen, cursor, scene and physics back to their start. The clocks
+        // run on, as the engine's do for the whole process (the plug-in's statics that hold a time outlive a world);
+        // the new world comes a minute later.
         public static void Reset(int seed = 12345)
         {
             foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parent is null).ToArray()) Object.Destroy(go);
@@ -162,9 +164,10 @@ namespace UnityEngine
             pendingDestroys.Clear();
             Errors.Clear();
             fixedAccumulator = 0f;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
-            Time.timeAsDouble = 0;
-            Time.frameCount = 0;
+            Time.timeAsDouble += 60.0;
+            Time.time = (float)Time.timeAsDouble;
+            Time.unscaledTime += 60f;
+            Time.realtimeSinceStartup += 60f;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
