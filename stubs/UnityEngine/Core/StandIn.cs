@@ -152,7 +152,8 @@ namespace UnityEngine
         // Sets the name the active scene reports.
         public static void LoadScene(string name) => SceneManagement.SceneManager.activeSceneName = name;
 
-        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start.
+        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start
+        // (except the real time since startup: it never goes back in one process, and loading a world takes a while).
         public static void Reset(int seed = 12345)
         {
             foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parent is null).ToArray()) Object.Destroy(go);
@@ -162,7 +163,8 @@ namespace UnityEngine
             pendingDestroys.Clear();
             Errors.Clear();
             fixedAccumulator = 0f;
-            Time.time = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
+            Time.time = Time.unscaledTime = 0f;
+            Time.realtimeSinceStartup += 30f;
             Time.timeAsDouble = 0;
             Time.frameCount = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
