@@ -152,8 +152,9 @@ namespace UnityEngine
         // Sets the name the active scene reports.
         public static void LoadScene(string name) => SceneManagement.SceneManager.activeSceneName = name;
 
-        // Destroys every object and puts time, randomness, screen, cursor, scene and physics back to their start
-        // (except the real time since startup: it never goes back in one process, and loading a world takes a while).
+        // Destroys every object and puts randomness, screen, cursor, scene and physics back to their start. The clocks
+        // never go back in one process (the plug-in keeps its statics from world to world): the fresh world starts a
+        // while later.
         public static void Reset(int seed = 12345)
         {
             foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parent is null).ToArray()) Object.Destroy(go);
@@ -163,10 +164,10 @@ namespace UnityEngine
             pendingDestroys.Clear();
             Errors.Clear();
             fixedAccumulator = 0f;
-            Time.time = Time.unscaledTime = 0f;
+            Time.timeAsDouble += 30;
+            Time.time = (float)Time.timeAsDouble;
+            Time.unscaledTime += 30f;
             Time.realtimeSinceStartup += 30f;
-            Time.timeAsDouble = 0;
-            Time.frameCount = 0;
             Time.deltaTime = Time.unscaledDeltaTime = 1f / 60f;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
