@@ -17,6 +17,7 @@ namespace HoleBuffs.Tests
         static string Round(Host h) => Data(h, "hb_mg").Split('|')[0];
         static void MoveMe(Host h, Vector3 to) { h.Me.Movement.Teleport(to + Vector3.up * 0.5f, Quaternion.identity, false); StandIn.Frames(2); }
         static Vector3[] Spots(Host h) => Data(h, "hb_mgcp").Split(';').Select(v => v.Split(',').Select(float.Parse).ToArray()).Select(f => new Vector3(f[0], f[1], f[2])).ToArray();
+        static string Stamp(double later) => (Mirror.NetworkTime.time + later).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
         static CourseManager.PlayerState State(ulong guid) => CourseManager.PlayerStates.First(s => s.playerGuid == guid);
 
         static bool Picking(Func<bool> done, float seconds = 120f) =>
@@ -175,20 +176,19 @@ namespace HoleBuffs.Tests
             MoveMe(host, UnityEngine.Object.FindObjectOfType<ItemSpawner>().transform.position);
             Assert.Single(host.Me.Inventory.slots, s => s.itemType != ItemType.None);   // boxes hand out nothing: just the cart
 
-            for (int i = 1; i <= 15; i++)
+            for (int i = 1; i <= 14; i++)
             {
                 MoveMe(host, coins[i]);
                 Assert.True(Host.RunUntil(() => Data(host, "hb_mgco").Split(';').Contains(i + ":1001"), 1f));
             }
-            // Right after the host's pass: I reach coin 0, and the other player's claim says a second earlier.
+            // Right after the host's pass both claim coin 0: I reach it now, the other player says a second later.
             host.Me.Movement.Teleport(coins[0] + Vector3.up * 0.5f, Quaternion.identity, false);
-            OtherSays(host, "hb_mgr", round + ":0@" + (Mirror.NetworkTime.time - 1).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture));
+            OtherSays(host, "hb_mgr", round + ":0@" + Stamp(1));
             Assert.True(Host.RunUntil(() => Data(host, "hb_mgco").Split(';').Any(c => c.StartsWith("0:")), 1f));
             Assert.Contains(",0@", Mine(host, "hb_mgr"));
-            Assert.Contains("0:1002", Data(host, "hb_mgco").Split(';'));
+            Assert.Contains("0:1001", Data(host, "hb_mgco").Split(';'));
             Assert.Equal("", Data(host, "hb_mgw"));   // coins are left
-            string late = (Mirror.NetworkTime.time + 1).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
-            OtherSays(host, "hb_mgr", round + ":" + string.Join(",", Enumerable.Range(16, 14).Select(c => c + "@" + late)));
+            OtherSays(host, "hb_mgr", round + ":" + string.Join(",", Enumerable.Range(15, 15).Select(c => c + "@" + Stamp(1))));
             Assert.True(Host.RunUntil(() => Data(host, "hb_mgw") != "", 2f));
             Assert.Equal(round + "|1001|Me", Data(host, "hb_mgw"));   // 15 each: mine were all in first
             BackToCourse(1);
