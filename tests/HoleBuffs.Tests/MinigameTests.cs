@@ -122,7 +122,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void Frogger_traffic_runs_five_times_faster_and_one_hit_takes_you_out()
+        public void Elimination_rounds_frogger_traffic_5x_takes_you_out_and_showdown_keeps_pistols_until_you_fall_off_the_ring()
         {
             var host = Launched(MiniGame.Frogger, "Rush Hour");
             var road = new GameObject("Road");
@@ -131,13 +131,29 @@ namespace HoleBuffs.Tests
             road.AddComponent<TrafficSpawner>();
             StandIn.Frames(2);
             Assert.Equal(12f * 5f / 3.6f, road.GetComponentInChildren<Rigidbody>().linearVelocity.magnitude, 2);
-            Assert.True(Host.RunUntil(() => Mine(host, "hb_mgo") == Round(host), 5f));
+            Assert.True(Host.RunUntil(() => Mine(host, "hb_mgo") == Round(host), 5f));   // run over
             Assert.True(Host.RunUntil(() => Data(host, "hb_mgw") != "", 3f));
             Assert.True(Host.Logged("Frogger: Me is out."));
             Assert.Equal(Round(host) + "|1002|Other", Data(host, "hb_mgw"));
             Assert.False(Plugin.AnyPickOpen);   // no free card for the loser
             OtherSays(host, "hb_mgd", Round(host));   // the winner has picked
             BackToCourse(1);
+
+            GameManager.AllCourses.allHoles.Add(HoleData.StandInCreate("Showdown", "Showdown", 4));
+            Assert.True(Host.RunUntil(() => CourseManager.MatchState == MatchState.Ongoing));
+            Host.Press(Key.F8);
+            Host.Press(Key.Digit4);
+            Assert.True(Host.RunUntil(() => Minigames.Game == MiniGame.Showdown && host.Me.transform.position.y > 10f, 15f));   // on the ring above the pin
+            var bag = host.Me.Inventory;
+            Assert.Contains(bag.slots, s => s.itemType == ItemType.Pistol);
+            bag.RemoveItemAt(bag.slots.ToList().FindIndex(s => s.itemType == ItemType.Pistol), false, false);   // shot empty
+            Assert.True(Host.RunUntil(() => bag.slots.Any(s => s.itemType == ItemType.Pistol), 1f));
+            host.Me.Movement.Teleport(host.Me.transform.position - Vector3.up * 20f, Quaternion.identity, false);
+            Assert.True(Host.RunUntil(() => Data(host, "hb_mgw") != "", 5f));
+            Assert.True(Host.Logged("Showdown: Me is out."));
+            Assert.Equal(Round(host) + "|1002|Other", Data(host, "hb_mgw"));
+            OtherSays(host, "hb_mgd", Round(host));
+            BackToCourse(2);
         }
 
         [Fact]
