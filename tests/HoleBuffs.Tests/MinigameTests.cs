@@ -16,7 +16,7 @@ namespace HoleBuffs.Tests
         static void OtherSays(Host h, string key, string value) => h.Lobby.Value.StandInSetMemberData(Host.OtherId, key, value);
         static string Round(Host h) => Data(h, "hb_mg").Split('|')[0];
         static void MoveMe(Host h, Vector3 to) { h.Me.Movement.Teleport(to + Vector3.up * 0.5f, Quaternion.identity, false); StandIn.Frames(2); }
-        static Vector3[] Spots(Host h) => Data(h, "hb_mgcp").Split(';').Select(v => v.Split(',').Select(float.Parse).ToArray()).Select(f => new Vector3(f[0], f[1], f[2])).ToArray();
+        static Vector3[] Spots(Host h) => Data(h, "hb_mgcp").Split(';').Select(v => v.Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).Select(f => new Vector3(f[0], f[1], f[2])).ToArray();
         static string Stamp(double later) => (Mirror.NetworkTime.time + later).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
         static CourseManager.PlayerState State(ulong guid) => CourseManager.PlayerStates.First(s => s.playerGuid == guid);
 
@@ -85,7 +85,7 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
-        public void F8_launcher_starts_the_chosen_round_from_the_lobby_and_F9_F10_log_positions()
+        public void F8_launcher_starts_the_chosen_round_from_the_lobby_where_a_sumo_dive_hits_10x_and_F9_F10_log_positions()
         {
             var host = new Host(4);
             Host.Press(Key.F9);
