@@ -157,6 +157,33 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
+        public void Bumper_carts_hands_everyone_a_cart_whose_hits_are_3x_and_the_run_over_player_is_out()
+        {
+            var host = Launched(MiniGame.BumperCarts, "Showdown");
+            var bag = host.Me.Inventory;
+            Assert.Contains(host.Other.Inventory.slots, s => s.itemType == ItemType.GolfCart);
+            bag.EquippedItemIndex = bag.slots.ToList().FindIndex(s => s.itemType == ItemType.GolfCart);
+            Assert.True(bag.TryUseItem());
+            var cart = host.Me.ActiveGolfCartSeat.golfCart;
+            Assert.NotNull(cart);
+
+            // I drive into the other player at 8 m/s: a full-strength hit, less the game's 20% for vehicles, x3.
+            var other = host.Other;
+            other.Rigidbody.linearVelocity = Vector3.zero;
+            cart.GetComponent<Rigidbody>().linearVelocity = Vector3.forward * 8f;
+            typeof(PlayerMovement).GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(other.Movement, new object[] { new Collision(cart.GetComponent<BoxCollider>(), Vector3.forward * 8f) });
+            Assert.Equal(12f * 0.8f * 3f, other.Rigidbody.linearVelocity.z, 2);
+            Assert.Equal(5f * 0.8f * 3f, other.Rigidbody.linearVelocity.y, 2);
+            Assert.True(Host.RunUntil(() => Host.Logged("You won the bonus round: free card!"), 5f));
+            Assert.True(Host.Logged("Bumper Carts: Other is out."));
+            Assert.Equal(PlayerMatchResolution.Eliminated, State(Host.OtherId).matchResolution);
+            Assert.Equal(Round(host) + "|1001|Me", Data(host, "hb_mgw"));
+            BackToCourse(1);
+            Assert.Equal(1f, Minigames.VehicleKnockbackMult);   // x3 only in the round
+        }
+
+        [Fact]
         public void Cart_race_counts_checkpoints_in_order_and_the_first_to_finish_wins_while_boxes_only_boost()
         {
             var host = Launched(MiniGame.CartRace);
