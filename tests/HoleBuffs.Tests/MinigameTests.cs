@@ -184,6 +184,25 @@ namespace HoleBuffs.Tests
         }
 
         [Fact]
+        public void Lightning_dodge_storm_circle_is_22m_round_the_host_with_1m_slack_and_leaving_it_puts_you_out()
+        {
+            // Before the host's first bolt (3 s in): the bolts' spots come from an unseeded random.
+            var host = Launched(MiniGame.LightningDodge);
+            var c = host.Me.transform.position;
+            Assert.Equal($"{c.x:0.0},{c.y:0.0},{c.z:0.0},22.0", Data(host, "hb_mgar"));
+            MoveMe(host, c + Vector3.right * 22.8f);
+            StandIn.Seconds(0.7f);
+            Assert.Equal("", Mine(host, "hb_mgo"));   // within the slack
+            MoveMe(host, c + Vector3.right * 23.5f);
+            Assert.True(Host.RunUntil(() => Data(host, "hb_mgw") != "", 1.5f));
+            Assert.Equal(Round(host), Mine(host, "hb_mgo"));
+            Assert.True(Host.Logged("Lightning Dodge: Me is out."));
+            Assert.Equal(Round(host) + "|1002|Other", Data(host, "hb_mgw"));
+            OtherSays(host, "hb_mgd", Round(host));
+            BackToCourse(1);
+        }
+
+        [Fact]
         public void Cart_race_counts_checkpoints_in_order_and_the_first_to_finish_wins_while_boxes_only_boost()
         {
             var host = Launched(MiniGame.CartRace);
