@@ -144,7 +144,7 @@ internal static class CourseEffects
         foreach (var p in Fx.Players())
         {
             if (p.Inventory == null) continue;
-            // Breakfast: a Power Drink every hole, a Temper Balloon every third
+            // Breakfast: a Coffee every hole, a Flash Camera every third
             if (BuffSync.StacksFor(p, "a_breakfast") > 0)
             {
                 Give(p, ItemType.Coffee);

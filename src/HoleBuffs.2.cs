@@ -145,8 +145,8 @@ namespace HoleBuffs
 
     /// <summary>
     /// Stops knockouts of the local player: during a block window, sand traps with all-terrain,
-    /// item knockouts while the ball lies well with untouchable. With the lightning rod the traps
-    /// give a speed boost instead.
+    /// item knockouts while the ball lies well with untouchable. With the lightning rod, lightning
+    /// knockouts give a speed boost instead.
     /// </summary>
     [HarmonyPatch(typeof(PlayerMovement), "TryKnockOut")]
     internal static class KnockoutBlockPatch

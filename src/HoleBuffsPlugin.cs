@@ -177,8 +177,9 @@ namespace HoleBuffs
         }
 
         /// <summary>
-        /// Whether the player behind this name tag shares the local player's picks. The plug-in
-        /// has no team play, so nobody does: every player reads their own cards.
+        /// Whether the player behind this name tag shares the local player's picks. Nothing that
+        /// the plug-in reads tells a player's team, so nobody is taken for a teammate: every player
+        /// reads their own cards.
         /// </summary>
         internal static bool SharedWithTeammate(PlayerNameTag tag) => false;
 

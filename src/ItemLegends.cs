@@ -432,8 +432,8 @@ namespace HoleBuffs
             {
                 return;
             }
-            // At most one reward every 30 seconds per player. It is a mine kit with three uses or
-            // a rock, with even odds.
+            // At most one reward every 30 seconds per player. It is three Landmines or a Rocket
+            // Launcher, with even odds.
             if (!Fx.Ready("quota", responsible, null, 30f))
             {
                 return;
