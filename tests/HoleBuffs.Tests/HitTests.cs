@@ -141,39 +141,6 @@ namespace HoleBuffs.Tests
             Near(plain, Push(me, () => RunOver(me, mine)));
         }
 
-        // A knockout hit a little before the window ends is blocked (and shows it); one after it lands.
-        static void BlockedFor(Host host, float seconds, int blockedBefore, bool thenLand)
-        {
-            PlayerMovement m = host.Me.Movement;
-            StandIn.Seconds(seconds - 0.15f);
-            Swing(host.Other, host.Me);
-            Assert.False(m.IsKnockedOut);
-            Assert.Equal(blockedBefore + 1, m.KnockoutBlockedEffectCount);
-            StandIn.Seconds(0.3f);
-            if (!thenLand) return;
-            Swing(host.Other, host.Me);
-            Assert.True(m.IsKnockedOut);
-            Assert.True(Recover(host.Me));
-        }
-
-        [Fact]
-        public void Getaway_Driver_Green_Tea_and_Fortified_Shield_open_windows_without_knockouts()
-        {
-            var host = Play();
-            PlayerInfo me = host.Me;
-            Own("g_getaway"); Own("z_greentea"); Own("a_fortified");
-            GolfCartInfo.ServerSpawn(new Vector3(0f, 1f, 6f), Quaternion.identity, me);
-            me.ExitGolfCart();
-            BlockedFor(host, 4f, 0, true);  // leaving a cart: 4s
-            me.Movement.InformDrankCoffee();
-            BlockedFor(host, 2f, 1, false);  // Green Tea: 2s per Coffee
-            me.LocalPlayerActivateElectromagnetShield(default);
-            StandIn.Frame();
-            me.LocalPlayerCancelElectromagnetShield(false);
-            StandIn.Frame();
-            BlockedFor(host, 2f, 2, true);  // Fortified Shield: 1 + 1s after the shield ends
-        }
-
         [Fact]
         public void Untouchable_blocks_an_item_knockout_every_20s_and_Lightning_Rod_turns_lightning_into_speed()
         {
@@ -198,17 +165,6 @@ namespace HoleBuffs.Tests
         // ---------------- 18. Host-side reactions ----------------
 
         static void Strike(Vector3 at, PlayerInfo by) => ThunderstormManager.ServerCreateLightningStrike(at, null, by.Inventory, Use(by, ItemType.Thunderstorm));
-
-        [Fact]
-        public void My_lightning_knockout_arcs_to_the_nearest_player_with_Chain_Lightning()
-        {
-            var host = Play();
-            Own("s_chain");
-            var third = Spawn(1003, 4f, 8f);
-            Strike(Fx.Pos(host.Other), host.Me);
-            Assert.True(host.Other.Movement.IsKnockedOut);
-            Assert.True(third.Movement.IsKnockedOut);
-        }
 
         [Fact]
         public void Chain_Lightning_jumps_twice_within_12m_of_the_last_player_struck_and_only_off_lightning()

@@ -26,7 +26,7 @@ namespace HoleBuffs.Tests
         public Lobby? Lobby;
         public Plugin Plugin;
 
-        public Host(int holes = 3, bool lobby = true, Action<RuleSet> rules = null)
+        public Host(int holes = 3, bool lobby = true, Action<RuleSet> rules = null, string configDir = null)
         {
             new Harmony("tests").UnpatchAll("com.yourname.holebuffs");
             StandIn.Reset();
@@ -35,7 +35,7 @@ namespace HoleBuffs.Tests
             Steamworks.Data.Lobby.StandInClearAll();
             BepInEx.Logging.Logger.Lines.Clear();
             BepInEx.Logging.Logger.EchoToConsole = false;
-            BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "holebuffs-tests", Guid.NewGuid().ToString("N"));
+            BepInEx.Paths.ConfigPath = configDir ?? Path.Combine(Path.GetTempPath(), "holebuffs-tests", Guid.NewGuid().ToString("N"));
             GameManager.StandInSetup(holes);
             SteamClient.SteamId = MeId;
             Me = PlayerInfo.StandInSpawn("Me", MeId, true);

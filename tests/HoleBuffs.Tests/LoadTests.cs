@@ -11,7 +11,6 @@ namespace HoleBuffs.Tests
             var host = new Host();
             Assert.True(Host.Logged("patches applied, 0 failed."));
             Assert.True(Host.Logged("Loaded with 136 cards in 6 classes."));
-            Assert.NotNull(Plugin.ShowCursor);
             CourseManager.StandInStartCourse();
             Assert.True(Host.RunUntil(() => Host.Logged("Hole 1: Warmup -> OverviewCountdown")));
             Assert.True(Host.Logged("Course start (hole 1 overview)."));

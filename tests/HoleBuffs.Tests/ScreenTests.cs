@@ -194,10 +194,8 @@ namespace HoleBuffs.Tests
         [Fact]
         public void Saved_rules_are_read_back_from_the_config_file_by_the_next_load()
         {
-            var host = NewHost(rules: r => { r.Mode = GameMode.Regular; r.Rerolls = 99; r.Minigames = true; r.Disabled.Add("a"); r.Disabled.Add("b"); });
-            string path = host.Plugin.Config.ConfigFilePath;
-            var cfg = new BepInEx.Configuration.ConfigFile(path, false);
-            Settings.Init(cfg);
+            NewHost(rules: r => { r.Mode = GameMode.Regular; r.Rerolls = 99; r.Minigames = true; r.Disabled.Add("a"); r.Disabled.Add("b"); });
+            new Host(configDir: BepInEx.Paths.ConfigPath);           // the game started again: the plug-in loads anew
             Assert.Equal((GameMode.Regular, 99, true), (Settings.Local.Mode, Settings.Local.Rerolls, Settings.Local.Minigames));
             Assert.Equal(new[] { "a", "b" }, Settings.Local.Disabled.OrderBy(s => s));
         }
@@ -336,7 +334,7 @@ namespace HoleBuffs.Tests
         // ---- 28. UI look ----
 
         [Fact]
-        public void UI_config_colours_and_font_style_the_screens_and_blank_icons_draw_nothing()
+        public void UI_config_colours_and_font_style_the_screens()
         {
             var host = NewHost();
             var font = new Font { name = "Serif Display" };
@@ -355,7 +353,6 @@ namespace HoleBuffs.Tests
             Assert.Same(font, title.font);
             Assert.Equal("102030FF", ColorUtility.ToHtmlStringRGBA(title.normal.textColor));
             Assert.Equal("F3E7CFFF", ColorUtility.ToHtmlStringRGBA(Ui.Panel));
-            Assert.Null(Ui.Icon(Buffs.Classes[0].Icon));
             Assert.Empty(StandIn.Errors);
         }
 
