@@ -496,14 +496,15 @@ namespace HoleBuffs
             }
         }
 
-        // The first value seen in a slot is only remembered, so an old burst is not replayed.
+        // The first value seen in a slot, empty or not, is only remembered, so an old burst is
+        // not replayed.
         static void Check(string slot, string v, bool boom)
         {
-            if (string.IsNullOrEmpty(v)) return;
             string seen;
             if (!seenBurst.TryGetValue(slot, out seen)) { seenBurst[slot] = v; return; }
             if (seen == v) return;
             seenBurst[slot] = v;
+            if (string.IsNullOrEmpty(v)) return;
             // Values look like "seq|x,y,z". Anything else is ignored.
             var p = v.Split('|');
             Vector3 at;
@@ -554,7 +555,9 @@ namespace HoleBuffs
             if (BuffSync.StacksFor(responsible, "a_pinata") <= 0 || !Fx.Ready("pinata", responsible, null, StatusSeconds)) return;
             var at = Fx.Pos(victim);
             Burst(at, false);
-            SetLobby("hb_confetti", (++confettiSeq) + "|" + V(at));
+            // Seen here already, so the host's own lobby read does not play it a second time.
+            seenBurst["lobby"] = (++confettiSeq) + "|" + V(at);
+            SetLobby("hb_confetti", seenBurst["lobby"]);
             try
             {
                 var item = ItemOdds.Pick(ItemOdds.TableFor(responsible));

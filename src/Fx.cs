@@ -212,6 +212,7 @@ namespace HoleBuffs
         internal static bool ActivatingBonusShield;
         internal static float LastRealShield = -100f;
         private static int shieldToken;
+        internal static bool ourShield;
 
         public static void Shield(float seconds)
         {
@@ -224,6 +225,10 @@ namespace HoleBuffs
         private static IEnumerator ShieldRoutine(PlayerInfo me, float seconds, int token)
         {
             bool already = me.IsElectromagnetShieldActive;
+            // As with vanish, a shield already up is the player's own item unless a bonus call
+            // raised it.
+            if (!already) ourShield = false;
+            bool real = already && !ourShield;
             float started = Time.time;
             if (!already)
             {
@@ -231,6 +236,7 @@ namespace HoleBuffs
                 {
                     ActivatingBonusShield = true;
                     me.LocalPlayerActivateElectromagnetShield(BonusId(me, ItemType.Shield));
+                    ourShield = true;
                 }
                 catch (Exception e) { Plugin.Log.LogError("[HoleBuffs] Shield failed: " + e); }
                 finally { ActivatingBonusShield = false; }
@@ -239,8 +245,9 @@ namespace HoleBuffs
 
             // Switching off underneath the player's own item would be wrong, and once a run of
             // strikes has started only the last one may speak, or each end would switch off early
-            if (already || token != shieldToken || me == null || LastRealShield > started) yield break;
-            if (me.IsElectromagnetShieldActive) me.LocalPlayerCancelElectromagnetShield(false);
+            if (real || token != shieldToken || me == null || LastRealShield > started) yield break;
+            if (me.IsElectromagnetShieldActive && ourShield) me.LocalPlayerCancelElectromagnetShield(false);
+            ourShield = false;
         }
 
         /// <summary>

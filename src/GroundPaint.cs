@@ -264,8 +264,15 @@ public static class GroundPaint
 
     static void ClearVisuals()
     {
-        foreach (var d in discs.Values) if (d != null) UnityEngine.Object.Destroy(d);
+        foreach (var d in discs.Values) if (d != null) DestroyDisc(d);
         discs.Clear();
+    }
+
+    // A disc's mesh is built for it alone, so it goes with the disc.
+    static void DestroyDisc(GameObject d)
+    {
+        UnityEngine.Object.Destroy(d.GetComponent<MeshFilter>().sharedMesh);
+        UnityEngine.Object.Destroy(d);
     }
 
     static void RebuildVisuals(List<Circle> all)
@@ -286,7 +293,7 @@ public static class GroundPaint
         // The keys are copied first so the dictionary can be changed inside the loop.
         foreach (var k in discs.Keys.Where(k => !want.Contains(k)).ToList())
         {
-            if (discs[k] != null) UnityEngine.Object.Destroy(discs[k]);
+            if (discs[k] != null) DestroyDisc(discs[k]);
             discs.Remove(k);
         }
     }

@@ -141,6 +141,7 @@ namespace HoleBuffs
         private static readonly HashSet<GolfCartInfo> golden = new();
         private static readonly Dictionary<Material, Color> painted = new();        // material -> its original colour
         private static readonly Dictionary<Material, (string prop, Texture tex)> paintedTex = new();
+        private static readonly Dictionary<Material, (float metal, float shine)> paintedShine = new();  // material -> its original metallic and smoothness
         private static bool loggedMaterials;
 
         // The whole cart, panels included, minus windows, lights, glass and emissive parts.
@@ -196,6 +197,7 @@ namespace HoleBuffs
                             painted[m] = keep;
                             m.SetColor(colorProp, new Color(Gold.r, Gold.g, Gold.b, keep.a));  // keep whatever transparency the material was rendering with
                         }
+                        paintedShine[m] = (m.HasProperty("_Metallic") ? m.GetFloat("_Metallic") : 0f, m.HasProperty("_Smoothness") ? m.GetFloat("_Smoothness") : 0f);
                         if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", Tuner.V("LR_Metallic"));  // metallic reads gold and reflects the course lights
                         if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", Tuner.V("LR_Shine"));
                     }
@@ -205,6 +207,12 @@ namespace HoleBuffs
                         // saved for it.
                         if (painted.TryGetValue(m, out var orig) && colorProp != null) { m.SetColor(colorProp, orig); painted.Remove(m); }
                         if (paintedTex.TryGetValue(m, out var p)) { m.SetTexture(p.prop, p.tex); paintedTex.Remove(m); }
+                        if (paintedShine.TryGetValue(m, out var sh))
+                        {
+                            if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", sh.metal);
+                            if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", sh.shine);
+                            paintedShine.Remove(m);
+                        }
                     }
                 }
             }
@@ -258,6 +266,7 @@ namespace HoleBuffs
         private static readonly Dictionary<GolfCartInfo, HashSet<ulong>> riders = new();
         private static readonly Dictionary<GolfCartInfo, float> hiddenUntil = new();
         private static readonly HashSet<GolfCartInfo> hidden = new();
+        private static readonly HashSet<Renderer> ghosted = new();   // renderers this hide switched off
         private static void GhostRider(GolfCartInfo cart)
         {
             var now = new HashSet<ulong>();
@@ -285,7 +294,9 @@ namespace HoleBuffs
             foreach (var r in cart.GetComponentsInChildren<Renderer>(true))
             {
                 if (r == null || r.GetComponentInParent<PlayerInfo>() != null) continue;  // passengers/skins stay visible
-                r.enabled = !want;
+                // Only renderers switched off here are switched back on.
+                if (want) { if (r.enabled) { r.enabled = false; ghosted.Add(r); } }
+                else if (ghosted.Remove(r)) r.enabled = true;
             }
         }
 
@@ -295,8 +306,8 @@ namespace HoleBuffs
         /// </summary>
         public static void Reset()
         {
-            golden.Clear(); painted.Clear(); paintedTex.Clear();
-            baseScale.Clear(); riders.Clear(); hiddenUntil.Clear(); hidden.Clear();
+            golden.Clear(); painted.Clear(); paintedTex.Clear(); paintedShine.Clear();
+            baseScale.Clear(); riders.Clear(); hiddenUntil.Clear(); hidden.Clear(); ghosted.Clear();
         }
     }
 }

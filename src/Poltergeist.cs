@@ -65,10 +65,10 @@ namespace HoleBuffs
                 if (p == me) continue;
                 ulong who = p.PlayerId.Guid;
                 string val = lobby.Value.GetMemberData(new Friend(who), Key);
-                if (string.IsNullOrEmpty(val)) continue;
-                if (!handled.TryGetValue(who, out string seen)) { handled[who] = val; continue; } // baseline: ignore old
+                if (!handled.TryGetValue(who, out string seen)) { handled[who] = val; continue; } // baseline, empty or not: ignore old
                 if (seen == val) continue;
                 handled[who] = val;
+                if (string.IsNullOrEmpty(val)) continue;
                 var parts = val.Split('|');
                 // The value is already marked handled, so messages meant for others are skipped
                 // for good.

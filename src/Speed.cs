@@ -24,11 +24,12 @@ internal static class SpeedBoost
         try
         {
             // Looked up once by name and cached. Invoking this inner function skips AddSpeedBoost
-            // and its patch, which is why Overdrive is applied here instead.
+            // and its patch, which is why Overdrive is applied here instead. The fallback goes
+            // through the patch, which applies it there.
             direct ??= AccessTools.GetDeclaredMethods(typeof(PlayerMovement))
                 .FirstOrDefault(m => m.Name.StartsWith("<AddSpeedBoost>g__AddSpeedBoostAtEndOfFrame"));
 
-            if (movement != null && movement.isLocalPlayer)
+            if (direct != null && movement != null && movement.isLocalPlayer)
                 seconds *= Buffs.Mult("g_overdrive");
 
             // Errors are logged and swallowed, so a failed boost does not break the caller.

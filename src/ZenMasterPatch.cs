@@ -162,6 +162,8 @@ static class RealShieldPatch
         if (Fx.ActivatingBonusShield) return;
         // Bonus shields return above, so this time marks only shields from a card actually played.
         Fx.LastRealShield = Time.time;
+        // A real shield takes over from our own bonus one.
+        Fx.ourShield = false;
         try { ItemLegends.OnRealShield(); }
         catch (System.Exception e) { Plugin.Log.LogWarning("[HoleBuffs] Shield legendaries: " + e.Message); }
     }

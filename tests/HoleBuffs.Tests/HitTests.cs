@@ -48,6 +48,7 @@ namespace HoleBuffs.Tests
         static PlayerInfo Spawn(ulong id, float x, float z) => PlayerInfo.StandInSpawn("P" + id, id, false, new Vector3(x, 0f, z));
         static Transform Bone(PlayerInfo p, string name) => p.GetComponentInChildren<PlayerCosmeticsSwitcher>().bodyRenderer.bones.First(b => b.name == name);
         static bool Recover(PlayerInfo p) => Host.RunUntil(() => !p.Movement.IsKnockedOutOrRecovering, 6f);
+        static int Bursts() => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == "HoleBuffs burst");
 
         // ---------------- 17. Knockback and knockout protection ----------------
 
@@ -225,6 +226,8 @@ namespace HoleBuffs.Tests
             Vector3 me = host.Me.transform.position;   // confetti where I fell, for every client
             Assert.EndsWith(FormattableString.Invariant($"|{me.x:0.00},{me.y:0.00},{me.z:0.00}"), host.Lobby.Value.GetData("hb_confetti"));
             Assert.Contains("|" + Host.OtherId + "|Piñata! You got", host.Lobby.Value.GetData("hb_note"));
+            StandIn.Seconds(0.5f);
+            Assert.Equal(36, Bursts());   // one shower: the host's lobby read doesn't play its own again
         }
 
         [Fact]
@@ -387,6 +390,10 @@ namespace HoleBuffs.Tests
             Assert.True(host.Other.Movement.IsKnockedOut);
             Assert.Equal("", Member(host, Host.MeId, "hb_armed"));
             Assert.StartsWith("1|", Member(host, Host.MeId, "hb_boom"));
+
+            StandIn.Seconds(1f);
+            host.Lobby.Value.StandInSetMemberData(Host.OtherId, "hb_boom", "1|3.00,0.00,7.00");   // his first blast
+            Assert.True(Host.RunUntil(() => Bursts() == 14, 0.5f));
         }
 
         [Fact]

@@ -115,6 +115,13 @@ namespace HoleBuffs.Tests
             Assert.True(host.Me.IsElectromagnetShieldActive);
             StandIn.Seconds(0.2f);
             Assert.False(host.Me.IsElectromagnetShieldActive);
+            m.InformDrankCoffee();
+            StandIn.Seconds(1f);
+            m.InformDrankCoffee();                                   // a second sip while the shield is up
+            StandIn.Seconds(1.9f);
+            Assert.True(host.Me.IsElectromagnetShieldActive);
+            StandIn.Seconds(0.2f);
+            Assert.False(host.Me.IsElectromagnetShieldActive);       // the newest sip's two seconds
             Buffs.Clear();
             Pick("z_greentea");
             m.InformDrankCoffee();
@@ -503,6 +510,27 @@ namespace HoleBuffs.Tests
             Assert.False(me.Movement.TryKnockOut(KnockoutType.PowershotHit));
             StandIn.Seconds(0.2f);
             Assert.True(me.Movement.TryKnockOut(KnockoutType.PowershotHit));
+        }
+
+        [Fact]
+        public void Golden_Lowrider_paints_the_cart_I_drive_and_gives_back_its_look_when_I_get_out()
+        {
+            var host = Start();
+            var cart = DriveOut(host.Me);
+            var body = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            body.transform.SetParent(cart.transform, false);
+            var r = body.GetComponent<Renderer>();
+            r.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            Material paint = r.material;
+            paint.SetFloat("_Metallic", 0.1f);
+            paint.SetFloat("_Smoothness", 0.3f);
+            Pick("g_lowrider");
+            Assert.True(Host.RunUntil(() => !paint.color.Equals(Color.white), 1f));
+            Assert.Equal(Tuner.V("LR_Metallic"), paint.GetFloat("_Metallic"));
+            host.Me.ExitGolfCart();
+            Assert.True(Host.RunUntil(() => paint.color.Equals(Color.white), 1f));
+            Assert.Equal(0.1f, paint.GetFloat("_Metallic"));
+            Assert.Equal(0.3f, paint.GetFloat("_Smoothness"));
         }
     }
 }
