@@ -225,6 +225,7 @@ namespace HoleBuffs
             stormIdle = holdTime = stillTime = demoIdle = phantomAcc = aloneTime = gearAcc = zenStandAcc = 0f;
             Charges = Belly = 0;
             marks.Clear();
+            taken.Clear(); bolts.Clear(); ambushed.Clear(); gearHits.Clear(); ballHits.Clear();   // per-hole tallies
             tempoArmed = false;
             lastItemCount = -1; lastPickup = -100f;
             strokeInFlight = false;

@@ -161,8 +161,9 @@ namespace HoleBuffs
                     // left out.
                     string s = string.Join(";", all.Where(p => !p.Key.StartsWith("Preview") && Mathf.Abs(p.Value - p.Default) > 0.0001f)
                         .Select(p => p.Key + "=" + p.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)));
-                    // Lobby data is written only when the string changes.
-                    if (s != lastPublished) { lastPublished = s; Chaos.SetLobby("hb_tune", s); }
+                    // Lobby data is written only when the string changes or the lobby doesn't hold
+                    // it (a new lobby, or a write that failed).
+                    if (s != lastPublished || s != Chaos.Lobby("hb_tune")) { lastPublished = s; Chaos.SetLobby("hb_tune", s); }
                     hostValues.Clear(); // hosts don't need these, but never follow a stale one
                     return;
                 }

@@ -176,6 +176,9 @@ internal static class Ui
         if (builtForHeight != Screen.height)
         {
             builtForHeight = Screen.height;
+            // The old textures and their nine-slice styles go before the new ones are made.
+            foreach (var old in new[] { RoundCard, RoundPanel, RoundPill, RoundSmall })
+                if (old != null) { sliceStyles.Remove(old); UnityEngine.Object.Destroy(old); }
             // Textures are sized 2*radius + 4 so Round can recover the border as (width - 4) / 2 =
             // radius, leaving a 4-pixel stretchable middle. At 1080p the card is 60x60 with radius
             // 28.

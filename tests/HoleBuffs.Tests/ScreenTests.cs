@@ -293,6 +293,9 @@ namespace HoleBuffs.Tests
             Assert.Contains("1.65", IMGUIDriver.Drawn.Select(d => d.text));
             Assert.Contains("SpeedX = 1.65", ConfigText(host));
             Assert.True(Host.RunUntil(() => Chaos.Lobby("hb_tune") == "SpeedX=1.65", 2f));
+            var next = Steamworks.Data.Lobby.StandInCreate(Host.MeId, Host.OtherId);   // I host a new lobby
+            BNetworkManager.StandInSetLobby(next);
+            Assert.True(Host.RunUntil(() => next.GetData("hb_tune") == "SpeedX=1.65", 2f));
 
             Click("Copy values (paste to Claude)");
             Assert.Contains("SpeedX=1.65, AccelX=1,", GUIUtility.systemCopyBuffer);
