@@ -79,7 +79,7 @@ namespace HoleBuffs
                     var wide = AllHoles().Where(h => h.Par == 5).ToList();
                     var wet = NameSet(waterHoles.Value);
                     var dry = NameSet(dryHoles.Value);
-                    return Pick(wide.Where(h => wet.Contains(SceneName(h))).ToList(), rng, here, nextScene, true, forced) ?? Pick(wide, rng, here, nextScene, true, forced);   // prefer a wide 5-par with water; else any 5-par
+                    return Pick(wide.Where(h => dry.Contains(SceneName(h))).ToList(), rng, here, nextScene, true, forced) ?? Pick(wide.Where(h => !wet.Contains(SceneName(h))).ToList(), rng, here, nextScene, true, forced);   // prefer a 5-par checked dry; else any 5-par without water
                 }
                 case MiniGame.Frogger: candidates = AllHoles().Where(h => NameMatches(h, FroggerHole)).ToList(); break;
                 case MiniGame.Showdown: case MiniGame.BumperCarts: candidates = AllHoles().Where(h => NameMatches(h, ShowdownHole)).ToList(); break;
@@ -236,8 +236,8 @@ namespace HoleBuffs
                     var spawn = UsesRing(hostGame) ? null : HostSpawn();
                     // Sumo's radius is 55% of the arena radius, at most 7 m: 10 gives 5.5, 20
                     // gives 7. Other rounds use 2.5.
-                    if (spawn != null) SetLobby(KeySpawn, $"{spawn.Value.x:0.0},{spawn.Value.y:0.0},{spawn.Value.z:0.0},{(hostGame == MiniGame.Sumo ? Mathf.Min(sumoRadius.Value * 0.55f, 7f) : 2.5f):0.0}");
-                    if (hostGame == MiniGame.Sumo && Fx.Me != null) { var c0 = spawn ?? Fx.Pos(Fx.Me); SetLobby(KeyArena, $"{c0.x:0.0},{c0.y:0.0},{c0.z:0.0},{sumoRadius.Value:0.0}"); }
+                    if (spawn != null) SetLobby(KeySpawn, FormattableString.Invariant($"{spawn.Value.x:0.0},{spawn.Value.y:0.0},{spawn.Value.z:0.0},{(hostGame == MiniGame.Sumo ? Mathf.Min(sumoRadius.Value * 0.55f, 7f) : 2.5f):0.0}"));
+                    if (hostGame == MiniGame.Sumo && Fx.Me != null) { var c0 = spawn ?? Fx.Pos(Fx.Me); SetLobby(KeyArena, FormattableString.Invariant($"{c0.x:0.0},{c0.y:0.0},{c0.z:0.0},{sumoRadius.Value:0.0}")); }
                 }
             }
 
@@ -254,7 +254,7 @@ namespace HoleBuffs
                     // Seeded from the course and hole, so the same course and hole always give the
                     // same layout.
                     var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, 5, new System.Random(Settings.CourseSeed() ^ hostAfterHole), 35f, true);
-                    SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => $"{v.x:0.0},{v.y:0.0},{v.z:0.0}")));
+                    SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => FormattableString.Invariant($"{v.x:0.0},{v.y:0.0},{v.z:0.0}"))));
                     Plugin.Log.LogInfo($"[HoleBuffs] Cart race: {cps.Count} checkpoints.");
                 }
                 if (hostGame == MiniGame.CoinRush && me0 != null && pin0 != null)
@@ -262,18 +262,18 @@ namespace HoleBuffs
                     // The extra XOR gives the coins a different seed from the race at the same
                     // hole.
                     var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, 30, new System.Random(Settings.CourseSeed() ^ hostAfterHole ^ 0x5EED), 14f, false);
-                    SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => $"{v.x:0.0},{v.y:0.0},{v.z:0.0}")));
+                    SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => FormattableString.Invariant($"{v.x:0.0},{v.y:0.0},{v.z:0.0}"))));
                     // Coin ownership and the shared coin list start empty each round.
                     coinOwner.Clear(); coinTime.Clear(); dropSeen.Clear(); SetLobby(KeyCoins, "");
                     Plugin.Log.LogInfo($"[HoleBuffs] Coin Rush: {cps.Count} coins.");
                 }
                 if (hostGame == MiniGame.LightningDodge && me0 != null)
-                { var t = Fx.Pos(me0); SetLobby(KeyArena, $"{t.x:0.0},{t.y:0.0},{t.z:0.0},{DodgeRadius:0.0}"); nextStrikeAt = Time.time + 3f; }
+                { var t = Fx.Pos(me0); SetLobby(KeyArena, FormattableString.Invariant($"{t.x:0.0},{t.y:0.0},{t.z:0.0},{DodgeRadius:0.0}")); nextStrikeAt = Time.time + 3f; }
                 if (hostGame == MiniGame.TargetPractice) { tpHostRound = 0; tpFinished = false; HostTargetRound(1); }
                 if (hostGame == MiniGame.Frogger && me0 != null)
                 {
                     var sp = HostSpawn(); var sc = sp ?? Fx.Pos(me0);
-                    SetLobby(KeyStart, $"{sc.x:0.0},{sc.y:0.0},{sc.z:0.0},{StartZoneRadius.Value:0.0},{StartZoneSeconds.Value:0.0}");
+                    SetLobby(KeyStart, FormattableString.Invariant($"{sc.x:0.0},{sc.y:0.0},{sc.z:0.0},{StartZoneRadius.Value:0.0},{StartZoneSeconds.Value:0.0}"));
                     SetLobby(KeyZone, froggerZone.Value ?? "");
                 }
             }

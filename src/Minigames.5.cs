@@ -742,8 +742,9 @@ namespace HoleBuffs
             foreach (var (tr, o, p) in coinSpin)
             {
                 if (tr == null) continue;
-                tr.rotation = Quaternion.Euler(0f, p + t * DodgeSeconds, 0f)
-                              * Quaternion.Euler(DodgeSeconds, 0f, 0f);
+                // Stood on edge and turning 90° a second.
+                tr.rotation = Quaternion.Euler(0f, p + t * 90f, 0f)
+                              * Quaternion.Euler(90f, 0f, 0f);
                 // The bob is 0.12 m high with a period of π s.
                 tr.position = o + Vector3.up * (0.12f * Mathf.Sin(t * 2f + p));
             }
@@ -755,7 +756,7 @@ namespace HoleBuffs
         {
             // For example "2:5:1:83.250", meaning round, checkpoint, finished, time.
             SetMember(MKeyResult, $"{round}:{checkpoint}:{(finished ? 1 : 0)}"
-                + $":{lastCpTime:0.000}");
+                + FormattableString.Invariant($":{lastCpTime:0.000}"));
         }
 
         // ---- the survival end, called from FroggerHitPatch ------------------------------

@@ -191,7 +191,14 @@ namespace HoleBuffs
         /// </summary>
         static void ClearVisuals()
         {
-            foreach (var m in markers) if (m != null) UnityEngine.Object.Destroy(m);
+            foreach (var m in markers)
+            {
+                if (m == null) continue;
+                // Meshes built at run time (ring, ridges, hoops) go with their objects.
+                var mf = m.GetComponent<MeshFilter>();
+                if (mf != null && mf.sharedMesh != null && mf.sharedMesh.name.StartsWith("HoleBuffs")) UnityEngine.Object.Destroy(mf.sharedMesh);
+                UnityEngine.Object.Destroy(m);
+            }
             markers.Clear();
             cpRenderers.Clear();
             coinRenderers.Clear();
@@ -433,9 +440,10 @@ namespace HoleBuffs
             else if (game == MiniGame.Frogger)
             {
                 if (!TryStartZone(out var c, out var radius, out var closeAfter)) return;
+                var zone = Zone();   // read first: a changed zone clears the visuals
                 visualsBuilt = true;
                 Cylinder(Ground(c) + Vector3.up * 0.05f, radius, 0.12f, Danger);
-                foreach (var p in Zone())
+                foreach (var p in zone)
                     Cylinder(Ground(new Vector3(p.x, c.y, p.y)), 0.5f, 25f, Danger);
             }
             else visualsBuilt = true;

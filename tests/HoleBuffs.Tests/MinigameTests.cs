@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using HoleBuffs;
 using Steamworks;
@@ -9,14 +10,25 @@ using Xunit;
 namespace HoleBuffs.Tests
 {
     /// <summary>Job 26: the bonus rounds (scheduled and from the F8 launcher), one test per rule set, and their guards.</summary>
-    public class MinigameTests
+    public class MinigameTests : IDisposable
     {
+        // From here on the host runs on a system whose decimal mark is a comma: what it shares
+        // must read the same.
+        static void CommaDecimals()
+        {
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+        }
+        readonly CultureInfo culture = CultureInfo.CurrentCulture;
+        public void Dispose() => CultureInfo.CurrentCulture = culture;
+
         static string Data(Host h, string key) => h.Lobby.Value.GetData(key);
         static string Mine(Host h, string key) => h.Lobby.Value.GetMemberData(new Friend(Host.MeId), key);
         static void OtherSays(Host h, string key, string value) => h.Lobby.Value.StandInSetMemberData(Host.OtherId, key, value);
         static string Round(Host h) => Data(h, "hb_mg").Split('|')[0];
         static void MoveMe(Host h, Vector3 to) { h.Me.Movement.Teleport(to + Vector3.up * 0.5f, Quaternion.identity, false); StandIn.Frames(2); }
-        static Vector3[] Spots(Host h) => Data(h, "hb_mgcp").Split(';').Select(v => v.Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).Select(f => new Vector3(f[0], f[1], f[2])).ToArray();
+        static Vector3[] Spots(Host h) => Data(h, "hb_mgcp").Split(';').Select(v => v.Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).Select(f => f.Length == 3 ? new Vector3(f[0], f[1], f[2]) : throw new FormatException("not x,y,z")).ToArray();
         static string Stamp(double later) => (Mirror.NetworkTime.time + later).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
         static CourseManager.PlayerState State(ulong guid) => CourseManager.PlayerStates.First(s => s.playerGuid == guid);
 
@@ -27,10 +39,12 @@ namespace HoleBuffs.Tests
             Assert.True(Picking(() => !Minigames.HostInMinigame && CourseManager.CurrentHoleCourseIndex == hole && CourseManager.MatchState == MatchState.OverviewCountdown));
 
         /// <summary>Hole 1 of a 4-hole course (par 3, 4, 5, 3), then the round picked with F8 and its number key.</summary>
-        static Host Launched(MiniGame game, string extraHole = null)
+        static Host Launched(MiniGame game, string extraHole = null, int extraPar = 4, (string key, string value) setting = default)
         {
+            CommaDecimals();
             var host = new Host(4);
-            if (extraHole != null) GameManager.AllCourses.allHoles.Add(HoleData.StandInCreate(extraHole.Replace(" ", ""), extraHole, 4));
+            if (extraHole != null) GameManager.AllCourses.allHoles.Add(HoleData.StandInCreate(extraHole.Replace(" ", ""), extraHole, extraPar));
+            if (setting.key != null) host.Plugin.Config.Bind("Minigames", setting.key, "", "").Value = setting.value;
             host.StartAndPlayFirstHole();
             Host.Press(Key.F8);
             Host.Press(Key.Digit1 + Array.IndexOf(Minigames.Rotation, game));
@@ -96,6 +110,7 @@ namespace HoleBuffs.Tests
             Host.Press(Key.F9);
             Assert.True(Host.Logged("Position 1 in DrivingRange: x=5.0 y=0.5 z=2.0"));
 
+            CommaDecimals();
             Host.Press(Key.F8);
             Assert.True(Minigames.LauncherOpen);
             Host.Press(Key.Escape);
@@ -107,6 +122,7 @@ namespace HoleBuffs.Tests
             Assert.True(Host.RunUntil(() => Minigames.Game == MiniGame.Sumo && CourseManager.MatchState == MatchState.Ongoing));
             Assert.False(Minigames.LauncherOpen);
             StandIn.Frames(2);
+            Assert.Equal("36.0", Data(host, "hb_mgar").Split(',')[3]);   // the ring as x,y,z,radius
 
             // Sumo: a dive hits 10x harder; knocked out is out, and the last one standing wins.
             host.Other.AsHittable.CmdHitWithDive(Vector3.forward, host.Me.Movement);
@@ -124,7 +140,9 @@ namespace HoleBuffs.Tests
         [Fact]
         public void Elimination_rounds_frogger_traffic_5x_takes_you_out_and_showdown_keeps_pistols_until_you_fall_off_the_ring()
         {
-            var host = Launched(MiniGame.Frogger, "Rush Hour");
+            var host = Launched(MiniGame.Frogger, "Rush Hour", setting: ("FroggerSpawn", "3.5,0,2.5"));
+            Assert.Equal(6f, host.Me.transform.position.x, 1);   // everyone starts round the spawn, 2.5 m out
+            Assert.StartsWith("3.5,0.0,2.5,", Data(host, "hb_mgs"));   // and the start area is there
             var road = new GameObject("Road");
             road.transform.position = host.Me.transform.position + new Vector3(-30f, 0f, 0f);
             road.transform.rotation = Quaternion.LookRotation(Vector3.right);
@@ -189,7 +207,7 @@ namespace HoleBuffs.Tests
             // Before the host's first bolt (3 s in): the bolts' spots come from an unseeded random.
             var host = Launched(MiniGame.LightningDodge);
             var c = host.Me.transform.position;
-            Assert.Equal($"{c.x:0.0},{c.y:0.0},{c.z:0.0},22.0", Data(host, "hb_mgar"));
+            Assert.Equal(FormattableString.Invariant($"{c.x:0.0},{c.y:0.0},{c.z:0.0},22.0"), Data(host, "hb_mgar"));
             MoveMe(host, c + Vector3.right * 22.8f);
             StandIn.Seconds(0.7f);
             Assert.Equal("", Mine(host, "hb_mgo"));   // within the slack
@@ -205,7 +223,8 @@ namespace HoleBuffs.Tests
         [Fact]
         public void Cart_race_counts_checkpoints_in_order_and_the_first_to_finish_wins_while_boxes_only_boost()
         {
-            var host = Launched(MiniGame.CartRace);
+            var host = Launched(MiniGame.CartRace, "Dry Five", 5, ("WaterHoles", "Hole3"));   // the course's own par 5 has water
+            Assert.True(Host.Logged("Bonus round hole: Dry Five"));
             string round = Round(host);
             var gates = Spots(host);
             Assert.Equal(5, gates.Length);
@@ -218,7 +237,7 @@ namespace HoleBuffs.Tests
             MoveMe(host, gates[1]);
             Assert.Equal("", Mine(host, "hb_mgr"));   // gate 2 before gate 1 doesn't count
             for (int i = 0; i < gates.Length; i++) MoveMe(host, gates[i]);
-            Assert.StartsWith(round + ":5:0:", Mine(host, "hb_mgr"));
+            Assert.Matches("^" + round + @":5:0:\d+\.\d{3}$", Mine(host, "hb_mgr"));   // the time of my last gate, as clients parse it
             OtherSays(host, "hb_mgr", round + ":5:0:1.000");   // all gates, earlier, but not on the green
             StandIn.Seconds(1f);
             Assert.Equal("", Data(host, "hb_mgw"));
