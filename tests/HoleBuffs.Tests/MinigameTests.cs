@@ -38,7 +38,8 @@ namespace HoleBuffs.Tests
         static void BackToCourse(int hole) =>
             Assert.True(Picking(() => !Minigames.HostInMinigame && CourseManager.CurrentHoleCourseIndex == hole && CourseManager.MatchState == MatchState.OverviewCountdown));
 
-        /// <summary>Hole 1 of a 4-hole course (par 3, 4, 5, 3), then the round picked with F8 and its number key.</summary>
+        /// <summary>Hole 1 of a 4-hole course (par 3, 4, 5, 3) on a comma-decimal host, then the round picked with F8 and
+        /// its number key.</summary>
         static Host Launched(MiniGame game, string extraHole = null, int extraPar = 4, (string key, string value) setting = default)
         {
             CommaDecimals();
