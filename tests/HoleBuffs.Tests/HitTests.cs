@@ -10,7 +10,7 @@ using Xunit;
 
 namespace HoleBuffs.Tests
 {
-    // Jobs 17, 18 and 22: knockback and knockout protection, host-side reactions, chaos cards.
+    // Knockback and knockout protection, host-side reactions, chaos cards.
     public class HitTests
     {
         // A full hit (strength 1) pushes 12 along the hit and 5 up; the hits below all come along +z.

@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace HoleBuffs.Tests
 {
-    // Jobs 13, 21, 23, 24, 25, 27: item boxes, items, course effects, ground paint, Focus, scoring.
+    // Item boxes, items, course effects, ground paint, Focus, scoring.
     public class ItemAndCourseTests
     {
         // Every card out of the offers, so no random pick gets in the way.

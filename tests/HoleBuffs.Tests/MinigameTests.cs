@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HoleBuffs.Tests
 {
-    /// <summary>Job 26: the bonus rounds (scheduled and from the F8 launcher), one test per rule set, and their guards.</summary>
+    /// <summary>The bonus rounds (scheduled and from the F8 launcher), one test per rule set, and their guards.</summary>
     public class MinigameTests : IDisposable
     {
         // From here on the host runs on a system whose decimal mark is a comma: what it shares

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HoleBuffs.Tests
 {
-    // Cards on your own player (jobs 14, 15, 16, 19, 20): each card picked as a pick does, then the game
+    // Cards on your own player: each card picked as a pick does, then the game
     // stand-in's own method called as the game calls it.
     public class OwnEffectTests
     {
