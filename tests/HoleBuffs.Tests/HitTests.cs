@@ -50,7 +50,7 @@ namespace HoleBuffs.Tests
         static bool Recover(PlayerInfo p) => Host.RunUntil(() => !p.Movement.IsKnockedOutOrRecovering, 6f);
         static int Bursts() => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == "HoleBuffs burst");
 
-        // ---------------- 17. Knockback and knockout protection ----------------
+        // ---------------- Knockback and knockout protection ----------------
 
         [Fact]
         public void A_club_hit_pushes_me_by_the_attackers_Slugger_and_my_Shock_Absorbers()
@@ -163,7 +163,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(1, m.KnockoutBlockedEffectCount);
         }
 
-        // ---------------- 18. Host-side reactions ----------------
+        // ---------------- Host-side reactions ----------------
 
         static void Strike(Vector3 at, PlayerInfo by) => ThunderstormManager.ServerCreateLightningStrike(at, null, by.Inventory, Use(by, ItemType.Thunderstorm));
 
@@ -290,7 +290,7 @@ namespace HoleBuffs.Tests
             Assert.False(Chaos.IgnoresWind(host.Other));
         }
 
-        // ---------------- 22. Chaos cards ----------------
+        // ---------------- Chaos cards ----------------
 
         static string Mine(Host host) => Member(host, Host.MeId, "holebuffs");
         static void SwingMyBall(Host host, float power) =>
