@@ -27,7 +27,7 @@ namespace HoleBuffs.Tests
 
         static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
-        // ---- 14. Movement speed ----
+        // ---- Movement speed ----
 
         [Fact]
         public void Sprinter_makes_the_local_player_walk_8_percent_faster()
@@ -131,7 +131,7 @@ namespace HoleBuffs.Tests
             Assert.True(m.TryKnockOut(KnockoutType.PowershotHit));
         }
 
-        // ---- 15. Swing ----
+        // ---- Swing ----
 
         static float Swing(PlayerGolfer g, int frames)
         {
@@ -275,7 +275,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(plain.magnitude * 0.87f * 0.87f, Drift().magnitude, 3);
         }
 
-        // ---- 16. Jumps, dives, knockouts ----
+        // ---- Jumps, dives, knockouts ----
 
         [Fact]
         public void High_Jump_raises_an_ordinary_jump_24_percent_but_not_a_giants()
@@ -370,7 +370,7 @@ namespace HoleBuffs.Tests
             Assert.True(Host.RunUntil(() => m.IsGrounded, 5f));
         }
 
-        // ---- 19. Invisibility ----
+        // ---- Invisibility ----
 
         [Fact]
         public void Dark_Roast_coffee_makes_me_invisible_for_two_seconds()
@@ -428,7 +428,7 @@ namespace HoleBuffs.Tests
             Assert.False(me.IsSmokeBombInvisibilityActive);          // no Silencer: the shot gives me away
         }
 
-        // ---- 20. Carts ----
+        // ---- Carts ----
 
         static GolfCartInfo DriveOut(PlayerInfo p)
         {
