@@ -53,7 +53,7 @@ namespace HoleBuffs.Tests
             host.Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
 
-        // ---- 2. Course start and resets ----
+        // ---- Course start and resets ----
 
         [Fact]
         public void Hole_one_overview_starts_a_course_clearing_cards_and_rerolls()
@@ -125,7 +125,7 @@ namespace HoleBuffs.Tests
             Assert.False(Settings.CourseRunning);
         }
 
-        // ---- 3. Class pick ----
+        // ---- Class pick ----
 
         [Fact]
         public void Course_start_offers_a_class_then_the_starter_cards_of_that_class()
@@ -179,7 +179,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(3, Buffs.MyClasses.Count);
         }
 
-        // ---- 4. Card offer after each hole ----
+        // ---- Card offer after each hole ----
 
         [Fact]
         public void Each_hole_but_the_last_ends_with_a_card_offer_from_your_classes()
@@ -260,7 +260,7 @@ namespace HoleBuffs.Tests
             Assert.False(Plugin.AnyPickOpen);
         }
 
-        // ---- 5. Pick timer and the wait ----
+        // ---- Pick timer and the wait ----
 
         [Fact]
         public void When_pick_time_runs_out_an_option_is_picked_at_random()
@@ -309,7 +309,7 @@ namespace HoleBuffs.Tests
             Assert.Contains("Everyone's ready!", Drawn);
         }
 
-        // ---- 9. HUD and input ----
+        // ---- HUD and input ----
 
         [Fact]
         public void Hud_pad_and_cursor_follow_the_pickers()
@@ -346,7 +346,7 @@ namespace HoleBuffs.Tests
             Assert.False(BuffsScreen.IsOpen);
         }
 
-        // ---- 10. Scoreboard tags ----
+        // ---- Scoreboard tags ----
 
         [Fact]
         public void Scoreboard_names_carry_the_class_tags_once()
@@ -365,7 +365,7 @@ namespace HoleBuffs.Tests
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(mine, "<size=70%>"));
         }
 
-        // ---- 11. Sync ----
+        // ---- Sync ----
 
         [Fact]
         public void Picks_are_published_and_read_back_for_other_members()
@@ -404,7 +404,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(5, Offered("Normal").Length);
         }
 
-        // ---- 12. Sync check ----
+        // ---- Sync check ----
 
         [Fact]
         public void Another_version_or_other_rules_are_reported_after_two_checks_in_a_row()

@@ -62,7 +62,7 @@ namespace HoleBuffs.Tests
         static int Count(string text) => BepInEx.Logging.Logger.Lines.Count(l => l.Contains(text));
         static TerrainLayer Layer(Vector3 at) => TerrainManager.GetDominantGlobalLayerAtPoint(at);
 
-        // ---- 13. Item boxes and lucky items ----
+        // ---- Item boxes and lucky items ----
 
         [Fact]
         public void Item_box_gives_an_item_from_your_classes_odds()
@@ -141,7 +141,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(5, Count("Lucky! Me kept a use of Pistol."));
         }
 
-        // ---- 21. Items and legendary items ----
+        // ---- Items and legendary items ----
 
         [Fact]
         public void Gong_lets_the_airhorn_reach_25_percent_farther_and_boosts_you()
@@ -247,7 +247,7 @@ namespace HoleBuffs.Tests
             Assert.True(Host.Logged("Extra item for Me:"));
         }
 
-        // ---- 23. Course effects ----
+        // ---- Course effects ----
 
         [Fact]
         public void Afterglow_gives_a_speed_boost_when_your_shield_ends()
@@ -337,7 +337,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(6f, host.Me.Movement.MoveSpeed, 3);
         }
 
-        // ---- 24. Ground paint ----
+        // ---- Ground paint ----
 
         [Fact]
         public void Groundskeeper_turns_the_ground_where_your_ball_lands_into_fairway_for_the_hole()
@@ -397,7 +397,7 @@ namespace HoleBuffs.Tests
             Assert.Equal("", LobbyData(host, "hb_ice"));
         }
 
-        // ---- 25. Classes and Focus ----
+        // ---- Classes and Focus ----
 
         [Fact]
         public void Storm_marks_rivals_near_your_landing_and_their_lightning_knockback_doubles()
@@ -456,7 +456,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(0, Focus.Level);
         }
 
-        // ---- 27. Scoring ----
+        // ---- Scoring ----
 
         [Fact]
         public void First_place_points_go_to_the_holes_winner_and_scale_the_rest_every_hole()

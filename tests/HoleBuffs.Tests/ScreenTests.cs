@@ -60,7 +60,7 @@ namespace HoleBuffs.Tests
 
         static string ConfigText(Host host) => File.ReadAllText(host.Plugin.Config.ConfigFilePath);
 
-        // ---- 6. Settings screen ----
+        // ---- Settings screen ----
 
         [Fact]
         public void Settings_F7_edits_a_draft_that_Save_stores_writes_and_the_next_course_plays()
@@ -200,7 +200,7 @@ namespace HoleBuffs.Tests
             Assert.Equal(new[] { "a", "b" }, Settings.Local.Disabled.OrderBy(s => s));
         }
 
-        // ---- 7. Buffs screen ----
+        // ---- Buffs screen ----
 
         [Fact]
         public void F5_shows_your_classes_schedule_item_odds_and_cards_and_F6_every_card_by_class_and_duos()
@@ -270,7 +270,7 @@ namespace HoleBuffs.Tests
             Assert.False(BuffsScreen.IsOpen);
         }
 
-        // ---- 8. Tuner panel ----
+        // ---- Tuner panel ----
 
         /// <summary>Clicks a tuner row's slider (under its label, across the row) at a share of its width.</summary>
         static void Slide(string label, float share)
@@ -334,7 +334,7 @@ namespace HoleBuffs.Tests
             Assert.False(Tuner.IsOpen);
         }
 
-        // ---- 28. UI look ----
+        // ---- UI look ----
 
         [Fact]
         public void UI_config_colours_and_font_style_the_screens()
