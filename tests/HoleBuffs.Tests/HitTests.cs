@@ -14,7 +14,7 @@ namespace HoleBuffs.Tests
     public class HitTests
     {
         // A full hit (strength 1) pushes 12 along the hit and 5 up; the hits below all come along +z.
-        static readonly Vector3 B = new Vector3(0f, 5f, 12f);
+        static readonly Vector3 FullHit = new Vector3(0f, 5f, 12f);
 
         static Host Play(string otherCards = null, float matchSeconds = 0f)
         {
@@ -58,7 +58,7 @@ namespace HoleBuffs.Tests
             var host = Play("d_slugger:1");
             Own("a_skin");
             // Slugger: 30% farther; Shock Absorbers: 12% less (0.94 for each of a Common card's two levels).
-            Near(B * 1.3f * 0.94f * 0.94f, Push(host.Me, () => Swing(host.Other, host.Me)));
+            Near(FullHit * 1.3f * 0.94f * 0.94f, Push(host.Me, () => Swing(host.Other, host.Me)));
             Assert.True(host.Me.Movement.IsKnockedOut);
         }
 
@@ -67,12 +67,12 @@ namespace HoleBuffs.Tests
         {
             var host = Play("d_slugger:1,d_ram:1,d_wreckingball:1,d_rounds:1,d_smart:1");
             PlayerInfo me = host.Me, other = host.Other;
-            Near(B * 0.6f * 1.5f, Push(me, () => me.AsHittable.CmdHitWithDive(Vector3.forward, other.Movement)));  // Battering Ram
-            Near(B * 1.3f, Push(me, () => Ball(other, me)));  // Wrecking Ball
-            Near(B * 1.5f, Push(me, () => Item(other, me, ItemType.Pistol)));  // Explosive Rounds
-            Near(B, Push(me, () => Item(other, me, ItemType.Pistol, bonus: true)));  // not on a bonus shot
-            Near(B * 1.4f * 1.2f, Push(me, () => Item(other, me, ItemType.Rocket)));  // Smart Rockets
-            Near(B * 1.4f, Push(other, () => Item(other, other, ItemType.Rocket)));  // his own rocket: none
+            Near(FullHit * 0.6f * 1.5f, Push(me, () => me.AsHittable.CmdHitWithDive(Vector3.forward, other.Movement)));  // Battering Ram
+            Near(FullHit * 1.3f, Push(me, () => Ball(other, me)));  // Wrecking Ball
+            Near(FullHit * 1.5f, Push(me, () => Item(other, me, ItemType.Pistol)));  // Explosive Rounds
+            Near(FullHit, Push(me, () => Item(other, me, ItemType.Pistol, bonus: true)));  // not on a bonus shot
+            Near(FullHit * 1.4f * 1.2f, Push(me, () => Item(other, me, ItemType.Rocket)));  // Smart Rockets
+            Near(FullHit * 1.4f, Push(other, () => Item(other, other, ItemType.Rocket)));  // his own rocket: none
             Vector3 bolt = Push(me, () => Item(other, me, ItemType.Thunderstorm));
             Publish(host, "mk" + Host.MeId + ":1");  // his Storm mark on me
             Near(bolt * 2f, Push(me, () => Item(other, me, ItemType.Thunderstorm)));
@@ -83,7 +83,7 @@ namespace HoleBuffs.Tests
         {
             var host = Play("d_yeet:1");
             // 35% of the push stays sideways, its whole strength goes up.
-            Near(new Vector3(0f, B.magnitude, 12f * 0.35f), Push(host.Me, () => Swing(host.Other, host.Me)));
+            Near(new Vector3(0f, FullHit.magnitude, 12f * 0.35f), Push(host.Me, () => Swing(host.Other, host.Me)));
         }
 
         [Fact]
@@ -128,7 +128,7 @@ namespace HoleBuffs.Tests
             var host = Play("g_bumper:1");
             PlayerInfo me = host.Me;
             var cart = GolfCartInfo.ServerSpawn(new Vector3(4f, 1f, 6f), Quaternion.identity, host.Other);
-            Vector3 plain = B * 0.8f; // 8 m/s is a full-strength hit, less the game's 20% for vehicles
+            Vector3 plain = FullHit * 0.8f; // 8 m/s is a full-strength hit, less the game's 20% for vehicles
             Near(plain * 3f, Push(me, () => RunOver(me, cart)));
             Assert.True(me.Movement.IsKnockedOut);
             Publish(host, "g_ram:1");
@@ -302,13 +302,13 @@ namespace HoleBuffs.Tests
             var host = Play("z_ego:1");
             Ball(host.Other, host.Me);
             Assert.Contains("fx_bighead:1", Mine(host));
-            Near(B * 1.5f, Push(host.Me, () => Swing(host.Other, host.Me)));  // +50% knockback taken
+            Near(FullHit * 1.5f, Push(host.Me, () => Swing(host.Other, host.Me)));  // +50% knockback taken
             StandIn.Frame();
             Assert.Equal(Tuner.V("HeadScale"), Bone(host.Me, "Head").localScale.y, 3);
             StandIn.Seconds(8f);
             Assert.DoesNotContain("fx_bighead", Mine(host));
             Assert.Equal(1f, Bone(host.Me, "Head").localScale.y, 3);
-            Near(B, Push(host.Me, () => Swing(host.Other, host.Me)));
+            Near(FullHit, Push(host.Me, () => Swing(host.Other, host.Me)));
         }
 
         [Fact]
