@@ -64,12 +64,12 @@ namespace UnityEngine
         internal bool BoxHit(Vector3 lo, Vector3 hi, Vector3 o, Vector3 d, float max, out RaycastHit hit)
         {
             hit = default;
-            Vector3 lo2 = transform.InverseTransformPoint(o), ld = transform.InverseTransformPoint(o + d) - lo2;
+            Vector3 localOrigin = transform.InverseTransformPoint(o), localDir = transform.InverseTransformPoint(o + d) - localOrigin;
             float t0 = 0f, t1 = float.MaxValue;
             int axis = -1;
             for (int a = 0; a < 3; a++)
             {
-                float oa = a == 0 ? lo2.x : a == 1 ? lo2.y : lo2.z, da = a == 0 ? ld.x : a == 1 ? ld.y : ld.z;
+                float oa = a == 0 ? localOrigin.x : a == 1 ? localOrigin.y : localOrigin.z, da = a == 0 ? localDir.x : a == 1 ? localDir.y : localDir.z;
                 float mn = a == 0 ? lo.x : a == 1 ? lo.y : lo.z, mx = a == 0 ? hi.x : a == 1 ? hi.y : hi.z;
                 if (Math.Abs(da) < 1e-9f) { if (oa < mn || oa > mx) return false; continue; }
                 float ta = (mn - oa) / da, tb = (mx - oa) / da;
