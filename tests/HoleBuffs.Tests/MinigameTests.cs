@@ -315,7 +315,7 @@ namespace HoleBuffs.Tests
 
             OtherSays(host, "hb_mgr", round + ":15:1:900:2:2");   // 15 points, done, 9 m off in all
             ReadyToPutt(host, 2, 0.5f);
-            Assert.True(((Wind(1) < 15) != (Wind(2) < 15)));   // light turns strong, strong turns light
+            Assert.True((Wind(1) < 15) != (Wind(2) < 15));   // light turns strong, strong turns light
             Assert.True(Host.RunUntil(() => Mirror.NetworkTime.time >= double.Parse(Data(host, "hb_mgtp").Split('|')[2], System.Globalization.CultureInfo.InvariantCulture), 3f));
             Assert.True(Putt(host));
             Assert.True(Host.RunUntil(() => Mine(host, "hb_mgr").StartsWith(round + ":15:1:"), 10f));   // 5 + a hole-in-one's 10, and done
