@@ -297,7 +297,7 @@ namespace HoleBuffs
             if (Belly > 0)    yield return BellyKey + ":" + Belly;
             if (Charges > 0)  yield return ChargeKey + ":" + Charges;
             if (BrewArmed)    yield return BrewKey + ":1";
-            if (Statuses.CubeShot) yield return "fx_cube:1";
+            if (Statuses.CubeShot) yield return Statuses.CubeKey + ":1";
             foreach (var e in Chaos.SyncEntries()) yield return e;
             // Per-hole tallies: the remote is asking about THIS hole.
             foreach (var kv in taken)   yield return HitPrefix + kv.Key + ":" + kv.Value;
@@ -324,7 +324,7 @@ namespace HoleBuffs
             if (key == BellyKey)  { value = Belly; return true; }
             if (key == ChargeKey) { value = Charges; return true; }
             if (key == BrewKey)   { value = BrewArmed ? 1 : 0; return true; }
-            if (key == "fx_cube") { value = Statuses.CubeShot ? 1 : 0; return true; }
+            if (key == Statuses.CubeKey) { value = Statuses.CubeShot ? 1 : 0; return true; }
             if (Chaos.TryLocal(key, out value)) return true;
             if (key == "fx_free")   { value = ItemLegends.FreeShots; return true; }
             if (key == "fx_lunch")  { value = ItemLegends.Lunches; return true; }

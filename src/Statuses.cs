@@ -298,8 +298,7 @@ namespace HoleBuffs
         private static bool IsCube(GolfBall b)
         {
             PlayerInfo p = b != null && b.Owner != null ? b.Owner.PlayerInfo : null;
-            // The key must match Statuses.CubeKey.
-            return p != null && BuffSync.StacksFor(p, "fx_cube") > 0;
+            return p != null && BuffSync.StacksFor(p, Statuses.CubeKey) > 0;
         }
 
         public static void UpdateVisuals(GolfBall[] balls)
