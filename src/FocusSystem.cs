@@ -721,7 +721,7 @@ namespace HoleBuffs
             bool fresh = Marked(g) == false;
             // A mark lasts 15 s (the MarkSeconds value), and re-marking refreshes it. The popup
             // and the publish fire only when the player was not already marked.
-            marks[g] = Time.time + 15f;
+            marks[g] = Time.time + MarkSeconds;
             stormIdle = 0f;
             if (fresh) { Say("Marked: your lightning hits them twice as hard"); BuffSync.PublishLocal(); }
         }
@@ -986,7 +986,7 @@ namespace HoleBuffs
             if (live)
             {
                 // Lap Time tempo window expired -> cancelled
-                if (tempoArmed && Time.time > tempoDeadline + 15f) tempoArmed = false;   // must be shot by the expected time +15s
+                if (tempoArmed && Time.time > tempoDeadline + TempoGrace) tempoArmed = false;   // must be shot by the expected time +15s
 
                 // Storm marks: expired ones are dropped and the others told
                 if (HasClass("storm") && marks.Count > 0)
