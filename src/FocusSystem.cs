@@ -629,16 +629,16 @@ namespace HoleBuffs
             // A null Movement is allowed and only skips the speed cards below.
             if (me == null) return;
 
-            int grit = Buffs.Stacks("c_picnic");
-            if (grit > 0 && mv != null && MeOnShortGrass) SpeedBoost.GiveDirect(mv, 2f + grit);
+            int picnic = Buffs.Stacks("c_picnic");
+            if (picnic > 0 && mv != null && MeOnShortGrass) SpeedBoost.GiveDirect(mv, 2f + picnic);
 
-            int photo = Buffs.Stacks("c_midnight");
-            if (photo > 0 && Alone && item != ItemType.Smoke)
-                Fx.Vanish(2f + photo);
+            int midnight = Buffs.Stacks("c_midnight");
+            if (midnight > 0 && Alone && item != ItemType.Smoke)
+                Fx.Vanish(2f + midnight);
 
-            int catalyst = Buffs.Stacks("a_photofinish");
-            if (catalyst > 0 && item == ItemType.FlashCamera && mv != null)
-                SpeedBoost.GiveDirect(mv, 1f + catalyst);
+            int photoFinish = Buffs.Stacks("a_photofinish");
+            if (photoFinish > 0 && item == ItemType.FlashCamera && mv != null)
+                SpeedBoost.GiveDirect(mv, 1f + photoFinish);
 
             // Gadget Belt: every third non-free use earns a gadget.
             if (Buffs.Has("a_belt") && !freeItem && HoleLive()) { beltUses++;
