@@ -206,7 +206,7 @@ namespace HoleBuffs
             var owned = OwnedInGroup(def.ItemGroup);
             // The reference comparison lets you level up the card you already own in the group,
             // but blocks every other card of that group.
-            return owned == null || (object)owned == def;
+            return owned == null || owned == def;
         }
 
         /// <summary>
