@@ -45,10 +45,9 @@ namespace HoleBuffs
             // still seen as new.
             usedThisHole = true; seq++;
             var inv = CultureInfo.InvariantCulture;
-            var l = lobby.Value;
             // Format is target id|x|y|z|seq, with invariant culture and two decimals, so 12.345 is
             // sent as "12.35".
-            l.SetMemberData(Key, string.Join("|", target.PlayerId.Guid.ToString(),
+            lobby.Value.SetMemberData(Key, string.Join("|", target.PlayerId.Guid.ToString(),
                 mine.x.ToString("0.00", inv), mine.y.ToString("0.00", inv), mine.z.ToString("0.00", inv), seq.ToString()));
             // The target moves to our old spot only when their own poll reads the message.
             me.Movement.Teleport(theirs, me.transform.rotation, false);
