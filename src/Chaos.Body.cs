@@ -305,10 +305,10 @@ namespace HoleBuffs
                     float d = 0.1f;
                     // d is the ball's world diameter.
                     if (ball.Collider != null) d = ball.Collider.radius * 2f * Mathf.Max(ball.Collider.transform.lossyScale.x, 0.0001f);
-                    var mother = ball.transform.lossyScale;
+                    var ballScale = ball.transform.lossyScale;
                     // Dividing by the ball's own scale keeps the child shell at 1.4× the ball's
                     // world size. A 0.05 radius at scale 1 gives a 0.14 shell.
-                    shell.transform.localScale = new Vector3(d * 1.4f / Mathf.Max(mother.x, 0.0001f), d * 1.4f / Mathf.Max(mother.y, 0.0001f), d * 1.4f / Mathf.Max(mother.z, 0.0001f));
+                    shell.transform.localScale = new Vector3(d * 1.4f / Mathf.Max(ballScale.x, 0.0001f), d * 1.4f / Mathf.Max(ballScale.y, 0.0001f), d * 1.4f / Mathf.Max(ballScale.z, 0.0001f));
                     Looks.Apply(shell.GetComponent<Renderer>(), new Color(0.7f, 0.88f, 1f));
                     iceShells[ball] = shell;
                 }

@@ -366,14 +366,14 @@ namespace HoleBuffs
                 go.transform.SetParent(b.transform, false);
                 go.transform.localPosition = Vector3.zero;
                 go.transform.localRotation = Quaternion.identity;
-                Vector3 p = b.transform.lossyScale;
+                Vector3 ballScale = b.transform.lossyScale;
                 float grow = 1.15f;   // slightly larger than the ball so it covers it
                 // Dividing by the ball's scale keeps the world size at size * grow. At ball scale
                 // 2 and size 0.1, local 0.0575 becomes world 0.115.
                 go.transform.localScale = new Vector3(
-                    size * grow / Mathf.Max(p.x, 0.0001f),
-                    size * grow / Mathf.Max(p.y, 0.0001f),
-                    size * grow / Mathf.Max(p.z, 0.0001f));
+                    size * grow / Mathf.Max(ballScale.x, 0.0001f),
+                    size * grow / Mathf.Max(ballScale.y, 0.0001f),
+                    size * grow / Mathf.Max(ballScale.z, 0.0001f));
                 // borrow the ball's own material
                 MeshRenderer ballMesh = b.GetComponentsInChildren<MeshRenderer>().FirstOrDefault(r => r.gameObject != go);
                 Renderer cubeRenderer = go.GetComponent<Renderer>();
