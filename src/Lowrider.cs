@@ -100,20 +100,20 @@ namespace HoleBuffs
                     var sSide = sp.GetValue(ws); var fFwd = fp.GetValue(ws);
                     // Both friction curves share one type, so a single stiffness property serves
                     // both.
-                    var stSide = sSide.GetType().GetProperty("stiffness");
+                    var stiffness = sSide.GetType().GetProperty("stiffness");
                     if (!baseGrip.TryGetValue(ws, out var b))
                     {
-                        b = ((float)stSide.GetValue(sSide), (float)stSide.GetValue(fFwd));
+                        b = ((float)stiffness.GetValue(sSide), (float)stiffness.GetValue(fFwd));
                         baseGrip[ws] = b;
                     }
                     float want_side = b.side * side, want_fwd = b.fwd * fwd;
                     // Wheels already within 0.001 of the target are skipped.
-                    if (Mathf.Abs((float)stSide.GetValue(sSide) - want_side) < 0.001f
-                     && Mathf.Abs((float)stSide.GetValue(fFwd) - want_fwd) < 0.001f) continue;
+                    if (Mathf.Abs((float)stiffness.GetValue(sSide) - want_side) < 0.001f
+                     && Mathf.Abs((float)stiffness.GetValue(fFwd) - want_fwd) < 0.001f) continue;
                     // The friction curve comes back as a boxed copy. The stiffness is set on that
                     // box and then written back to the wheel, or the change would be lost.
-                    stSide.SetValue(sSide, want_side); sp.SetValue(ws, sSide);
-                    stSide.SetValue(fFwd, want_fwd); fp.SetValue(ws, fFwd);
+                    stiffness.SetValue(sSide, want_side); sp.SetValue(ws, sSide);
+                    stiffness.SetValue(fFwd, want_fwd); fp.SetValue(ws, fFwd);
                 }
                 catch { }
             }
