@@ -179,12 +179,12 @@ namespace HoleBuffs
                     {
                         if (baseTex != null)
                         {
-                            var gold2 = Paint.Goldify(baseTex, Gold);
+                            var goldTex = Paint.Goldify(baseTex, Gold);
                             // A failed repaint is not recorded, so the revert leaves this material
                             // alone.
-                            if (gold2 == null) { continue; }  // unreadable or artless: leave it
+                            if (goldTex == null) { continue; }  // unreadable or artless: leave it
                             paintedTex[m] = (texProp, baseTex);
-                            m.SetTexture(texProp, gold2);
+                            m.SetTexture(texProp, goldTex);
                         }
                         else
                         {
