@@ -9,7 +9,7 @@ namespace HoleBuffs
     // Effects from being hit. Reset at the start of every hole (ResetHole).
     public static class Statuses
     {
-        // DESIGN: Shaky — the next swing's power is capped.
+        // Shaky — the next swing's power is capped.
         private static float shakyCap = 1f, shakyUntil = -1f;
         /// <summary>
         /// Once shakyUntil has passed, this reads 1 (no cap) even though shakyCap keeps its old
@@ -17,7 +17,7 @@ namespace HoleBuffs
         /// </summary>
         public static float ShakyCap => Time.time < shakyUntil ? shakyCap : 1f;
 
-        // DESIGN: Jitter — next swing meter goes that much extra FASTER.
+        // Jitter — next swing meter goes that much extra FASTER.
         private static float jitter = 1f, jitterUntil = -1f;
         public static float JitterMult => Time.time < jitterUntil ? jitter : 1f;
         private const float Lasts = 30f;
@@ -52,20 +52,20 @@ namespace HoleBuffs
             try { Chaos.FromHit(attacker, item, ballOrItem, lightning); } catch { }
             if (ambush && item == ItemType.Pistol && BuffSync.StacksFor(attacker, "p_hiddenhand") > 0)
                 Chaos.Flashbang(3f);
-            // DESIGN: Shock Therapy — on a lightning zap
+            // Shock Therapy — on a lightning zap
             int sh = lightning ? BuffSync.StacksFor(attacker, "s_shock") : 0;
             // One stack caps the swing at 80% and two at 70%. From four stacks on it stays at the
             // 50% floor.
             if (sh > 0) Shake(ShockCap(sh));
-            // DESIGN: Spook — on a close-quarters hit
+            // Spook — on a close-quarters hit
             int sp = ambush ? BuffSync.StacksFor(attacker, "p_spook") : 0;
             // One stack gives 1.4 (40% faster) and two give 1.6. There is no upper bound.
             if (sp > 0) Jitter(SpookMult(sp));
-            // DESIGN: Sticky — when they're ON their ball
+            // Sticky — when they're ON their ball
             int st = ballOrItem && item != ItemType.None ? BuffSync.StacksFor(attacker, "a_sticky") : 0;
             // The duration is 1 + stacks seconds, e.g. one stack gives 0.7 speed for 2s.
             if (st > 0) SlowAfterGettingUp(StickyMult, 1f + st);
-            // DESIGN: Cube Ball — a charge banked for the next shot
+            // Cube Ball — a charge banked for the next shot
             if (ballOrItem && item != ItemType.None && !CubeNext
                 && BuffSync.StacksFor(attacker, "a_cube") > 0)
             { CubeNext = true; Minigames.Notice("Cube Ball! Your next shot is a cube"); }
@@ -93,7 +93,7 @@ namespace HoleBuffs
             Minigames.Notice("Jittery! Your next swing meter is " + Mathf.RoundToInt((jitter - 1f) * 100f) + "% faster");
         }
 
-        // DESIGN: Sticky Grip — a hit while on the ball slows you once you get up; stacks lengthen it.
+        // Sticky Grip — a hit while on the ball slows you once you get up; stacks lengthen it.
         public const float StickyMult = 0.7f;
         private static float slowMult = 1f, slowUntil = -1f, slowPendingMult = 1f;
         private static float slowPending, slowHitAt = -100f;  // wait until they've moved to apply it
@@ -109,7 +109,7 @@ namespace HoleBuffs
             slowHitAt = Time.time;
         }
 
-        // DESIGN: called on each of our own swings — chance procs, then a banked Cube Ball fires,
+        // Called on each of our own swings — chance procs, then a banked Cube Ball fires,
         // then Shaky/Jitter are used up.
         public static void OnOwnSwing(bool putt)
         {
@@ -135,7 +135,7 @@ namespace HoleBuffs
         /// </summary>
         public static float SpeedMult => (Time.time < slowUntil ? slowMult : 1f) * sandMult;
 
-        // DESIGN: Sand in Their Shoes — while one of their balls SITS within SandRange, you're slower.
+        // Sand in Their Shoes — while one of their balls SITS within SandRange, you're slower.
         // The strongest slow in range wins.
         public const float SandRange = 10f;
         private static float sandMult = 1f, nextSand, nextBallScan;
@@ -171,7 +171,7 @@ namespace HoleBuffs
                 UpdateSand(me);
                 CubeBall.UpdateVisuals(balls);
             }
-            // DESIGN: Cube Ball — the shot is over once the ball stops, or after 15s
+            // Cube Ball — the shot is over once the ball stops, or after 15s
             if (CubeShot && Time.time - cubeShotAt > 1.5f)
             {
                 // The first 1.5s are skipped so the ball is not seen as stationary before it
@@ -213,7 +213,7 @@ namespace HoleBuffs
         }
         private static bool sandWarned;
 
-        // DESIGN: Hot Streak — each finished hole that lowers your score against par grows the
+        // Hot Streak — each finished hole that lowers your score against par grows the
         // streak (up to RollMax); any other finished hole resets it.
         public const int RollMax = 3;
 
@@ -246,7 +246,7 @@ namespace HoleBuffs
             if (RollStreak > 0 && Buffs.Has("z_onaroll"))
                 Minigames.Notice("Hot Streak x" + RollStreak + ": your tee shot is " + Mathf.RoundToInt((TeePowerFor(RollStreak) - 1f) * 100f) + "% stronger");
         }
-        // DESIGN: the tee bonus applies only while matchStrokes is 0.
+        // The tee bonus applies only while matchStrokes is 0.
         private static int lastFinishedPar = -1;
         /// <summary>
         /// One z_onaroll stack adds 0.10 per streak level, so a streak of 3 gives 1.30.
