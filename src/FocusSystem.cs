@@ -297,7 +297,7 @@ namespace HoleBuffs
             if (Belly > 0)    yield return BellyKey + ":" + Belly;
             if (Charges > 0)  yield return ChargeKey + ":" + Charges;
             if (BrewArmed)    yield return BrewKey + ":1";
-            if (Statuses.CubeShot) yield return "fx_cube:1";
+            if (Statuses.CubeShot) yield return Statuses.CubeKey + ":1";
             foreach (var e in Chaos.SyncEntries()) yield return e;
             // Per-hole tallies: the remote is asking about THIS hole.
             foreach (var kv in taken)   yield return HitPrefix + kv.Key + ":" + kv.Value;
@@ -324,7 +324,7 @@ namespace HoleBuffs
             if (key == BellyKey)  { value = Belly; return true; }
             if (key == ChargeKey) { value = Charges; return true; }
             if (key == BrewKey)   { value = BrewArmed ? 1 : 0; return true; }
-            if (key == "fx_cube") { value = Statuses.CubeShot ? 1 : 0; return true; }
+            if (key == Statuses.CubeKey) { value = Statuses.CubeShot ? 1 : 0; return true; }
             if (Chaos.TryLocal(key, out value)) return true;
             if (key == "fx_free")   { value = ItemLegends.FreeShots; return true; }
             if (key == "fx_lunch")  { value = ItemLegends.Lunches; return true; }
@@ -629,16 +629,16 @@ namespace HoleBuffs
             // A null Movement is allowed and only skips the speed cards below.
             if (me == null) return;
 
-            int grit = Buffs.Stacks("c_picnic");
-            if (grit > 0 && mv != null && MeOnShortGrass) SpeedBoost.GiveDirect(mv, 2f + grit);
+            int picnic = Buffs.Stacks("c_picnic");
+            if (picnic > 0 && mv != null && MeOnShortGrass) SpeedBoost.GiveDirect(mv, 2f + picnic);
 
-            int photo = Buffs.Stacks("c_midnight");
-            if (photo > 0 && Alone && item != ItemType.Smoke)
-                Fx.Vanish(2f + photo);
+            int midnight = Buffs.Stacks("c_midnight");
+            if (midnight > 0 && Alone && item != ItemType.Smoke)
+                Fx.Vanish(2f + midnight);
 
-            int catalyst = Buffs.Stacks("a_photofinish");
-            if (catalyst > 0 && item == ItemType.FlashCamera && mv != null)
-                SpeedBoost.GiveDirect(mv, 1f + catalyst);
+            int photoFinish = Buffs.Stacks("a_photofinish");
+            if (photoFinish > 0 && item == ItemType.FlashCamera && mv != null)
+                SpeedBoost.GiveDirect(mv, 1f + photoFinish);
 
             // Gadget Belt: every third non-free use earns a gadget.
             if (Buffs.Has("a_belt") && !freeItem && HoleLive()) { beltUses++;
@@ -721,7 +721,7 @@ namespace HoleBuffs
             bool fresh = Marked(g) == false;
             // A mark lasts 15 s (the MarkSeconds value), and re-marking refreshes it. The popup
             // and the publish fire only when the player was not already marked.
-            marks[g] = Time.time + 15f;
+            marks[g] = Time.time + MarkSeconds;
             stormIdle = 0f;
             if (fresh) { Say("Marked: your lightning hits them twice as hard"); BuffSync.PublishLocal(); }
         }
@@ -986,7 +986,7 @@ namespace HoleBuffs
             if (live)
             {
                 // Lap Time tempo window expired -> cancelled
-                if (tempoArmed && Time.time > tempoDeadline + 15f) tempoArmed = false;   // must be shot by the expected time +15s
+                if (tempoArmed && Time.time > tempoDeadline + TempoGrace) tempoArmed = false;   // must be shot by the expected time +15s
 
                 // Storm marks: expired ones are dropped and the others told
                 if (HasClass("storm") && marks.Count > 0)
