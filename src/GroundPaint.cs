@@ -132,11 +132,11 @@ public static class GroundPaint
         {
             var map = levelMap;
             if (original < 0 || original >= map.Length) return original;
-            var loud = map[original];
-            if (IsOutOfBounds(loud)) return original;
+            var layer = map[original];
+            if (IsOutOfBounds(layer)) return original;
             // A level without an ice slot keeps its original index.
             if (ice) return iceLevelIndex >= 0 ? iceLevelIndex : original;
-            return IsFairwayOrGreen(loud) || fairwayLevelIndex < 0 ? original : fairwayLevelIndex;
+            return IsFairwayOrGreen(layer) || fairwayLevelIndex < 0 ? original : fairwayLevelIndex;
         }
         catch
         {
