@@ -278,7 +278,7 @@ namespace HoleBuffs
         {
             // Nothing is rolled or queued unless validation succeeded on the server and the player
             // has a refund source.
-            if (!__result || !((NetworkBehaviour)__instance).isServer || !LuckyItems.AnyRefundCards(__instance.PlayerInfo)) return;
+            if (!__result || !__instance.isServer || !LuckyItems.AnyRefundCards(__instance.PlayerInfo)) return;
             if (LuckyItems.TryRefund(__instance, itemUseHash) == LuckyItems.Result.NotYet)
                 LuckyItems.AddPending(__instance, itemUseHash);
         }
@@ -289,7 +289,7 @@ namespace HoleBuffs
     {
         static void Postfix(PlayerInventory __instance)
         {
-            if (((NetworkBehaviour)__instance).isServer) LuckyItems.ProcessPending(__instance);
+            if (__instance.isServer) LuckyItems.ProcessPending(__instance);
         }
     }
 }
