@@ -214,7 +214,7 @@ namespace HoleBuffs
             }
 
             float maxRange = GameManager.ItemSettings.DuelingPistolMaxShotDistance;
-            int mask = (int)GameManager.LayerSettings.GunHittablesMask;
+            int mask = GameManager.LayerSettings.GunHittablesMask;
             PlayerInfo best = null;
             // The 25 degree cone is measured from the camera's view, not the muzzle. Each later
             // candidate must be at least as close to the view's center as the current best.
