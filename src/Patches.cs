@@ -728,7 +728,7 @@ namespace HoleBuffs
                 // Horizontal knockback keeps 35%, and the full magnitude goes upward, plus 40% per
                 // extra stack. Example: magnitude 10 with 2 stacks gives 14 up. The vertical part
                 // is never below the old magnitude, so the trampoline minimum still holds.
-                __result = flat + Vector3.up * magnitude * (1f + DefenseFloor * (yeet - 1));
+                __result = flat + Vector3.up * magnitude * (1f + 0.4f * (yeet - 1));
             }
         }
     }
