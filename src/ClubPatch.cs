@@ -47,9 +47,9 @@ public static class Clubs
         {
             try
             {
-                var vfx = p.GetComponentInChildren<PlayerCosmeticsSwitcher>(true);
-                var club = vfx != null && vfx.rightHand != null
-                    ? vfx.rightHand.GetEquipment(EquipmentType.Golfclub) : null;
+                var cosmetics = p.GetComponentInChildren<PlayerCosmeticsSwitcher>(true);
+                var club = cosmetics != null && cosmetics.rightHand != null
+                    ? cosmetics.rightHand.GetEquipment(EquipmentType.Golfclub) : null;
                 if (club == null) continue;
 
                 // The first time a club is seen, its scale is stored as its base; every later read
