@@ -87,15 +87,15 @@ internal static class CourseEffects
             Zen.Tick(me);
 
             // Defensive-dodge race: remember that someone was invisible very recently
-            var inv = me.IsSmokeBombInvisibilityActive;
-            if (inv)
+            var invisible = me.IsSmokeBombInvisibilityActive;
+            if (invisible)
             {
                 if (!wasInvisible)
                     HitContext.MirrorUsed = false;
                 // Refreshed on every invisible frame, so it holds the last frame of invisibility.
                 HitContext.LastInvisibleTime = UnityEngine.Time.time;
             }
-            wasInvisible = inv;
+            wasInvisible = invisible;
         }
 
         // Only the host checks below are throttled; the per-frame checks above run every frame.
@@ -119,7 +119,7 @@ internal static class CourseEffects
         {
             // Players ordered by course score, highest first; the target is the
             // top one that isn't the owner
-            var above = System.Linq.Enumerable
+            var ranked = System.Linq.Enumerable
                 .OrderByDescending(CourseManager.PlayerStates, s => s.courseScore)
                 .Select(s => s.playerGuid).ToList();
             // Each owner calls their own storm, so two owners can both hit the same leader.
@@ -127,7 +127,7 @@ internal static class CourseEffects
             {
                 // The owner is skipped, so a leading owner targets the runner-up; if nobody else
                 // is listed, a null target skips the owner.
-                var target = Fx.ByGuid(System.Linq.Enumerable.FirstOrDefault(above, g => g != owner.PlayerId.Guid));
+                var target = Fx.ByGuid(System.Linq.Enumerable.FirstOrDefault(ranked, g => g != owner.PlayerId.Guid));
                 if (target == null || owner.Inventory == null) continue;
                 ThunderstormManager.ServerCreateThunderstorm(Fx.Pos(target), owner.Inventory,
                     Fx.BonusId(owner, ItemType.Thunderstorm, soft: false));
