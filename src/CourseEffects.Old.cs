@@ -253,8 +253,8 @@ internal static class Fx
     public static bool Ready(string effect, PlayerInfo a, PlayerInfo b, float seconds)
     {
         var key = effect + ":"
-            + (a != null ? (uint)a.netId : 0u) + ":"
-            + (b != null ? (uint)b.netId : 0u);
+            + (a != null ? a.netId : 0u) + ":"
+            + (b != null ? b.netId : 0u);
         float now = UnityEngine.Time.time;
 
         if (lastUse.TryGetValue(key, out float was) && now - was < seconds)
