@@ -583,21 +583,21 @@ namespace HoleBuffs
 
                 if (!isReflected && itemType == ItemType.Railgun)
                 {
-                    int hive = BuffSync.StacksFor(shooter, "s_arc");
-                    if (hive > 0 && Fx.Ready("arc", shooter, target, 1f))
+                    int arc = BuffSync.StacksFor(shooter, "s_arc");
+                    if (arc > 0 && Fx.Ready("arc", shooter, target, 1f))
                     {
                         // The search radius grows 4 per stack: 8 with one stack, 12 with two. The
                         // shooter and the target are never chosen.
-                        PlayerInfo next = Fx.Nearest(Fx.Pos(target), 4f + 4f * hive, new[] { shooter, target });
+                        PlayerInfo next = Fx.Nearest(Fx.Pos(target), 4f + 4f * arc, new[] { shooter, target });
                         if (next != null) Fx.StrikePlayer(next, shooter);
                     }
                 }
 
                 if (!isReflected && itemType == ItemType.Pistol)
                 {
-                    int dead = BuffSync.StacksFor(shooter, "s_caller");
+                    int caller = BuffSync.StacksFor(shooter, "s_caller");
                     // The chance is 35% with one stack and capped at 70% from two stacks on.
-                    if (dead > 0 && Fx.Roll(Mathf.Min(0.7f, 0.35f * dead)) && Fx.Ready("caller", shooter, target, 1f))
+                    if (caller > 0 && Fx.Roll(Mathf.Min(0.7f, 0.35f * caller)) && Fx.Ready("caller", shooter, target, 1f))
                     {
                         Fx.StrikePlayer(target, shooter);
                         // Returning false skips the original command, so the pistol's own hit is
