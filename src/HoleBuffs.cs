@@ -637,18 +637,18 @@ namespace HoleBuffs
                 Entity e = __instance.AsEntity;
                 // The diver is the player who holds a_pickpocket and receives the item. The player
                 // who was dived into loses it.
-                PlayerInfo victim = hitter != null ? hitter.PlayerInfo : null;
-                if (e == null || !e.IsPlayer || victim == null || removeItemAt == null) return;
-                PlayerInfo thief = e.PlayerInfo;
-                if (thief == null || thief == victim || thief.Inventory == null || victim.Inventory == null) return;
-                if (BuffSync.StacksFor(victim, "a_pickpocket") <= 0) return;
+                PlayerInfo robber = hitter != null ? hitter.PlayerInfo : null;
+                if (e == null || !e.IsPlayer || robber == null || removeItemAt == null) return;
+                PlayerInfo loser = e.PlayerInfo;
+                if (loser == null || loser == robber || loser.Inventory == null || robber.Inventory == null) return;
+                if (BuffSync.StacksFor(robber, "a_pickpocket") <= 0) return;
                 // The key is per ordered pair (diver, then target). The cap of two counts each
                 // diver against each target separately, not the diver's steals overall.
-                string key = ((NetworkBehaviour)victim).netId + ">" + ((NetworkBehaviour)thief).netId;
+                string key = robber.netId + ">" + loser.netId;
                 int stolenSoFar;
                 robbedThisHole.TryGetValue(key, out stolenSoFar);
                 if (stolenSoFar >= StealsPerPlayerPerHole) return;
-                SyncList<InventorySlot> slots = thief.Inventory.slots;
+                SyncList<InventorySlot> slots = loser.Inventory.slots;
                 var filled = Enumerable.Range(0, slots.Count)
                     .Where(i => slots[i].itemType != ItemType.None).ToList();
                 if (filled.Count == 0) return;
@@ -656,11 +656,11 @@ namespace HoleBuffs
                 InventorySlot stolen = slots[slot];
                 // The item is added first and removed only if the add succeeds. A full inventory
                 // on the diver's side leaves the target's item in place.
-                if (!victim.Inventory.ServerTryAddItem(stolen.itemType, stolen.remainingUses)) return;
-                removeItemAt.Invoke(thief.Inventory, new object[] { slot, false, false });
+                if (!robber.Inventory.ServerTryAddItem(stolen.itemType, stolen.remainingUses)) return;
+                removeItemAt.Invoke(loser.Inventory, new object[] { slot, false, false });
                 robbedThisHole[key] = stolenSoFar + 1;
-                Plugin.Log.LogInfo("[HoleBuffs] Pickpocket: " + victim.PlayerId?.PlayerName
-                    + " stole " + stolen.itemType + " from " + thief.PlayerId?.PlayerName);
+                Plugin.Log.LogInfo("[HoleBuffs] Pickpocket: " + robber.PlayerId?.PlayerName
+                    + " stole " + stolen.itemType + " from " + loser.PlayerId?.PlayerName);
             }
             catch (Exception err)
             {
