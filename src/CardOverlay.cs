@@ -363,10 +363,10 @@ internal static class CardOverlay
         y = ritualRect.yMax + Px(10f * k);
 
         // Body: description and level lines, above the number pill.
-        float slotH = Px(50f * k), slotW = Px(36f * k);
+        float slotW = Px(50f * k), slotH = Px(36f * k);
         // The number pill is 50 px wide and 36 px tall (scaled), sitting 10 px above the inner
         // bottom edge.
-        var slotRow = new Rect(content.center.x - slotH / 2, inner.yMax - slotW - Px(10f * k), slotH, slotW);
+        var slotRow = new Rect(content.center.x - slotW / 2, inner.yMax - slotH - Px(10f * k), slotW, slotH);
 
         // The body fills the space between the icon and the number pill, leaving 10 px above the
         // pill.
