@@ -366,11 +366,11 @@ internal static class CardOverlay
         float slotW = Px(50f * k), slotH = Px(36f * k);
         // The number pill is 50 px wide and 36 px tall (scaled), sitting 10 px above the inner
         // bottom edge.
-        var slotRow = new Rect(content.center.x - slotW / 2, inner.yMax - slotH - Px(10f * k), slotW, slotH);
+        var numberPill = new Rect(content.center.x - slotW / 2, inner.yMax - slotH - Px(10f * k), slotW, slotH);
 
         // The body fills the space between the icon and the number pill, leaving 10 px above the
         // pill.
-        var body = new Rect(content.x, y, content.width, slotRow.y - Px(10f * k) - y);
+        var body = new Rect(content.x, y, content.width, numberPill.y - Px(10f * k) - y);
         Ui.Round(body, Ui.RoundCard, Ui.Card);
         float innerPad = Px(12f * k);
         var area = new Rect(body.x + innerPad, 0, body.width - 2 * innerPad, 0);
@@ -418,10 +418,10 @@ internal static class CardOverlay
         }
 
         // Number pill at the bottom
-        Ui.Round(slotRow, Ui.RoundPill, isSel ? Color.white : tierDrk);
+        Ui.Round(numberPill, Ui.RoundPill, isSel ? Color.white : tierDrk);
         // Only the first nine cards get a number label. Later ones show an empty pill.
         if (index < 9)
-            GUI.Label(slotRow, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Bold,
+            GUI.Label(numberPill, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Bold,
                 isSel ? tierDrk : Color.white, TextAnchor.MiddleCenter));
     }
 
@@ -649,8 +649,8 @@ internal static class CardOverlay
 
         // Number at the bottom, matching the item cards
         float bw = Px(50f * k), bh = Px(40f * k);
-        var slotRow = new Rect(inner.center.x - bw / 2, inner.yMax - bh - Px(14f), bw, bh);
-        Ui.Round(slotRow, Ui.RoundPill, isSel ? col : Ui.Ink);
-        GUI.Label(slotRow, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(22f * k), FontStyle.Bold, Ui.Panel, TextAnchor.MiddleCenter));
+        var numberPill = new Rect(inner.center.x - bw / 2, inner.yMax - bh - Px(14f), bw, bh);
+        Ui.Round(numberPill, Ui.RoundPill, isSel ? col : Ui.Ink);
+        GUI.Label(numberPill, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(22f * k), FontStyle.Bold, Ui.Panel, TextAnchor.MiddleCenter));
     }
 }
