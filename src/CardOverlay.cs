@@ -335,20 +335,20 @@ internal static class CardOverlay
             Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Bold, Color.Lerp(tierDrk, Color.black, 0.15f), TextAnchor.UpperCenter));
         y += Px(6f * k);
 
-        float ritual = Mathf.Min(inner.width * 0.36f, Px(118f * k));
-        var ritualRect = new Rect(content.center.x - ritual / 2, y, ritual, ritual);
-        Ui.Tex(new Rect(ritualRect.x - Px(5f), ritualRect.y - Px(5f), ritual + Px(10f), ritual + Px(10f)), Ui.Circle, tierDrk);
+        float iconSize = Mathf.Min(inner.width * 0.36f, Px(118f * k));
+        var iconRect = new Rect(content.center.x - iconSize / 2, y, iconSize, iconSize);
+        Ui.Tex(new Rect(iconRect.x - Px(5f), iconRect.y - Px(5f), iconSize + Px(10f), iconSize + Px(10f)), Ui.Circle, tierDrk);
         // The item art is used only when the card has an item and a sprite exists for it.
         // Otherwise the class icon is drawn.
         if (def.Item != ItemType.None && Ui.ItemSprite(def.Item) != null)
         {
-            Ui.Tex(ritualRect, Ui.Circle, Color.Lerp(classCol, Color.white, 0.78f));
-            Ui.SpriteIn(new Rect(ritualRect.x + ritual*0.16f, ritualRect.y + ritual*0.16f, ritual*0.68f, ritual*0.68f), Ui.ItemSprite(def.Item));
+            Ui.Tex(iconRect, Ui.Circle, Color.Lerp(classCol, Color.white, 0.78f));
+            Ui.SpriteIn(new Rect(iconRect.x + iconSize*0.16f, iconRect.y + iconSize*0.16f, iconSize*0.68f, iconSize*0.68f), Ui.ItemSprite(def.Item));
             // Class mark down in the corner, so the class is plain
             if (def.Badge != null)
             {
-                float s = ritual * 0.42f;
-                var mark = new Rect(ritualRect.xMax - s * 0.85f, ritualRect.yMax - s * 0.85f, s, s);
+                float s = iconSize * 0.42f;
+                var mark = new Rect(iconRect.xMax - s * 0.85f, iconRect.yMax - s * 0.85f, s, s);
                 Ui.Tex(new Rect(mark.x - Px(3f), mark.y - Px(3f), s + Px(6f), s + Px(6f)), Ui.Circle, tierDrk);
                 Ui.Tex(mark, Ui.Circle, classCol);
                 Ui.Tex(new Rect(mark.x + s * 0.2f, mark.y + s * 0.2f, s * 0.6f, s * 0.6f), Ui.Icon(def.Badge), Color.white);
@@ -356,11 +356,11 @@ internal static class CardOverlay
         }
         else
         {
-            Ui.Tex(ritualRect, Ui.Circle, classCol);
-            Ui.Tex(new Rect(ritualRect.x + ritual * 0.17f, ritualRect.y + ritual * 0.17f, ritual * 0.66f, ritual * 0.66f),
+            Ui.Tex(iconRect, Ui.Circle, classCol);
+            Ui.Tex(new Rect(iconRect.x + iconSize * 0.17f, iconRect.y + iconSize * 0.17f, iconSize * 0.66f, iconSize * 0.66f),
                 Ui.Icon(def.Icon ?? def.Badge), Color.white);
         }
-        y = ritualRect.yMax + Px(10f * k);
+        y = iconRect.yMax + Px(10f * k);
 
         // Body: description and level lines, above the number pill.
         float slotW = Px(50f * k), slotH = Px(36f * k);
@@ -592,13 +592,13 @@ internal static class CardOverlay
         var body = new Rect(inner.x + Px(22f * k), inner.y + Px(20f * k), inner.width - Px(44f * k), inner.height - Px(40f * k));
         float yy = body.y;
 
-        float ritual = Mathf.Min(body.width * 0.3f, Px(130f * k));
-        var ritualRect = new Rect(body.center.x - ritual / 2, yy, ritual, ritual);
-        Ui.Tex(new Rect(ritualRect.x - Px(6f), ritualRect.y - Px(6f), ritual + Px(12f), ritual + Px(12f)), Ui.Circle, Color.Lerp(col, Color.white, 0.55f));
-        Ui.Tex(ritualRect, Ui.Circle, col);
-        Ui.Tex(new Rect(ritualRect.x + ritual * 0.18f, ritualRect.y + ritual * 0.18f, ritual * 0.64f, ritual * 0.64f),
+        float classIcon = Mathf.Min(body.width * 0.3f, Px(130f * k));
+        var classIconRect = new Rect(body.center.x - classIcon / 2, yy, classIcon, classIcon);
+        Ui.Tex(new Rect(classIconRect.x - Px(6f), classIconRect.y - Px(6f), classIcon + Px(12f), classIcon + Px(12f)), Ui.Circle, Color.Lerp(col, Color.white, 0.55f));
+        Ui.Tex(classIconRect, Ui.Circle, col);
+        Ui.Tex(new Rect(classIconRect.x + classIcon * 0.18f, classIconRect.y + classIcon * 0.18f, classIcon * 0.64f, classIcon * 0.64f),
             Ui.Icon(c.Icon), Color.white);
-        yy = ritualRect.yMax + Px(10f);
+        yy = classIconRect.yMax + Px(10f);
 
         Ui.Text(body, ref yy, c.Name, Ui.Style(Mathf.RoundToInt(38f * k), FontStyle.Bold, Ui.Ink, TextAnchor.UpperCenter));
         Ui.Text(body, ref yy, c.Mechanic, Ui.Style(Mathf.RoundToInt(24f * k), FontStyle.BoldAndItalic, Color.Lerp(col, Ui.Ink, 0.3f), TextAnchor.UpperCenter));
