@@ -452,16 +452,16 @@ internal static class CardOverlay
 
         // Grid, three per row
         int cols = 3, rows = Mathf.CeilToInt(Buffs.Classes.Count / (float)cols);
-        float colW = Px(18f);
+        float gap = Px(18f);
         float bottom = p.yMax - Px(100f);
-        float w = (p.width - Px(80f) - colW * (cols - 1)) / cols;
+        float w = (p.width - Px(80f) - gap * (cols - 1)) / cols;
         // With no classes, rows is 0 and h is not finite, but the loop below then draws nothing.
-        float h = (bottom - y - colW * (rows - 1)) / rows;
+        float h = (bottom - y - gap * (rows - 1)) / rows;
         for (int i = 0; i < Buffs.Classes.Count; i++)
         {
             ClassDef c = Buffs.Classes[i];
             int row = i / cols, col = i % cols;
-            var card = new Rect(p.x + Px(40f) + col * (w + colW), y + row * (h + colW), w, h);
+            var card = new Rect(p.x + Px(40f) + col * (w + gap), y + row * (h + gap), w, h);
             Color cc = c.Color;
             Ui.Round(card, Ui.RoundCard, Color.Lerp(cc, Color.white, 0.82f));
             Ui.Round(new Rect(card.x, card.y, card.width, Px(8f)), Ui.RoundSmall, cc);
