@@ -129,7 +129,7 @@ internal static class CardOverlay
                 // Filled segments alternate between the two class colours. With one challenge,
                 // col2 equals col, so the bar is a single colour.
                 Color c = i % 2 == 0 ? col : col2;
-                float f = box.height * fill / 1f;
+                float f = box.height * fill;
                 Ui.Round(new Rect(box.x, box.yMax - f, box.width, f), Ui.RoundSmall, c);
             }
         }
