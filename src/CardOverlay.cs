@@ -387,9 +387,7 @@ internal static class CardOverlay
         // Level line and notes sit at the bottom of the body.
         int curLv = Buffs.Level(def.Id), gain = Buffs.GainFor(def, rules.CardPower);
         var lines = new List<(string text, GUIStyle style)>();
-        // The font size is taken from LeftX, so changing the HUD's left margin also resizes this
-        // line.
-        var gStyle = Ui.Style(Mathf.RoundToInt(LeftX * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter);
+        var gStyle = Ui.Style(Mathf.RoundToInt(16f * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter);
         var bStyle = Ui.Style(Mathf.RoundToInt(19f * k), FontStyle.Bold, Color.Lerp(tierDrk, Ui.Ink, 0.2f), TextAnchor.UpperCenter);
         var sStyle = Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter);
         // One-time cards show no level line. Others show the gain, for example level 2 with gain 2
