@@ -523,7 +523,7 @@ namespace HoleBuffs
             // After a pick, remaining cards that Offers.StillAllowed now rejects are dropped, so a
             // multi-pick offer can end early when a pick maxes out the rest.
             offer.Cards = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                (System.Collections.Generic.IEnumerable<BuffDef>)offer.Cards, (System.Func<BuffDef, bool>)Offers.StillAllowed));
+                offer.Cards, Offers.StillAllowed));
             if (picksLeft <= 0 || offer.Cards.Count == 0)
             {
                 ShowNext();
@@ -547,7 +547,7 @@ namespace HoleBuffs
                 // and the old combo goes into a random slot. If the fresh roll is already at
                 // CardsOffered, its last card is removed first so the size stays the same.
                 BuffDef combo = System.Linq.Enumerable.FirstOrDefault(
-                    (System.Collections.Generic.IEnumerable<BuffDef>)offer.Cards, (System.Func<BuffDef, bool>)(c => c.IsCombo));
+                    offer.Cards, c => c.IsCombo);
                 fresh.Cards.RemoveAll(c => c.IsCombo);
                 if (combo != null)
                 {
@@ -821,8 +821,8 @@ namespace HoleBuffs
             // The local player's classes come from Buffs.MyClasses. Other players' classes come
             // from synced "cls_" values above zero.
             System.Collections.Generic.IEnumerable<ClassDef> mine = System.Linq.Enumerable.Where(
-                (System.Collections.Generic.IEnumerable<ClassDef>)Buffs.Classes,
-                (System.Func<ClassDef, bool>)(c => isMe ? Buffs.MyClasses.Contains(c.Id) : BuffSync.Raw(guid, "cls_" + c.Id) > 0));
+                Buffs.Classes,
+                c => isMe ? Buffs.MyClasses.Contains(c.Id) : BuffSync.Raw(guid, "cls_" + c.Id) > 0);
             return string.Join(" ", System.Linq.Enumerable.Select(mine,
                 c => "<color=" + Ui.HexOf(c.Color) + "><b>" + c.Short + "</b></color>"));
         }
