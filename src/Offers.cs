@@ -163,7 +163,7 @@ namespace HoleBuffs
             if (IsLegendaryRound(holeNumber)) return false; // one round, one special reward
             // ComboChance is a percentage: the mix mod 100 gives 0..99, so 0 never fires and 100
             // or more always fires.
-            return (long)(Mix(Settings.CourseSeed(), holeNumber) % 100) < r.ComboChance;
+            return Mix(Settings.CourseSeed(), holeNumber) % 100 < r.ComboChance;
         }
 
         // A combo this player is allowed to take (enabled, not at its cap). In classes mode
@@ -231,7 +231,7 @@ namespace HoleBuffs
 
             // In classes mode, rotate through the player's own classes card by card,
             // so a multi-class build gets options from each class per level-up.
-            var classes = ClassesMode ? Shuffle(Buffs.MyClasses) : (List<string>)new List<string> { null };
+            var classes = ClassesMode ? Shuffle(Buffs.MyClasses) : new List<string> { null };
             int cycle = 0;
             while (offer.Cards.Count < wanted && remaining.Count > 0)
             {
