@@ -172,10 +172,10 @@ namespace HoleBuffs
         {
             var pool = Buffs.Pool.Where(b => b.IsCombo && Enabled(b) && Buffs.CanTakeMore(b));
             if (ClassesMode) pool = pool.Where(b => Buffs.MyClasses.Contains(b.Class) && Buffs.MyClasses.Contains(b.Class2));
-            var owned = pool.ToList();
+            var combos = pool.ToList();
             // Returns null when no combo qualifies. The caller then fills that slot from the
             // normal pool.
-            return owned.Count > 0 ? owned[rng.Next(owned.Count)] : null;
+            return combos.Count > 0 ? combos[rng.Next(combos.Count)] : null;
         }
 
         /// <summary>The starter offer for a class: common and challenge cards of that class only.</summary>
