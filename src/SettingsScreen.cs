@@ -421,29 +421,29 @@ static class SettingsScreen
         rowY += Ui.Px(48);
 
         // One section per class plus one for the duos, two cards per row. Each card is a button.
-        var columns = new List<(string Name, Color Color, List<BuffDef> Buffs)>();
+        var sections = new List<(string Name, Color Color, List<BuffDef> Buffs)>();
         foreach (var c in Buffs.Classes)
-            columns.Add((c.Name, c.Color, Buffs.Pool.Where(b => b.Class == c.Id && !b.IsCombo).ToList()));
-        columns.Add(("Duos", Ui.ComboColor, Buffs.Duos.ToList()));
+            sections.Add((c.Name, c.Color, Buffs.Pool.Where(b => b.Class == c.Id && !b.IsCombo).ToList()));
+        sections.Add(("Duos", Ui.ComboColor, Buffs.Duos.ToList()));
 
         var chipArea = new Rect(area.x, rowY, area.width, bottomBar - rowY - Ui.Px(10));
         float chipH = Ui.Px(42), chipGap = Ui.Px(6), headH = Ui.Px(32);
         // Size the scroll content to all sections together (fixed row height).
-        float contentH = columns.Sum(cc => headH + Mathf.CeilToInt(cc.Buffs.Count / 2f) * (chipH + chipGap) + Ui.Px(6));
+        float contentH = sections.Sum(cc => headH + Mathf.CeilToInt(cc.Buffs.Count / 2f) * (chipH + chipGap) + Ui.Px(6));
         // Leaves 20px for the vertical scrollbar. GUIStyle.none below hides the horizontal one.
         var view = new Rect(0, 0, chipArea.width - Ui.Px(20), contentH);
         cardScroll = GUI.BeginScrollView(chipArea, cardScroll, view, false, false, GUIStyle.none, GUI.skin.verticalScrollbar);
         float cw = (view.width - chipGap) / 2;
         float cy = 0;
-        foreach (var col in columns)
+        foreach (var section in sections)
         {
-            GUI.Label(new Rect(0, cy, view.width, headH), col.Name, Ui.Style(18, FontStyle.Bold,
-                Color.Lerp(col.Color, Ui.Ink, 0.35f), TextAnchor.MiddleLeft, false));
+            GUI.Label(new Rect(0, cy, view.width, headH), section.Name, Ui.Style(18, FontStyle.Bold,
+                Color.Lerp(section.Color, Ui.Ink, 0.35f), TextAnchor.MiddleLeft, false));
             cy += headH;
 
-            for (int i = 0; i < col.Buffs.Count; i++)
+            for (int i = 0; i < section.Buffs.Count; i++)
             {
-                var b = col.Buffs[i];
+                var b = section.Buffs[i];
                 bool enabled = !draft.Disabled.Contains(b.Id);
                 // Cards go in two columns. Index i lands in column i % 2 and row i / 2 of its
                 // section.
@@ -471,7 +471,7 @@ static class SettingsScreen
             // This has to advance by the same amount per section as the contentH sum. Otherwise
             // the scroll range and the drawn rows drift apart. For example, 7 cards make ceil(3.5)
             // = 4 rows.
-            cy += Mathf.CeilToInt(col.Buffs.Count / 2f) * (chipH + chipGap) + Ui.Px(6);
+            cy += Mathf.CeilToInt(section.Buffs.Count / 2f) * (chipH + chipGap) + Ui.Px(6);
         }
         GUI.EndScrollView();
 
