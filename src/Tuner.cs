@@ -114,21 +114,21 @@ namespace HoleBuffs
             foreach (var p in all)
                 p.Entry = config.Bind("Tuning", p.Key, p.Default, new ConfigDescription(p.Help, new AcceptableValueRange<float>(p.Min, p.Max)));
 
-            var cf = config.Bind("Tuning", "DefaultsVersion", 0,
+            var defaultsVersion = config.Bind("Tuning", "DefaultsVersion", 0,
                 "Internal: which set of defaults the [Tuning] values were last reset to.");
 
             // Configs below DefaultsVersion 2 get their Cart values reset to defaults once, and
             // configs below 3 get their Lowrider values reset once. A fresh config runs both
             // steps, which changes nothing because it already holds defaults.
-            if (cf.Value < 2)
+            if (defaultsVersion.Value < 2)
             {
                 foreach (var p in all) if (p.Section == "Cart" && p.Entry != null) p.Entry.Value = p.Default;
-                cf.Value = 2;
+                defaultsVersion.Value = 2;
             }
-            if (cf.Value < 3)
+            if (defaultsVersion.Value < 3)
             {
                 foreach (var p in all) if (p.Section == "Lowrider" && p.Entry != null) p.Entry.Value = p.Default;
-                cf.Value = 3;
+                defaultsVersion.Value = 3;
             }
         }
 
