@@ -35,9 +35,7 @@ namespace HoleBuffs
             {
                 // The first argument holds the local function's captured state, and the hit entity
                 // is read from its "hitEntity" field by name.
-                var hitObj = Fx.Field(__args != null && __args.Length > 0 ? __args[0] : null, "hitEntity");
-
-                Entity hit = hitObj as Entity;
+                Entity hit = Fx.Field(__args != null && __args.Length > 0 ? __args[0] : null, "hitEntity") as Entity;
 
                 if (hit != null && hit.IsGolfCart && hit.AsGolfCart != null)
                 {
