@@ -132,28 +132,28 @@ namespace HoleBuffs
 
             // Inclusive: uncommons can appear on hole UncommonFrom itself.
             bool uncommonOpen = holeNumber >= rules.UncommonFrom;
-            var card = MyPool().Where(b => b.Tier == CardTier.Common
+            var remaining = MyPool().Where(b => b.Tier == CardTier.Common
                 || uncommonOpen && b.Tier == CardTier.Uncommon).ToList();
 
             // Outside classes mode, a single null entry means any class.
             var classes = ClassesMode ? Shuffle(Buffs.MyClasses) : new List<string> { null };
 
             // One pass of classes so every chosen class shows up in a round of 3.
-            for (int i = 0; offer.Cards.Count < count && card.Count > 0; i++)
+            for (int i = 0; offer.Cards.Count < count && remaining.Count > 0; i++)
             {
                 string cls = classes.Count > 0 ? classes[i % classes.Count] : null;
                 // Once uncommons are open, each slot tries for one 40% of the time.
                 bool wantUncommon = uncommonOpen && rng.NextDouble() < 0.4;
-                var pool = card.Where(b => cls == null || b.Class == cls).ToList();
+                var pool = remaining.Where(b => cls == null || b.Class == cls).ToList();
                 // A class with nothing left falls back to every remaining card.
-                if (pool.Count == 0) pool = card;
+                if (pool.Count == 0) pool = remaining;
                 var tiered = pool.Where(b => (b.Tier == CardTier.Uncommon) == wantUncommon).ToList();
                 // If no card of the wanted tier is left, any tier is used.
                 if (tiered.Count > 0) pool = tiered;
                 var pick = pool[rng.Next(pool.Count)];
                 offer.Cards.Add(pick);
                 // Removing the pick keeps an offer free of duplicates.
-                card.Remove(pick);
+                remaining.Remove(pick);
             }
             // Shuffled so the combo card is not always first.
             offer.Cards = Shuffle(offer.Cards);
