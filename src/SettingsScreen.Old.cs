@@ -189,10 +189,10 @@ internal static class SettingsScreen
                 Ui.Style(17, FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter));
 
         float top           = y + Ui.Px(18f);
-        float rightWidth    = Ui.Px(40f);
-        float leftWidth     = (panel.width - Ui.Px(80f) - rightWidth) / 2f;
-        var leftCol         = new Rect(panel.x + Ui.Px(40f), top, leftWidth, 0f);
-        var rightCol        = new Rect(leftCol.xMax + rightWidth, top, leftWidth, 0f);
+        float gap           = Ui.Px(40f);
+        float colWidth      = (panel.width - Ui.Px(80f) - gap) / 2f;
+        var leftCol         = new Rect(panel.x + Ui.Px(40f), top, colWidth, 0f);
+        var rightCol        = new Rect(leftCol.xMax + gap, top, colWidth, 0f);
         float bottomBar     = panel.yMax - Ui.Px(92f);
 
         // ---- left column: rules ----
