@@ -159,8 +159,8 @@ namespace HoleBuffs {
             int rl = Offers.RerollsLeft;
             // 99 or more rerolls is treated as unlimited, and the count is hidden.
             string rerollLabel = rules.Rerolls >= 99 ? "Reroll (R)" : $"Reroll (R) · {rl} left";
-            var resetR = new Rect(panel.xMax - Px(260) - Px(40), btnY - Px(6), Px(260), Px(46));
-            if (Ui.Button(resetR, rerollLabel, Ui.Ink, Ui.Panel, 20, rl > 0)) rerollClicked = true;
+            var rerollR = new Rect(panel.xMax - Px(260) - Px(40), btnY - Px(6), Px(260), Px(46));
+            if (Ui.Button(rerollR, rerollLabel, Ui.Ink, Ui.Panel, 20, rl > 0)) rerollClicked = true;
 
             var rosterR = new Rect(panel.x + Px(40), btnY + Px(4), panel.width - Px(360), 0);
             float ry = rosterR.y;
