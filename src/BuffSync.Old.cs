@@ -45,7 +45,7 @@ namespace HoleBuffs {
             ulong id = player.PlayerId.Guid;
             // Missing member data reads as "", so a player without the mod parses as having no
             // buffs. The player's Guid is used as the Steam ID.
-            string raw = lobby.Value.GetMemberData(new Steamworks.Friend((Steamworks.SteamId)id), Key) ?? "";
+            string raw = lobby.Value.GetMemberData(new Steamworks.Friend(id), Key) ?? "";
             // Re-parses only when the raw string for that player has changed. Nothing in this
             // class removes cache entries.
             if (!cache.TryGetValue(id, out var entry) || entry.raw != raw) {
@@ -234,7 +234,7 @@ namespace HoleBuffs {
 
             // key hint
             float hintSize = Px(50 * k);
-            var hintR = new Rect(inner.center.x - hintSize / 2, inner.yMax - Px(40 * k - 0) - Px(14), hintSize, Px(40 * k));
+            var hintR = new Rect(inner.center.x - hintSize / 2, inner.yMax - Px(40 * k) - Px(14), hintSize, Px(40 * k));
             int itemStacks = Buffs.Stacks(def.Id);
             int gain = Buffs.GainFor(def, rules.CardPower);
             bool stackable = def.MaxStacks != 1;
