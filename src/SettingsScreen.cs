@@ -387,8 +387,7 @@ static class SettingsScreen
             draft.UncommonItemPct, 0, 30, v => $"{v}%");
 
         // ---- Starting items, shown with the current settings ----
-        var rules = draft.Clone();
-        Ui.Text(new Rect(area.x, 0, area.width, 0), ref rowY, $"With {rules.ClassCount} class{(rules.ClassCount > 1 ? "es" : "")}: " + "Pistol, Coffee, Shield, Spring Boots " + $"{ItemOdds.StarterWeight(rules):0.#}% each  ·  each common item {rules.CommonItemPct}%  ·  each uncommon item {rules.UncommonItemPct}%",
+        Ui.Text(new Rect(area.x, 0, area.width, 0), ref rowY, $"With {draft.ClassCount} class{(draft.ClassCount > 1 ? "es" : "")}: " + "Pistol, Coffee, Shield, Spring Boots " + $"{ItemOdds.StarterWeight(draft):0.#}% each  ·  each common item {draft.CommonItemPct}%  ·  each uncommon item {draft.UncommonItemPct}%",
             Ui.Style(16, FontStyle.Italic, Ui.Muted));
         rowY += Ui.Px(8);
 
