@@ -45,7 +45,7 @@ namespace HoleBuffs {
             ulong id = player.PlayerId.Guid;
             // Missing member data reads as "", so a player without the mod parses as having no
             // buffs. The player's Guid is used as the Steam ID.
-            string raw = lobby.Value.GetMemberData(new Steamworks.Friend((Steamworks.SteamId)id), Key) ?? "";
+            string raw = lobby.Value.GetMemberData(new Steamworks.Friend(id), Key) ?? "";
             // Re-parses only when the raw string for that player has changed. Nothing in this
             // class removes cache entries.
             if (!cache.TryGetValue(id, out var entry) || entry.raw != raw) {
@@ -159,8 +159,8 @@ namespace HoleBuffs {
             int rl = Offers.RerollsLeft;
             // 99 or more rerolls is treated as unlimited, and the count is hidden.
             string rerollLabel = rules.Rerolls >= 99 ? "Reroll (R)" : $"Reroll (R) · {rl} left";
-            var resetR = new Rect(panel.xMax - Px(260) - Px(40), btnY - Px(6), Px(260), Px(46));
-            if (Ui.Button(resetR, rerollLabel, Ui.Ink, Ui.Panel, 20, rl > 0)) rerollClicked = true;
+            var rerollR = new Rect(panel.xMax - Px(260) - Px(40), btnY - Px(6), Px(260), Px(46));
+            if (Ui.Button(rerollR, rerollLabel, Ui.Ink, Ui.Panel, 20, rl > 0)) rerollClicked = true;
 
             var rosterR = new Rect(panel.x + Px(40), btnY + Px(4), panel.width - Px(360), 0);
             float ry = rosterR.y;
@@ -234,7 +234,7 @@ namespace HoleBuffs {
 
             // key hint
             float hintSize = Px(50 * k);
-            var hintR = new Rect(inner.center.x - hintSize / 2, inner.yMax - Px(40 * k - 0) - Px(14), hintSize, Px(40 * k));
+            var hintR = new Rect(inner.center.x - hintSize / 2, inner.yMax - Px(40 * k) - Px(14), hintSize, Px(40 * k));
             int itemStacks = Buffs.Stacks(def.Id);
             int gain = Buffs.GainFor(def, rules.CardPower);
             bool stackable = def.MaxStacks != 1;

@@ -129,7 +129,7 @@ internal static class CardOverlay
                 // Filled segments alternate between the two class colours. With one challenge,
                 // col2 equals col, so the bar is a single colour.
                 Color c = i % 2 == 0 ? col : col2;
-                float f = box.height * fill / 1f;
+                float f = box.height * fill;
                 Ui.Round(new Rect(box.x, box.yMax - f, box.width, f), Ui.RoundSmall, c);
             }
         }
@@ -335,20 +335,20 @@ internal static class CardOverlay
             Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Bold, Color.Lerp(tierDrk, Color.black, 0.15f), TextAnchor.UpperCenter));
         y += Px(6f * k);
 
-        float ritual = Mathf.Min(inner.width * 0.36f, Px(118f * k));
-        var ritualRect = new Rect(content.center.x - ritual / 2, y, ritual, ritual);
-        Ui.Tex(new Rect(ritualRect.x - Px(5f), ritualRect.y - Px(5f), ritual + Px(10f), ritual + Px(10f)), Ui.Circle, tierDrk);
+        float iconSize = Mathf.Min(inner.width * 0.36f, Px(118f * k));
+        var iconRect = new Rect(content.center.x - iconSize / 2, y, iconSize, iconSize);
+        Ui.Tex(new Rect(iconRect.x - Px(5f), iconRect.y - Px(5f), iconSize + Px(10f), iconSize + Px(10f)), Ui.Circle, tierDrk);
         // The item art is used only when the card has an item and a sprite exists for it.
         // Otherwise the class icon is drawn.
         if (def.Item != ItemType.None && Ui.ItemSprite(def.Item) != null)
         {
-            Ui.Tex(ritualRect, Ui.Circle, Color.Lerp(classCol, Color.white, 0.78f));
-            Ui.SpriteIn(new Rect(ritualRect.x + ritual*0.16f, ritualRect.y + ritual*0.16f, ritual*0.68f, ritual*0.68f), Ui.ItemSprite(def.Item));
+            Ui.Tex(iconRect, Ui.Circle, Color.Lerp(classCol, Color.white, 0.78f));
+            Ui.SpriteIn(new Rect(iconRect.x + iconSize*0.16f, iconRect.y + iconSize*0.16f, iconSize*0.68f, iconSize*0.68f), Ui.ItemSprite(def.Item));
             // Class mark down in the corner, so the class is plain
             if (def.Badge != null)
             {
-                float s = ritual * 0.42f;
-                var mark = new Rect(ritualRect.xMax - s * 0.85f, ritualRect.yMax - s * 0.85f, s, s);
+                float s = iconSize * 0.42f;
+                var mark = new Rect(iconRect.xMax - s * 0.85f, iconRect.yMax - s * 0.85f, s, s);
                 Ui.Tex(new Rect(mark.x - Px(3f), mark.y - Px(3f), s + Px(6f), s + Px(6f)), Ui.Circle, tierDrk);
                 Ui.Tex(mark, Ui.Circle, classCol);
                 Ui.Tex(new Rect(mark.x + s * 0.2f, mark.y + s * 0.2f, s * 0.6f, s * 0.6f), Ui.Icon(def.Badge), Color.white);
@@ -356,21 +356,21 @@ internal static class CardOverlay
         }
         else
         {
-            Ui.Tex(ritualRect, Ui.Circle, classCol);
-            Ui.Tex(new Rect(ritualRect.x + ritual * 0.17f, ritualRect.y + ritual * 0.17f, ritual * 0.66f, ritual * 0.66f),
+            Ui.Tex(iconRect, Ui.Circle, classCol);
+            Ui.Tex(new Rect(iconRect.x + iconSize * 0.17f, iconRect.y + iconSize * 0.17f, iconSize * 0.66f, iconSize * 0.66f),
                 Ui.Icon(def.Icon ?? def.Badge), Color.white);
         }
-        y = ritualRect.yMax + Px(10f * k);
+        y = iconRect.yMax + Px(10f * k);
 
         // Body: description and level lines, above the number pill.
-        float slotH = Px(50f * k), slotW = Px(36f * k);
+        float slotW = Px(50f * k), slotH = Px(36f * k);
         // The number pill is 50 px wide and 36 px tall (scaled), sitting 10 px above the inner
         // bottom edge.
-        var slotRow = new Rect(content.center.x - slotH / 2, inner.yMax - slotW - Px(10f * k), slotH, slotW);
+        var numberPill = new Rect(content.center.x - slotW / 2, inner.yMax - slotH - Px(10f * k), slotW, slotH);
 
         // The body fills the space between the icon and the number pill, leaving 10 px above the
         // pill.
-        var body = new Rect(content.x, y, content.width, slotRow.y - Px(10f * k) - y);
+        var body = new Rect(content.x, y, content.width, numberPill.y - Px(10f * k) - y);
         Ui.Round(body, Ui.RoundCard, Ui.Card);
         float innerPad = Px(12f * k);
         var area = new Rect(body.x + innerPad, 0, body.width - 2 * innerPad, 0);
@@ -387,9 +387,7 @@ internal static class CardOverlay
         // Level line and notes sit at the bottom of the body.
         int curLv = Buffs.Level(def.Id), gain = Buffs.GainFor(def, rules.CardPower);
         var lines = new List<(string text, GUIStyle style)>();
-        // The font size is taken from LeftX, so changing the HUD's left margin also resizes this
-        // line.
-        var gStyle = Ui.Style(Mathf.RoundToInt(LeftX * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter);
+        var gStyle = Ui.Style(Mathf.RoundToInt(16f * k), FontStyle.Normal, Ui.Muted, TextAnchor.UpperCenter);
         var bStyle = Ui.Style(Mathf.RoundToInt(19f * k), FontStyle.Bold, Color.Lerp(tierDrk, Ui.Ink, 0.2f), TextAnchor.UpperCenter);
         var sStyle = Ui.Style(Mathf.RoundToInt(14f * k), FontStyle.Italic, Ui.Muted, TextAnchor.UpperCenter);
         // One-time cards show no level line. Others show the gain, for example level 2 with gain 2
@@ -418,10 +416,10 @@ internal static class CardOverlay
         }
 
         // Number pill at the bottom
-        Ui.Round(slotRow, Ui.RoundPill, isSel ? Color.white : tierDrk);
+        Ui.Round(numberPill, Ui.RoundPill, isSel ? Color.white : tierDrk);
         // Only the first nine cards get a number label. Later ones show an empty pill.
         if (index < 9)
-            GUI.Label(slotRow, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Bold,
+            GUI.Label(numberPill, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(21f * k), FontStyle.Bold,
                 isSel ? tierDrk : Color.white, TextAnchor.MiddleCenter));
     }
 
@@ -452,16 +450,16 @@ internal static class CardOverlay
 
         // Grid, three per row
         int cols = 3, rows = Mathf.CeilToInt(Buffs.Classes.Count / (float)cols);
-        float colW = Px(18f);
+        float gap = Px(18f);
         float bottom = p.yMax - Px(100f);
-        float w = (p.width - Px(80f) - colW * (cols - 1)) / cols;
+        float w = (p.width - Px(80f) - gap * (cols - 1)) / cols;
         // With no classes, rows is 0 and h is not finite, but the loop below then draws nothing.
-        float h = (bottom - y - colW * (rows - 1)) / rows;
+        float h = (bottom - y - gap * (rows - 1)) / rows;
         for (int i = 0; i < Buffs.Classes.Count; i++)
         {
             ClassDef c = Buffs.Classes[i];
             int row = i / cols, col = i % cols;
-            var card = new Rect(p.x + Px(40f) + col * (w + colW), y + row * (h + colW), w, h);
+            var card = new Rect(p.x + Px(40f) + col * (w + gap), y + row * (h + gap), w, h);
             Color cc = c.Color;
             Ui.Round(card, Ui.RoundCard, Color.Lerp(cc, Color.white, 0.82f));
             Ui.Round(new Rect(card.x, card.y, card.width, Px(8f)), Ui.RoundSmall, cc);
@@ -592,13 +590,13 @@ internal static class CardOverlay
         var body = new Rect(inner.x + Px(22f * k), inner.y + Px(20f * k), inner.width - Px(44f * k), inner.height - Px(40f * k));
         float yy = body.y;
 
-        float ritual = Mathf.Min(body.width * 0.3f, Px(130f * k));
-        var ritualRect = new Rect(body.center.x - ritual / 2, yy, ritual, ritual);
-        Ui.Tex(new Rect(ritualRect.x - Px(6f), ritualRect.y - Px(6f), ritual + Px(12f), ritual + Px(12f)), Ui.Circle, Color.Lerp(col, Color.white, 0.55f));
-        Ui.Tex(ritualRect, Ui.Circle, col);
-        Ui.Tex(new Rect(ritualRect.x + ritual * 0.18f, ritualRect.y + ritual * 0.18f, ritual * 0.64f, ritual * 0.64f),
+        float classIcon = Mathf.Min(body.width * 0.3f, Px(130f * k));
+        var classIconRect = new Rect(body.center.x - classIcon / 2, yy, classIcon, classIcon);
+        Ui.Tex(new Rect(classIconRect.x - Px(6f), classIconRect.y - Px(6f), classIcon + Px(12f), classIcon + Px(12f)), Ui.Circle, Color.Lerp(col, Color.white, 0.55f));
+        Ui.Tex(classIconRect, Ui.Circle, col);
+        Ui.Tex(new Rect(classIconRect.x + classIcon * 0.18f, classIconRect.y + classIcon * 0.18f, classIcon * 0.64f, classIcon * 0.64f),
             Ui.Icon(c.Icon), Color.white);
-        yy = ritualRect.yMax + Px(10f);
+        yy = classIconRect.yMax + Px(10f);
 
         Ui.Text(body, ref yy, c.Name, Ui.Style(Mathf.RoundToInt(38f * k), FontStyle.Bold, Ui.Ink, TextAnchor.UpperCenter));
         Ui.Text(body, ref yy, c.Mechanic, Ui.Style(Mathf.RoundToInt(24f * k), FontStyle.BoldAndItalic, Color.Lerp(col, Ui.Ink, 0.3f), TextAnchor.UpperCenter));
@@ -649,8 +647,8 @@ internal static class CardOverlay
 
         // Number at the bottom, matching the item cards
         float bw = Px(50f * k), bh = Px(40f * k);
-        var slotRow = new Rect(inner.center.x - bw / 2, inner.yMax - bh - Px(14f), bw, bh);
-        Ui.Round(slotRow, Ui.RoundPill, isSel ? col : Ui.Ink);
-        GUI.Label(slotRow, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(22f * k), FontStyle.Bold, Ui.Panel, TextAnchor.MiddleCenter));
+        var numberPill = new Rect(inner.center.x - bw / 2, inner.yMax - bh - Px(14f), bw, bh);
+        Ui.Round(numberPill, Ui.RoundPill, isSel ? col : Ui.Ink);
+        GUI.Label(numberPill, (index + 1).ToString(), Ui.Style(Mathf.RoundToInt(22f * k), FontStyle.Bold, Ui.Panel, TextAnchor.MiddleCenter));
     }
 }
