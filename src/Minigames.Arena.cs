@@ -182,10 +182,9 @@ namespace HoleBuffs
                     var asset = assetProp?.GetValue(l) as UnityEngine.Object;
                     if (asset == null) continue;
 
-                    // A placed layer outweighs the plain-"Fairway" bonus only while
-                    // HoleInOnePoints is above 1. On a tied score the first one found is kept,
-                    // because the test is strictly greater.
-                    int score = (placed.Contains(asset) ? HoleInOnePoints : 0) + (label == "Fairway" ? 1 : 0);
+                    // A placed layer outweighs the plain-"Fairway" bonus. On a tied score the
+                    // first one found is kept, because the test is strictly greater.
+                    int score = (placed.Contains(asset) ? 10 : 0) + (label == "Fairway" ? 1 : 0);
                     if (score > bestScore) { bestScore = score; best = asset; }
                 }
                 if (best == null) return;
@@ -202,7 +201,7 @@ namespace HoleBuffs
                 // replaces the terrain, so it has to put that remap back.
                 fairwayTint = Color.white;
                 var rm = t.GetProperty("diffuseRemapMax")?.GetValue(best);
-                if (rm is Vector4 v && v.x > 0.01f && v.x <= RingThickness)
+                if (rm is Vector4 v && v.x > 0.01f && v.x <= 1.5f)
                     fairwayTint = new Color(v.x, v.y, v.z, 1f);
 
                 Plugin.Log.LogInfo($"[HoleBuffs] Arena texture: "
@@ -284,7 +283,7 @@ namespace HoleBuffs
                     var ranked = area.OrderByDescending(kv => kv.Value).ToList();
                     Plugin.Log.LogInfo("[HoleBuffs] Arena material candidates "
                         + "(set ArenaMaterial to one of these names to use it): "
-                        + string.Join(", ", ranked.Take(HoleInOnePoints).Select(kv =>
+                        + string.Join(", ", ranked.Take(10).Select(kv =>
                               $"'{kv.Key.name}' ({kv.Value:0} m²)")));
 
                     // Prefer a material whose name says "rock". Overridable, so a level with no

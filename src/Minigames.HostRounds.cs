@@ -121,7 +121,7 @@ namespace HoleBuffs
             {
                 var chase = targets[strikeRng.Next(targets.Count)];
                 float a = (float)(strikeRng.NextDouble() * Math.PI * 2);
-                float d = (float)strikeRng.NextDouble() * CoinRadius;
+                float d = (float)strikeRng.NextDouble() * 3.5f;
                 point = Fx.Pos(chase) + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * d;
             }
             else
@@ -337,7 +337,7 @@ namespace HoleBuffs
                 if (!GoodSpot(tee + forward * along + side * across, out Vector3 spot) || spot.y < floor) continue;
                 // A spot reachable from either the tee or the pin is accepted.
                 if (!Reachable(tee, spot) && !Reachable(pin, spot)) continue;
-                if (Flat(spot - tee) < (mix ? DownRampAngle : 12f)) continue;
+                if (Flat(spot - tee) < (mix ? 30f : 12f)) continue;
                 if (Flat(spot - pin) < (mix ? 25f : 6f) || cps.Any(c => Flat(c - spot) < spacing)) continue;
                 cps.Add(spot);
             }

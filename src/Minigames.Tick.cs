@@ -304,7 +304,7 @@ namespace HoleBuffs
                             if (s.magnitude < str)
                             {
                                 if (inStartSince < 0f) inStartSince = Time.time;
-                                if (Time.time - inStartSince > RingThickness) GoOut("the start area closed");
+                                if (Time.time - inStartSince > 1.5f) GoOut("the start area closed");
                             }
                             else inStartSince = -1f;
                         }

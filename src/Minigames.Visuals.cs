@@ -353,7 +353,7 @@ namespace HoleBuffs
                 if (!TryArena(out var c, out var r)) return;
                 visualsBuilt = true;
                 // For example, r = 20 gives round(50) = 50 segments before the clamp.
-                int segs = Mathf.Clamp(Mathf.RoundToInt(r * 2.5f), RingSpawns*3, RingSpawns*15);
+                int segs = Mathf.Clamp(Mathf.RoundToInt(r * 2.5f), 48, 240);
                 for (int i = 0; i < segs; i++)
                 {
                     var a = i * Mathf.PI * 2f / segs;
@@ -371,8 +371,8 @@ namespace HoleBuffs
                 // Hoops every 6 from 40 below to 60 above center: 17 of them.
                 for (float y = lo; y <= hi; y += 6f) Hoop(new Vector3(c.x, y, c.z), r, 0.35f, Danger, 96);
                 // Posts roughly 9 apart. For r = 20 that gives round(13.96) = 14, clamped to
-                // [RingSpawns, 64].
-                int sides = Mathf.Clamp(Mathf.RoundToInt(2f * Mathf.PI * r / 9f), RingSpawns, 64);
+                // [16, 64].
+                int sides = Mathf.Clamp(Mathf.RoundToInt(2f * Mathf.PI * r / 9f), 16, 64);
                 for (int i = 0; i < sides; i++)
                 {
                     var a = i * Mathf.PI * 2f / sides;
