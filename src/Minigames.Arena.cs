@@ -601,7 +601,7 @@ namespace HoleBuffs
             tpRound = n;
             int wind = 0;
             try { wind = WindManager.CurrentWindSpeed; } catch { }
-            if (!tpDone) Toast($"Round {n} of 3  ·  wind {wind} km/h!", true);
+            if (!tpDone) Toast($"Round {n} of {TargetShots}  ·  wind {wind} km/h!", true);
         }
 
         // My shot came to rest: locate it against the target and score it.
@@ -627,7 +627,7 @@ namespace HoleBuffs
             tpScored = true;
             tpScoredRound = tpShotRound;
             // The third scored shot ends Target Practice, matching the "of 3" in the round toast.
-            if (tpShotRound >= 3) tpDone = true;
+            if (tpShotRound >= TargetShots) tpDone = true;
             Toast(pts > 0 ? $"+{pts}  ({dist:0.0}m)  ·  total {tpPoints}"
                           : $"Missed the rings ({dist:0.0}m)  ·  total {tpPoints}", pts >= 5);
             PublishTarget();

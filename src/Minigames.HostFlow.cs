@@ -223,15 +223,15 @@ namespace HoleBuffs
                         float outer = Mathf.Max(10f, Flat(here.Value - tee0) / 2f);
                         // The centre floats 10 m above the pin. Yaw is 0 when the tee is
                         // practically on top of the pin and there is no direction to face.
-                        var c0 = here.Value + Vector3.up * 10f; var toTee = tee0 - here.Value; toTee.y = 0f; float yaw = toTee.sqrMagnitude > 0.01f ? Mathf.Atan2(toTee.x, toTee.z) * Mathf.Rad2Deg : 0f;
+                        var c0 = here.Value + Vector3.up * RingHeight; var toTee = tee0 - here.Value; toTee.y = 0f; float yaw = toTee.sqrMagnitude > 0.01f ? Mathf.Atan2(toTee.x, toTee.z) * Mathf.Rad2Deg : 0f;
                         float variant = arenaTiers.Value ? 1f : 0f;
-                        float speed = hostGame == MiniGame.BumperCarts ? 0.5f : 1f;
+                        float speed = hostGame == MiniGame.BumperCarts ? BumperArenaScale : 1f;
                         // Invariant culture keeps '.' as the decimal mark, since fields are
                         // separated by commas. Bumper Carts halves both radii, and the speed
                         // itself is sent as the last field.
-                        SetLobby(KeyRing, string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.0},{6:0.00},{7:0.00}", c0.x, c0.y, c0.z, outer * LowerOuterScale * speed, outer * 0.5f * speed, yaw, variant, speed));
+                        SetLobby(KeyRing, string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.0},{6:0.00},{7:0.00}", c0.x, c0.y, c0.z, outer * LowerOuterScale * speed, outer * RingInnerFraction * speed, yaw, variant, speed));
                         // These radii are logged without the speed factor.
-                        Plugin.Log.LogInfo($"[HoleBuffs] Showdown ring: center ({c0.x:0.0}, {c0.y:0.0}, {c0.z:0.0}), outer radius {outer * LowerOuterScale:0.0}m, inner {outer * 0.5f:0.0}m.");
+                        Plugin.Log.LogInfo($"[HoleBuffs] Showdown ring: center ({c0.x:0.0}, {c0.y:0.0}, {c0.z:0.0}), outer radius {outer * LowerOuterScale:0.0}m, inner {outer * RingInnerFraction:0.0}m.");
                     } }
                     var spawn = UsesRing(hostGame) ? null : HostSpawn();
                     // Sumo's radius is 55% of the arena radius, at most 7 m: 10 gives 5.5, 20
@@ -253,7 +253,7 @@ namespace HoleBuffs
                 {
                     // Seeded from the course and hole, so the same course and hole always give the
                     // same layout.
-                    var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, 5, new System.Random(Settings.CourseSeed() ^ hostAfterHole), 35f, true);
+                    var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, CartCheckpoints, new System.Random(Settings.CourseSeed() ^ hostAfterHole), 35f, true);
                     SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => FormattableString.Invariant($"{v.x:0.0},{v.y:0.0},{v.z:0.0}"))));
                     Plugin.Log.LogInfo($"[HoleBuffs] Cart race: {cps.Count} checkpoints.");
                 }
@@ -261,7 +261,7 @@ namespace HoleBuffs
                 {
                     // The extra XOR gives the coins a different seed from the race at the same
                     // hole.
-                    var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, 30, new System.Random(Settings.CourseSeed() ^ hostAfterHole ^ 0x5EED), 14f, false);
+                    var cps = ScatteredCheckpoints(Fx.Pos(me0), pin0.Value, CoinCount, new System.Random(Settings.CourseSeed() ^ hostAfterHole ^ 0x5EED), 14f, false);
                     SetLobby(KeyCheckpoints, string.Join(";", cps.Select(v => FormattableString.Invariant($"{v.x:0.0},{v.y:0.0},{v.z:0.0}"))));
                     // Coin ownership and the shared coin list start empty each round.
                     coinOwner.Clear(); coinTime.Clear(); dropSeen.Clear(); SetLobby(KeyCoins, "");

@@ -193,7 +193,7 @@ namespace HoleBuffs
             HostChangeWind(n);
             // The lobby value is "round|n|start|end" with times to three decimals.
             double start = NetworkTime.time + (n == 1 ? 2.0 : 2.5);
-            tpHostEnd = start + 15.0;
+            tpHostEnd = start + TargetRoundSeconds;
             SetLobby(KeyTarget, string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2:0.000}|{3:0.000}", round, n, start, tpHostEnd));
         }
 
@@ -218,7 +218,7 @@ namespace HoleBuffs
             // The wait ends 10 s after the round ends even if some players never settle.
             if (!settled && now < tpHostEnd + 10.0) return;
             // There are three rounds in all.
-            if (tpHostRound >= 3) { tpFinished = true; return; }
+            if (tpHostRound >= TargetShots) { tpFinished = true; return; }
             HostTargetRound(tpHostRound + 1);
         }
 
@@ -290,9 +290,9 @@ namespace HoleBuffs
             HostInMinigame && (hostGame == MiniGame.Showdown || hostGame == MiniGame.Sumo || hostGame == MiniGame.BumperCarts ||
                                hostGame == MiniGame.CoinRush || hostGame == MiniGame.LightningDodge || hostGame == MiniGame.TargetPractice);
 
-        public static float VehicleKnockbackMult => active && game == MiniGame.BumperCarts ? 3f : 1f;
+        public static float VehicleKnockbackMult => active && game == MiniGame.BumperCarts ? BumperKnockback : 1f;
 
-        public static float KnockbackMult => active && game == MiniGame.Sumo ? 10f : 1f;
+        public static float KnockbackMult => active && game == MiniGame.Sumo ? SumoKnockback : 1f;
 
         // The first recorded spawn for the running game, if any.
         static Vector3? HostSpawn()

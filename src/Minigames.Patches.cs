@@ -128,7 +128,7 @@ namespace HoleBuffs
         public static int Speed(int v)
         {
             if (!Minigames.HostFrogger) return v;
-            return Mathf.RoundToInt(v * 5f);
+            return Mathf.RoundToInt(v * Minigames.TrafficSpeedMult);
         }
 
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)

@@ -150,8 +150,8 @@ namespace HoleBuffs
             if (Time.time - lastBoostAt < 1f) return;
             lastBoostAt = Time.time;
             // A new pickup restarts the 4 s window rather than adding to it.
-            boostUntil = Time.time + 4f;
-            Toast($"Item box: +30% speed for {4f:0}s!", false);
+            boostUntil = Time.time + CartBoostSeconds;
+            Toast($"Item box: +{CartBoostPct}% speed for {CartBoostSeconds:0}s!", false);
         }
         // ---- The loop ------------------------------------------------------
 
@@ -207,7 +207,7 @@ namespace HoleBuffs
                         {
                             if (collected.Contains(i)) continue;
                             var d = cps[i] - pos; d.y = 0f;
-                            if (d.magnitude <= 8f && Mathf.Abs(cps[i].y - pos.y) < 10f)
+                            if (d.magnitude <= CheckpointRadius && Mathf.Abs(cps[i].y - pos.y) < 10f)
                             {
                                 collected.Add(i);
                                 // The count of collected indices is taken, not i + 1, so a
@@ -383,7 +383,7 @@ namespace HoleBuffs
                 // The multiply comes before the integer divide, which spreads N players evenly
                 // over RingSpawns slots. The slot is then turned into an angle in sixteenths of a
                 // turn.
-                float rAng = (all.Count > 0 ? icnt * RingSpawns / all.Count % RingSpawns : 0) * Mathf.PI * 2f / 16f;   // 16 positions around the ring
+                float rAng = (all.Count > 0 ? icnt * RingSpawns / all.Count % RingSpawns : 0) * Mathf.PI * 2f / RingSpawns;   // 16 positions around the ring
                 // Spawns sit just inside the outer edge, by at most 2 m or a quarter of the ring
                 // width. For example, outer 20 and inner 10 give 18; outer 12 and inner 10 give
                 // 11.5.
@@ -467,10 +467,10 @@ namespace HoleBuffs
 
         // Tier dimensions, all scaled by this round's arenaK.
         private static float LandingSize => BaseLandingSize * arenaK;
-        private static float LandingHeight => 2f * arenaK;
-        private static float RidgeHeight => 2f * arenaK;
-        private static float UpperRingHeight => 10f * arenaK;
-        private static float UpRampGap => 10f * arenaK;
+        private static float LandingHeight => BaseLandingHeight * arenaK;
+        private static float RidgeHeight => BaseRidgeHeight * arenaK;
+        private static float UpperRingHeight => BaseUpperRingHeight * arenaK;
+        private static float UpRampGap => BaseUpRampGap * arenaK;
         /// <summary>
         /// The two ramps and the gap between them together fill the landing's width exactly.
         /// </summary>
@@ -491,7 +491,7 @@ namespace HoleBuffs
             tl.downEnd = outer - 1f;
             // The down-slope is set to 30 degrees. A LandingHeight of 2 puts the landing 2 / tan
             // 30° ≈ 3.46 m beyond downEnd.
-            tl.landingInner = tl.downEnd + LandingHeight / Mathf.Tan(30f * Mathf.Deg2Rad);
+            tl.landingInner = tl.downEnd + LandingHeight / Mathf.Tan(DownRampAngle * Mathf.Deg2Rad);
             tl.upperY = UpperRingHeight;
             return tl;
         }
@@ -522,7 +522,7 @@ namespace HoleBuffs
             // only selects the tiered layout over the flat one.
             upper = tl.upperY;
             BuildRidge(c, outer, inner, new Color(0.5f, 0.55f, 0.66f), 128);
-            BuildRing(c + Vector3.up * upper, tl.upperOuter, tl.upperInner, 0.3f, new Color(0.78f, 0.8f, 0.86f), 128);
+            BuildRing(c + Vector3.up * upper, tl.upperOuter, tl.upperInner, ThinPlate, new Color(0.78f, 0.8f, 0.86f), 128);
             for (int n = 0; n < 3; n++)
             {
                 var dir = ClockDir(yaw12, n);
@@ -541,7 +541,7 @@ namespace HoleBuffs
                     float lip = tl.rampEnd - tl.padEnd;
                     // The lip is skipped when it would be 5 cm or shorter. Its top sits level with
                     // the upper ring.
-                    if (lip > 0.05f) Block(c + side * sign + dir * ((tl.rampEnd + tl.padEnd) / 2f) + Vector3.up * (upper - 0.15f), Quaternion.LookRotation(dir), new Vector3(UpRampWidth, 0.3f, lip), col, true, true);
+                    if (lip > 0.05f) Block(c + side * sign + dir * ((tl.rampEnd + tl.padEnd) / 2f) + Vector3.up * (upper - 0.15f), Quaternion.LookRotation(dir), new Vector3(UpRampWidth, ThinPlate, lip), col, true, true);
                 }
                 // The slope from the pad down to the floor.
                 Plate(c + dir * tl.landingInner + Vector3.up * LandingHeight, c + dir * tl.downEnd, UpRampGap - 0.4f, col, true);
@@ -563,7 +563,7 @@ namespace HoleBuffs
             float front = extendTop ? 0.3f : 0f;
             // The block is centred on the midpoint of the extended ends and lowered by half its
             // 0.3 m thickness, so its top face lies on the a–b line.
-            Block((a - dir * back + b + dir * front) / 2f - slabUp * 0.15f, rot, new Vector3(width, 0.3f, len + back + front), col, true, true);
+            Block((a - dir * back + b + dir * front) / 2f - slabUp * 0.15f, rot, new Vector3(width, ThinPlate, len + back + front), col, true, true);
         }
 
         // The arena ridge: a ring whose cross-section rises from the floor at inner+run to RidgeHeight at inner.
@@ -572,7 +572,7 @@ namespace HoleBuffs
             // The ridge rises 0.3 m per metre of run; a RidgeHeight of 2 gives a run of about 6.67
             // m. If that is more than 60% of the ring width, the height shrinks to keep the slope.
             // For example, outer 20 and inner 15 give a run of 3 and a height of about 0.9.
-            float run = RidgeHeight / 0.3f;
+            float run = RidgeHeight / RidgeGrade;
             float height = RidgeHeight;
             float maxRun = (outer - inner) * 0.6f;
             if (run > maxRun) { height *= maxRun / run; run = maxRun; }

@@ -330,7 +330,7 @@ namespace HoleBuffs
                     // Two renderers per checkpoint, beacon then the tall one, in this order.
                     // RecolorCheckpoints maps index i to checkpoint i / 2. Nulls are kept so the
                     // pairing survives a failed marker.
-                    var beacon = Cylinder(cp + Vector3.up * 0.05f, 8f, 0.15f, CpLater);
+                    var beacon = Cylinder(cp + Vector3.up * 0.05f, CheckpointRadius, 0.15f, CpLater);
                     var ramp = Cylinder(cp, 0.6f, 40f, CpLater);
                     cpRenderers.Add(beacon != null ? beacon.GetComponent<Renderer>() : null);
                     cpRenderers.Add(ramp != null ? ramp.GetComponent<Renderer>() : null);

@@ -108,7 +108,7 @@ namespace HoleBuffs
                     if (checkpoint >= cps.Count) return "Now touch the green!";
                     // The distance is 0 when there is no local player.
                     var gap = Fx.Me != null ? Vector3.Distance(Fx.Pos(Fx.Me), cps[checkpoint]) : 0f;
-                    var boost = Time.time < boostUntil ? $"  ·  <color=#7CFF8A>+{30}% speed</color>" : "";
+                    var boost = Time.time < boostUntil ? $"  ·  <color=#7CFF8A>+{CartBoostPct}% speed</color>" : "";
                     return $"Go to <color=#FF5A5A>{checkpoint + 1}</color> of {cps.Count}  ·  {gap:0}m{boost}";
                 case MiniGame.Frogger:
                     if (isOut) return "You're out (" + outReason + ").";
@@ -163,7 +163,7 @@ namespace HoleBuffs
                     int wind = 0; try { wind = WindManager.CurrentWindSpeed; } catch { }
                     // tpStart and tpEnd are compared against Mirror's network time, not Time.time.
                     double now = Mirror.NetworkTime.time;
-                    string head = $"Round {tpRound}/{3}  ·  wind {wind} km/h  ·  {tpPoints} pts";
+                    string head = $"Round {tpRound}/{TargetShots}  ·  wind {wind} km/h  ·  {tpPoints} pts";
                     // An unsettled shot takes priority, then a shot already taken this round, then
                     // the countdown phases.
                     if (!tpScored) return head + "\nWatch it roll...";
