@@ -213,7 +213,7 @@ namespace HoleBuffs
             bool settled = hostPlayers.Where(HasMod).All(g =>
             {
                 var r = ParseTarget(Member(g, MKeyResult));
-                return r.done || r.ball < tpHostRound || r.result >= tpHostRound;
+                return r.done || r.shotRound < tpHostRound || r.scoredRound >= tpHostRound;
             });
             // The wait ends 10 s after the round ends even if some players never settle.
             if (!settled && now < tpHostEnd + 10.0) return;
@@ -223,14 +223,14 @@ namespace HoleBuffs
         }
 
         // A player's latest report for this round.
-        static (int round, bool done, int balls, int ball, int result) ParseTarget(string raw)
+        static (int points, bool done, int cm, int shotRound, int scoredRound) ParseTarget(string raw)
         {
             if (string.IsNullOrEmpty(raw) || !raw.StartsWith(round + ":")) return (-1, false, 0, 0, 0);
             var p = raw.Substring(round.Length + 1).Split(':');
             // A report missing any field doesn't count.
-            if (p.Length < 5 || !int.TryParse(p[0], out int n) || !int.TryParse(p[2], out int balls) || !int.TryParse(p[3], out int ball) ||
-                !int.TryParse(p[4], out int result)) return (-1, false, 0, 0, 0);
-            return (n, p[1] == "1", balls, ball, result);
+            if (p.Length < 5 || !int.TryParse(p[0], out int points) || !int.TryParse(p[2], out int cm) || !int.TryParse(p[3], out int shotRound) ||
+                !int.TryParse(p[4], out int scoredRound)) return (-1, false, 0, 0, 0);
+            return (points, p[1] == "1", cm, shotRound, scoredRound);
         }
 
         // ---------------- knockouts ----------------

@@ -85,7 +85,7 @@ namespace HoleBuffs
         }
 
         // Target Practice: reports are "round:points:done:cm:shotRound:scoredRound", so
-        // ParseTarget's round field holds the points and balls the total cm. Decided after the
+        // ParseTarget reads them into points, done, cm, shotRound and scoredRound. Decided after the
         // host's third round, once every modded player is done, or at the time limit. Most
         // points wins (0 points wins nothing); a tie goes to the lower total distance.
         static ulong TargetWinner(bool timeUp)
@@ -95,7 +95,7 @@ namespace HoleBuffs
             foreach (var g in hostPlayers)
             {
                 var r = ParseTarget(Member(g, MKeyResult));
-                if (r.round > pts || (r.round == pts && pts > 0 && r.balls < cm)) { best = g; pts = r.round; cm = r.balls; }
+                if (r.points > pts || (r.points == pts && pts > 0 && r.cm < cm)) { best = g; pts = r.points; cm = r.cm; }
             }
             return best;
         }
