@@ -105,15 +105,15 @@ namespace HoleBuffs
             // round "a" and -1 for round "b".
             return p.Length < 2 || p[0] != forRound || !int.TryParse(p[1], out var v) ? -1 : v;
         }
-        static (int id, bool over, double sec) ParseRace(string raw)
+        static (int checkpoints, bool over, double sec) ParseRace(string raw)
         {
             var p = (raw ?? "").Split(':');
-            // Expects "round:id:over:sec" for the current round only. over is true only for "1",
+            // Expects "round:checkpoints:over:sec" for the current round only. over is true only for "1",
             // and an unparsable time becomes 0.
-            if (p.Length < 4 || p[0] != round || !int.TryParse(p[1], out var id))
+            if (p.Length < 4 || p[0] != round || !int.TryParse(p[1], out var checkpoints))
                 return (-1, false, 0);
             double.TryParse(p[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec);
-            return (id, p[2] == "1", sec);
+            return (checkpoints, p[2] == "1", sec);
         }
         #endregion
         #region Lobby data

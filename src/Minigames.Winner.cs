@@ -55,12 +55,12 @@ namespace HoleBuffs
         // finish wins at once; at the time limit, the most checkpoints, reached first.
         static ulong RaceWinner(bool timeUp)
         {
-            ulong best = 0UL; (int id, bool over, double sec) top = (0, false, 0);
+            ulong best = 0UL; (int checkpoints, bool over, double sec) top = (0, false, 0);
             foreach (var g in hostPlayers)
             {
                 var r = ParseRace(Member(g, MKeyResult));
-                if (r.id <= 0) continue;   // no checkpoint yet (or no report)
-                bool ahead = best == 0UL || (r.over != top.over ? r.over : r.id != top.id ? r.id > top.id : r.sec < top.sec);
+                if (r.checkpoints <= 0) continue;   // no checkpoint yet (or no report)
+                bool ahead = best == 0UL || (r.over != top.over ? r.over : r.checkpoints != top.checkpoints ? r.checkpoints > top.checkpoints : r.sec < top.sec);
                 if (ahead) { best = g; top = r; }
             }
             return best != 0UL && (top.over || timeUp) ? best : 0UL;
