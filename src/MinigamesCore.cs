@@ -87,11 +87,11 @@ namespace HoleBuffs
         private static string StatusLine()
         {
             var over = WinData();
-            // A winner is shown only for the current round. Item2 is a player Guid, and 0 means no
+            // A winner is shown only for the current round. winner is a player Guid, and 0 means no
             // winner.
-            if (over.Item1 == round && over.Item2 != 0) return Fx.Me != null && Fx.Me.PlayerId != null && Fx.Me.PlayerId.Guid == over.Item2 ? "You win a free card!" : over.Item3 + " wins a free card!";
+            if (over.round == round && over.winner != 0) return Fx.Me != null && Fx.Me.PlayerId != null && Fx.Me.PlayerId.Guid == over.winner ? "You win a free card!" : over.winnerName + " wins a free card!";
             // No winner with a non-empty name is read as a finished round with nobody winning.
-            if (over.Item1 == round && over.Item2 == 0 && !string.IsNullOrEmpty(over.Item3)) return "Nobody wins this one.";
+            if (over.round == round && over.winner == 0 && !string.IsNullOrEmpty(over.winnerName)) return "Nobody wins this one.";
             // A negative ongoingAt means the game has not started yet.
             if (ongoingAt < 0f) return "Get ready...";
             switch (game)
@@ -121,8 +121,8 @@ namespace HoleBuffs
                     {
                         // Hold time minus time since the start. With fh = 10 and 4.2s gone,
                         // CeilToInt shows 6.
-                        float fkeft = fh - (Time.time - ongoingAt);
-                        if (fkeft > 0f) fline = $"<color=#FF7A5A>Start area closes in {Mathf.CeilToInt(fkeft)}s!</color>" + (fline.Length > 0 ? "  ·  " + fline : "");
+                        float closesIn = fh - (Time.time - ongoingAt);
+                        if (closesIn > 0f) fline = $"<color=#FF7A5A>Start area closes in {Mathf.CeilToInt(closesIn)}s!</color>" + (fline.Length > 0 ? "  ·  " + fline : "");
                     }
                     // This warning replaces the whole line and counts down from 3s. For example,
                     // after 1.4s outside it shows 1.6s.
@@ -145,15 +145,15 @@ namespace HoleBuffs
                     var owners = CoinOwners();
                     // Seconds remaining, capped at 75 even if the time limit is longer. For
                     // example, a 60s limit with 20s gone shows 40.
-                    float spent = Mathf.Min(75f, timeLimit.Value) - (Time.time - ongoingAt);
+                    float timeLeft = Mathf.Min(75f, timeLimit.Value) - (Time.time - ongoingAt);
                     // Coins share the checkpoint positions, so coins left is the checkpoint count
                     // minus the coins that have an owner.
-                    return $"Your coins: <color=#FFD23F>{lastCoinCount}</color>  ·  {allCps.Count - owners.Count} left  ·  {Mathf.Max(0, Mathf.CeilToInt(spent))}s";
+                    return $"Your coins: <color=#FFD23F>{lastCoinCount}</color>  ·  {allCps.Count - owners.Count} left  ·  {Mathf.Max(0, Mathf.CeilToInt(timeLeft))}s";
                 case MiniGame.LightningDodge:
                     if (isOut) return "You're out (" + outReason + ").";
-                    var ogameleft = Lobby(KeyAlive);
-                    var left_ = Mathf.Min(DodgeSeconds, timeLimit.Value) - (Time.time - ongoingAt);
-                    string line = (string.IsNullOrEmpty(ogameleft) ? "Dodge!" : "Alive: " + ogameleft) + $"  ·  {Mathf.Max(0, Mathf.CeilToInt(left_))}s";
+                    var survivors = Lobby(KeyAlive);
+                    var secondsLeft = Mathf.Min(DodgeSeconds, timeLimit.Value) - (Time.time - ongoingAt);
+                    string line = (string.IsNullOrEmpty(survivors) ? "Dodge!" : "Alive: " + survivors) + $"  ·  {Mathf.Max(0, Mathf.CeilToInt(secondsLeft))}s";
                     if (outsideSince > 0f) line = "<color=#FF7A5A>Get back in the circle!</color>";
                     return line;
                 case MiniGame.TargetPractice:
