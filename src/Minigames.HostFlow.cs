@@ -68,11 +68,11 @@ namespace HoleBuffs
                 case MiniGame.LightningDodge: case MiniGame.TargetPractice: candidates = AllHoles().Where(h => h.Par == 3).ToList(); break;
                 case MiniGame.CoinRush:
                 {
-                    var shortish = AllHoles().Where(h => h.Par >= 4).ToList();
+                    var longHoles = AllHoles().Where(h => h.Par >= 4).ToList();
                     var wet = NameSet(waterHoles.Value);
                     // Only par 4 and up, with watered holes tried first and any of them as the
                     // fallback.
-                    return Pick(shortish.Where(h => wet.Contains(SceneName(h))).ToList(), rng, here, nextScene, true, forced) ?? Pick(shortish, rng, here, nextScene, true, forced);   // (first preference: a hole with water — the lake is where the coins are)
+                    return Pick(longHoles.Where(h => wet.Contains(SceneName(h))).ToList(), rng, here, nextScene, true, forced) ?? Pick(longHoles, rng, here, nextScene, true, forced);   // (first preference: a hole with water — the lake is where the coins are)
                 }
                 case MiniGame.CartRace:
                 {
@@ -217,20 +217,20 @@ namespace HoleBuffs
                         catch (Exception e) { Plugin.Log.LogWarning("[HoleBuffs] Minigame items: " + e.Message); }
                     }
                     // the disc fight: the ring sits above the pin, sized by the distance to the tee (or the host), facing the tee
-                    if (UsesRing(hostGame) && Fx.Me != null) { var here = PinPosition(); if (here != null) { var tee0 = TeePosition() ?? Fx.Pos(Fx.Me);
+                    if (UsesRing(hostGame) && Fx.Me != null) { var pin = PinPosition(); if (pin != null) { var tee0 = TeePosition() ?? Fx.Pos(Fx.Me);
                         // Half the flat tee-to-pin distance, at least 10 m; a tee 60 m away gives
                         // an outer radius of 30 m.
-                        float outer = Mathf.Max(10f, Flat(here.Value - tee0) / 2f);
+                        float outer = Mathf.Max(10f, Flat(pin.Value - tee0) / 2f);
                         // The centre floats 10 m above the pin. Yaw is 0 when the tee is
                         // practically on top of the pin and there is no direction to face.
-                        var c0 = here.Value + Vector3.up * RingHeight; var toTee = tee0 - here.Value; toTee.y = 0f; float yaw = toTee.sqrMagnitude > 0.01f ? Mathf.Atan2(toTee.x, toTee.z) * Mathf.Rad2Deg : 0f;
+                        var c0 = pin.Value + Vector3.up * RingHeight; var toTee = tee0 - pin.Value; toTee.y = 0f; float yaw = toTee.sqrMagnitude > 0.01f ? Mathf.Atan2(toTee.x, toTee.z) * Mathf.Rad2Deg : 0f;
                         float variant = arenaTiers.Value ? 1f : 0f;
-                        float speed = hostGame == MiniGame.BumperCarts ? BumperArenaScale : 1f;
+                        float scale = hostGame == MiniGame.BumperCarts ? BumperArenaScale : 1f;
                         // Invariant culture keeps '.' as the decimal mark, since fields are
-                        // separated by commas. Bumper Carts halves both radii, and the speed
+                        // separated by commas. Bumper Carts halves both radii, and the scale
                         // itself is sent as the last field.
-                        SetLobby(KeyRing, string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.0},{6:0.00},{7:0.00}", c0.x, c0.y, c0.z, outer * LowerOuterScale * speed, outer * RingInnerFraction * speed, yaw, variant, speed));
-                        // These radii are logged without the speed factor.
+                        SetLobby(KeyRing, string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00},{2:0.00},{3:0.00},{4:0.00},{5:0.0},{6:0.00},{7:0.00}", c0.x, c0.y, c0.z, outer * LowerOuterScale * scale, outer * RingInnerFraction * scale, yaw, variant, scale));
+                        // These radii are logged without the scale factor.
                         Plugin.Log.LogInfo($"[HoleBuffs] Showdown ring: center ({c0.x:0.0}, {c0.y:0.0}, {c0.z:0.0}), outer radius {outer * LowerOuterScale:0.0}m, inner {outer * RingInnerFraction:0.0}m.");
                     } }
                     var spawn = UsesRing(hostGame) ? null : HostSpawn();
@@ -346,8 +346,8 @@ namespace HoleBuffs
             {
                 var cm = UnityEngine.Object.FindObjectOfType<CourseManager>();
                 // Looked up by name and invoked through reflection.
-                var off = AccessTools.Method(typeof(CourseManager), "ServerStartNextMatch");
-                if (cm != null && off != null) off.Invoke(cm, new object[] { false });   // move on normally
+                var startNext = AccessTools.Method(typeof(CourseManager), "ServerStartNextMatch");
+                if (cm != null && startNext != null) startNext.Invoke(cm, new object[] { false });   // move on normally
             }
             catch (Exception e) { Plugin.Log.LogError("[HoleBuffs] Couldn't start the next hole after the bonus round: " + e); }
         }

@@ -150,10 +150,10 @@ namespace HoleBuffs
                 var wm = UnityEngine.Object.FindObjectOfType<WindManager>();
                 if (wm == null) return;
                 int max = Mathf.Max(20, WindManager.MaxPossibleWindSpeed);
-                int now = wm.NetworkcurrentWindSpeed;
+                int current = wm.NetworkcurrentWindSpeed;
                 // A strong wind is 75 to 100% of max and a light one 0 to 20%. With max 40 that
                 // gives 30 to 40, or 0 to 8. A wind below half of max counts as light.
-                int speed = (n == 1 ? windRng.NextDouble() < 0.5 : now < max * 0.5f)
+                int speed = (n == 1 ? windRng.NextDouble() < 0.5 : current < max * 0.5f)
                     ? Mathf.RoundToInt(max * (float)(0.75 + windRng.NextDouble() * 0.25))
                     : Mathf.RoundToInt(max * (float)(windRng.NextDouble() * 0.2));
                 // A fresh heading, turned 120 to 240 degrees from the current one.
