@@ -237,7 +237,7 @@ namespace HoleBuffs
                 case MiniGame.BumperCarts:   // same ring logic
                     // Falling more than 3 m below the ring centre for over 0.5 s counts as out.
                     // Coming back up resets the timer.
-                    if (ongoingAt >= 0f && !isOut && TryRing(out var rc, out var router, out _))
+                    if (ongoingAt >= 0f && !isOut && TryRing(out var rc, out _, out _))
                     {
                         if (pos.y < rc.y - 3f)
                         {
@@ -357,7 +357,7 @@ namespace HoleBuffs
             if (UsesRing(game))
             {
                 // Placement needs both the lobby entry and the built ring.
-                if (!TryRing(out var c, out var o, out var n, out var yaw12, out var upper) || !ringBuilt) return;   // wait for the host's ring
+                if (!TryRing(out var c, out var outer, out var inner, out var yaw12, out var upper) || !ringBuilt) return;   // wait for the host's ring
                 spawnDone = true;
                 // Sorting by Guid gives every client the same order without messaging, so each one
                 // works out its own distinct index. If the player isn't in the list, the index is
@@ -366,7 +366,7 @@ namespace HoleBuffs
                 int icnt = Math.Max(0, all.IndexOf(me.PlayerId.Guid));
                 if (game == MiniGame.BumperCarts && upper > 0f)   // spots on the three landings, one per clock position per round of 3
                 {
-                    var tl = Layout(o, n, upper);
+                    var tl = Layout(outer, inner, upper);
                     // Slots for the tiered arena: clk is the landing, ri the row outward and li
                     // the fan column. For example, icnt 7 gives landing 1, row 0, fan +11; icnt 13
                     // gives landing 1, row 1, fan -11. The slots repeat after 27 players.
@@ -387,10 +387,10 @@ namespace HoleBuffs
                 // Spawns sit just inside the outer edge, by at most 2 m or a quarter of the ring
                 // width. For example, outer 20 and inner 10 give 18; outer 12 and inner 10 give
                 // 11.5.
-                float rr = o - Mathf.Min(2f, (o - n) * 0.25f);
+                float rr = outer - Mathf.Min(2f, (outer - inner) * 0.25f);
                 var local = new Vector3(Mathf.Cos(rAng), 0f, Mathf.Sin(rAng)) * rr;
                 // The spot is raised onto a landing when it falls on one.
-                var spot2 = c + local + Vector3.up * (0.6f + LandingTopAt(local, o, n, yaw12, upper));
+                var spot2 = c + local + Vector3.up * (0.6f + LandingTopAt(local, outer, inner, yaw12, upper));
                 Teleport(me, spot2, c);
                 return;
             }

@@ -293,9 +293,9 @@ namespace HoleBuffs
             try
             {
                 object settings = AccessTools.Property(typeof(GameManager), "LayerSettings")?.GetValue(null);
-                object pickable = settings != null
+                object groundable = settings != null
                     ? AccessTools.Property(settings.GetType(), "PlayerGroundableMask")?.GetValue(settings) : null;
-                if (pickable is LayerMask lm) mask = lm.value;
+                if (groundable is LayerMask lm) mask = lm.value;
             }
             catch { }
             // ...and which layer's under the pin, from the world itself
@@ -331,21 +331,21 @@ namespace HoleBuffs
                     // RecolorCheckpoints maps index i to checkpoint i / 2. Nulls are kept so the
                     // pairing survives a failed marker.
                     var beacon = Cylinder(cp + Vector3.up * 0.05f, CheckpointRadius, 0.15f, CpLater);
-                    var ramp = Cylinder(cp, 0.6f, 40f, CpLater);
+                    var pole = Cylinder(cp, 0.6f, 40f, CpLater);
                     cpRenderers.Add(beacon != null ? beacon.GetComponent<Renderer>() : null);
-                    cpRenderers.Add(ramp != null ? ramp.GetComponent<Renderer>() : null);
+                    cpRenderers.Add(pole != null ? pole.GetComponent<Renderer>() : null);
                 }
                 RecolorCheckpoints();
             }
             else if (UsesRing(game))
             {
-                if (!TryRing(out var rc, out var radius, out var innerR, out var drop, out float next)) return;
+                if (!TryRing(out var rc, out var radius, out var innerR, out var yaw12, out float upper)) return;
                 visualsBuilt = true;
                 ringBuilt = BuildRing(rc, radius, innerR, RingThickness,
                     new Color(0.62f, 0.66f, 0.74f), 128) != null;
                 // The upper tiers are only attempted on top of a built ring.
-                if (ringBuilt && next > 0)
-                    try { BuildTiers(rc, radius, innerR, drop, next, new Color(0.55f, 0.6f, 0.7f)); }
+                if (ringBuilt && upper > 0)
+                    try { BuildTiers(rc, radius, innerR, yaw12, upper, new Color(0.55f, 0.6f, 0.7f)); }
                     catch (Exception x) { Plugin.Log.LogWarning($"[HoleBuffs] Couldn't build the upper tier: {x.Message}"); }
             }
             else if (game == MiniGame.Sumo)
