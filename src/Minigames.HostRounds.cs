@@ -286,7 +286,7 @@ namespace HoleBuffs
             }
         }
 
-        public static bool HostShowdown =>
+        public static bool HostNoItemBoxes =>
             HostInMinigame && (hostGame == MiniGame.Showdown || hostGame == MiniGame.Sumo || hostGame == MiniGame.BumperCarts ||
                                hostGame == MiniGame.CoinRush || hostGame == MiniGame.LightningDodge || hostGame == MiniGame.TargetPractice);
 

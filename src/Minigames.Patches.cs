@@ -180,7 +180,7 @@ namespace HoleBuffs
         }
     }
 
-    /// <summary>Showdown: item boxes hand nothing out, to players or carts.</summary>
+    /// <summary>Every bonus round but Closest to the Pin, the cart race and Frogger: item boxes hand nothing out, to players or carts.</summary>
     [HarmonyPatch]
     internal static class MinigameNoPickupPatch
     {
@@ -194,7 +194,7 @@ namespace HoleBuffs
 
         static bool Prefix(ref bool __result)
         {
-            if (!Minigames.HostShowdown) return true;
+            if (!Minigames.HostNoItemBoxes) return true;
             __result = false;
             return false;
         }
