@@ -337,7 +337,6 @@ namespace HoleBuffs
             foreach (PlayerInfo pi in Fx.Players())
             {
                 if (pi == null || pi.PlayerId == null || pi.Inventory == null) continue;
-                ulong g = pi.PlayerId.Guid;
                 bool have = false;
                 try { foreach (InventorySlot s in pi.Inventory.slots) if (s.itemType == ItemType.GolfCart) { have = true; break; } }
                 catch { }
