@@ -11,7 +11,7 @@ namespace HoleBuffs
 {
     /// <summary>
     /// Minigame rounds: the arena pieces and hoops, Closest to the Pin, Target Practice,
-    /// Frogger's coins and the race standings. Each player's results are shared through
+    /// Coin Rush's coins and the race standings. Each player's results are shared through
     /// the lobby.
     /// </summary>
     public static partial class Minigames
@@ -640,7 +640,7 @@ namespace HoleBuffs
                 $"{round}:{tpPoints}:{(tpDone ? 1 : 0)}:{tpCm}:{tpShotRound}:{tpScoredRound}");
         }
 
-        // ---- Frogger: coins ---------------------------------------------------------------
+        // ---- Coin Rush: coins -------------------------------------------------------------
 
         private static Dictionary<int, ulong> CoinOwners()
         {
