@@ -11,7 +11,7 @@ namespace HoleBuffs
 {
     /// <summary>
     /// Minigame rounds: the arena pieces and hoops, Closest to the Pin, Target Practice,
-    /// Frogger's coins and the race standings. Each player's results are shared through
+    /// Coin Rush's coins and the race standings. Each player's results are shared through
     /// the lobby.
     /// </summary>
     public static partial class Minigames
@@ -182,10 +182,9 @@ namespace HoleBuffs
                     var asset = assetProp?.GetValue(l) as UnityEngine.Object;
                     if (asset == null) continue;
 
-                    // A placed layer outweighs the plain-"Fairway" bonus only while
-                    // HoleInOnePoints is above 1. On a tied score the first one found is kept,
-                    // because the test is strictly greater.
-                    int score = (placed.Contains(asset) ? HoleInOnePoints : 0) + (label == "Fairway" ? 1 : 0);
+                    // A placed layer outweighs the plain-"Fairway" bonus. On a tied score the
+                    // first one found is kept, because the test is strictly greater.
+                    int score = (placed.Contains(asset) ? 10 : 0) + (label == "Fairway" ? 1 : 0);
                     if (score > bestScore) { bestScore = score; best = asset; }
                 }
                 if (best == null) return;
@@ -202,7 +201,7 @@ namespace HoleBuffs
                 // replaces the terrain, so it has to put that remap back.
                 fairwayTint = Color.white;
                 var rm = t.GetProperty("diffuseRemapMax")?.GetValue(best);
-                if (rm is Vector4 v && v.x > 0.01f && v.x <= RingThickness)
+                if (rm is Vector4 v && v.x > 0.01f && v.x <= 1.5f)
                     fairwayTint = new Color(v.x, v.y, v.z, 1f);
 
                 Plugin.Log.LogInfo($"[HoleBuffs] Arena texture: "
@@ -284,7 +283,7 @@ namespace HoleBuffs
                     var ranked = area.OrderByDescending(kv => kv.Value).ToList();
                     Plugin.Log.LogInfo("[HoleBuffs] Arena material candidates "
                         + "(set ArenaMaterial to one of these names to use it): "
-                        + string.Join(", ", ranked.Take(HoleInOnePoints).Select(kv =>
+                        + string.Join(", ", ranked.Take(10).Select(kv =>
                               $"'{kv.Key.name}' ({kv.Value:0} m²)")));
 
                     // Prefer a material whose name says "rock". Overridable, so a level with no
@@ -602,7 +601,7 @@ namespace HoleBuffs
             tpRound = n;
             int wind = 0;
             try { wind = WindManager.CurrentWindSpeed; } catch { }
-            if (!tpDone) Toast($"Round {n} of 3  ·  wind {wind} km/h!", true);
+            if (!tpDone) Toast($"Round {n} of {TargetShots}  ·  wind {wind} km/h!", true);
         }
 
         // My shot came to rest: locate it against the target and score it.
@@ -628,7 +627,7 @@ namespace HoleBuffs
             tpScored = true;
             tpScoredRound = tpShotRound;
             // The third scored shot ends Target Practice, matching the "of 3" in the round toast.
-            if (tpShotRound >= 3) tpDone = true;
+            if (tpShotRound >= TargetShots) tpDone = true;
             Toast(pts > 0 ? $"+{pts}  ({dist:0.0}m)  ·  total {tpPoints}"
                           : $"Missed the rings ({dist:0.0}m)  ·  total {tpPoints}", pts >= 5);
             PublishTarget();
@@ -641,7 +640,7 @@ namespace HoleBuffs
                 $"{round}:{tpPoints}:{(tpDone ? 1 : 0)}:{tpCm}:{tpShotRound}:{tpScoredRound}");
         }
 
-        // ---- Frogger: coins ---------------------------------------------------------------
+        // ---- Coin Rush: coins -------------------------------------------------------------
 
         private static Dictionary<int, ulong> CoinOwners()
         {

@@ -121,7 +121,7 @@ namespace HoleBuffs
             {
                 var chase = targets[strikeRng.Next(targets.Count)];
                 float a = (float)(strikeRng.NextDouble() * Math.PI * 2);
-                float d = (float)strikeRng.NextDouble() * CoinRadius;
+                float d = (float)strikeRng.NextDouble() * 3.5f;
                 point = Fx.Pos(chase) + new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a)) * d;
             }
             else
@@ -150,10 +150,10 @@ namespace HoleBuffs
                 var wm = UnityEngine.Object.FindObjectOfType<WindManager>();
                 if (wm == null) return;
                 int max = Mathf.Max(20, WindManager.MaxPossibleWindSpeed);
-                int now = wm.NetworkcurrentWindSpeed;
+                int current = wm.NetworkcurrentWindSpeed;
                 // A strong wind is 75 to 100% of max and a light one 0 to 20%. With max 40 that
                 // gives 30 to 40, or 0 to 8. A wind below half of max counts as light.
-                int speed = (n == 1 ? windRng.NextDouble() < 0.5 : now < max * 0.5f)
+                int speed = (n == 1 ? windRng.NextDouble() < 0.5 : current < max * 0.5f)
                     ? Mathf.RoundToInt(max * (float)(0.75 + windRng.NextDouble() * 0.25))
                     : Mathf.RoundToInt(max * (float)(windRng.NextDouble() * 0.2));
                 // A fresh heading, turned 120 to 240 degrees from the current one.
@@ -193,7 +193,7 @@ namespace HoleBuffs
             HostChangeWind(n);
             // The lobby value is "round|n|start|end" with times to three decimals.
             double start = NetworkTime.time + (n == 1 ? 2.0 : 2.5);
-            tpHostEnd = start + 15.0;
+            tpHostEnd = start + TargetRoundSeconds;
             SetLobby(KeyTarget, string.Format(CultureInfo.InvariantCulture, "{0}|{1}|{2:0.000}|{3:0.000}", round, n, start, tpHostEnd));
         }
 
@@ -213,24 +213,24 @@ namespace HoleBuffs
             bool settled = hostPlayers.Where(HasMod).All(g =>
             {
                 var r = ParseTarget(Member(g, MKeyResult));
-                return r.done || r.ball < tpHostRound || r.result >= tpHostRound;
+                return r.done || r.shotRound < tpHostRound || r.scoredRound >= tpHostRound;
             });
             // The wait ends 10 s after the round ends even if some players never settle.
             if (!settled && now < tpHostEnd + 10.0) return;
             // There are three rounds in all.
-            if (tpHostRound >= 3) { tpFinished = true; return; }
+            if (tpHostRound >= TargetShots) { tpFinished = true; return; }
             HostTargetRound(tpHostRound + 1);
         }
 
         // A player's latest report for this round.
-        static (int round, bool done, int balls, int ball, int result) ParseTarget(string raw)
+        static (int points, bool done, int cm, int shotRound, int scoredRound) ParseTarget(string raw)
         {
             if (string.IsNullOrEmpty(raw) || !raw.StartsWith(round + ":")) return (-1, false, 0, 0, 0);
             var p = raw.Substring(round.Length + 1).Split(':');
             // A report missing any field doesn't count.
-            if (p.Length < 5 || !int.TryParse(p[0], out int n) || !int.TryParse(p[2], out int balls) || !int.TryParse(p[3], out int ball) ||
-                !int.TryParse(p[4], out int result)) return (-1, false, 0, 0, 0);
-            return (n, p[1] == "1", balls, ball, result);
+            if (p.Length < 5 || !int.TryParse(p[0], out int points) || !int.TryParse(p[2], out int cm) || !int.TryParse(p[3], out int shotRound) ||
+                !int.TryParse(p[4], out int scoredRound)) return (-1, false, 0, 0, 0);
+            return (points, p[1] == "1", cm, shotRound, scoredRound);
         }
 
         // ---------------- knockouts ----------------
@@ -286,13 +286,13 @@ namespace HoleBuffs
             }
         }
 
-        public static bool HostShowdown =>
+        public static bool HostNoItemBoxes =>
             HostInMinigame && (hostGame == MiniGame.Showdown || hostGame == MiniGame.Sumo || hostGame == MiniGame.BumperCarts ||
                                hostGame == MiniGame.CoinRush || hostGame == MiniGame.LightningDodge || hostGame == MiniGame.TargetPractice);
 
-        public static float VehicleKnockbackMult => active && game == MiniGame.BumperCarts ? 3f : 1f;
+        public static float VehicleKnockbackMult => active && game == MiniGame.BumperCarts ? BumperKnockback : 1f;
 
-        public static float KnockbackMult => active && game == MiniGame.Sumo ? 10f : 1f;
+        public static float KnockbackMult => active && game == MiniGame.Sumo ? SumoKnockback : 1f;
 
         // The first recorded spawn for the running game, if any.
         static Vector3? HostSpawn()
@@ -337,7 +337,7 @@ namespace HoleBuffs
                 if (!GoodSpot(tee + forward * along + side * across, out Vector3 spot) || spot.y < floor) continue;
                 // A spot reachable from either the tee or the pin is accepted.
                 if (!Reachable(tee, spot) && !Reachable(pin, spot)) continue;
-                if (Flat(spot - tee) < (mix ? DownRampAngle : 12f)) continue;
+                if (Flat(spot - tee) < (mix ? 30f : 12f)) continue;
                 if (Flat(spot - pin) < (mix ? 25f : 6f) || cps.Any(c => Flat(c - spot) < spacing)) continue;
                 cps.Add(spot);
             }

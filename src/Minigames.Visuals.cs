@@ -105,15 +105,15 @@ namespace HoleBuffs
             // round "a" and -1 for round "b".
             return p.Length < 2 || p[0] != forRound || !int.TryParse(p[1], out var v) ? -1 : v;
         }
-        static (int id, bool over, double sec) ParseRace(string raw)
+        static (int checkpoints, bool over, double sec) ParseRace(string raw)
         {
             var p = (raw ?? "").Split(':');
-            // Expects "round:id:over:sec" for the current round only. over is true only for "1",
+            // Expects "round:checkpoints:over:sec" for the current round only. over is true only for "1",
             // and an unparsable time becomes 0.
-            if (p.Length < 4 || p[0] != round || !int.TryParse(p[1], out var id))
+            if (p.Length < 4 || p[0] != round || !int.TryParse(p[1], out var checkpoints))
                 return (-1, false, 0);
             double.TryParse(p[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var sec);
-            return (id, p[2] == "1", sec);
+            return (checkpoints, p[2] == "1", sec);
         }
         #endregion
         #region Lobby data
@@ -293,9 +293,9 @@ namespace HoleBuffs
             try
             {
                 object settings = AccessTools.Property(typeof(GameManager), "LayerSettings")?.GetValue(null);
-                object pickable = settings != null
+                object groundable = settings != null
                     ? AccessTools.Property(settings.GetType(), "PlayerGroundableMask")?.GetValue(settings) : null;
-                if (pickable is LayerMask lm) mask = lm.value;
+                if (groundable is LayerMask lm) mask = lm.value;
             }
             catch { }
             // ...and which layer's under the pin, from the world itself
@@ -330,22 +330,22 @@ namespace HoleBuffs
                     // Two renderers per checkpoint, beacon then the tall one, in this order.
                     // RecolorCheckpoints maps index i to checkpoint i / 2. Nulls are kept so the
                     // pairing survives a failed marker.
-                    var beacon = Cylinder(cp + Vector3.up * 0.05f, 8f, 0.15f, CpLater);
-                    var ramp = Cylinder(cp, 0.6f, 40f, CpLater);
+                    var beacon = Cylinder(cp + Vector3.up * 0.05f, CheckpointRadius, 0.15f, CpLater);
+                    var pole = Cylinder(cp, 0.6f, 40f, CpLater);
                     cpRenderers.Add(beacon != null ? beacon.GetComponent<Renderer>() : null);
-                    cpRenderers.Add(ramp != null ? ramp.GetComponent<Renderer>() : null);
+                    cpRenderers.Add(pole != null ? pole.GetComponent<Renderer>() : null);
                 }
                 RecolorCheckpoints();
             }
             else if (UsesRing(game))
             {
-                if (!TryRing(out var rc, out var radius, out var innerR, out var drop, out float next)) return;
+                if (!TryRing(out var rc, out var radius, out var innerR, out var yaw12, out float upper)) return;
                 visualsBuilt = true;
                 ringBuilt = BuildRing(rc, radius, innerR, RingThickness,
                     new Color(0.62f, 0.66f, 0.74f), 128) != null;
                 // The upper tiers are only attempted on top of a built ring.
-                if (ringBuilt && next > 0)
-                    try { BuildTiers(rc, radius, innerR, drop, next, new Color(0.55f, 0.6f, 0.7f)); }
+                if (ringBuilt && upper > 0)
+                    try { BuildTiers(rc, radius, innerR, yaw12, upper, new Color(0.55f, 0.6f, 0.7f)); }
                     catch (Exception x) { Plugin.Log.LogWarning($"[HoleBuffs] Couldn't build the upper tier: {x.Message}"); }
             }
             else if (game == MiniGame.Sumo)
@@ -353,7 +353,7 @@ namespace HoleBuffs
                 if (!TryArena(out var c, out var r)) return;
                 visualsBuilt = true;
                 // For example, r = 20 gives round(50) = 50 segments before the clamp.
-                int segs = Mathf.Clamp(Mathf.RoundToInt(r * 2.5f), RingSpawns*3, RingSpawns*15);
+                int segs = Mathf.Clamp(Mathf.RoundToInt(r * 2.5f), 48, 240);
                 for (int i = 0; i < segs; i++)
                 {
                     var a = i * Mathf.PI * 2f / segs;
@@ -371,8 +371,8 @@ namespace HoleBuffs
                 // Hoops every 6 from 40 below to 60 above center: 17 of them.
                 for (float y = lo; y <= hi; y += 6f) Hoop(new Vector3(c.x, y, c.z), r, 0.35f, Danger, 96);
                 // Posts roughly 9 apart. For r = 20 that gives round(13.96) = 14, clamped to
-                // [RingSpawns, 64].
-                int sides = Mathf.Clamp(Mathf.RoundToInt(2f * Mathf.PI * r / 9f), RingSpawns, 64);
+                // [16, 64].
+                int sides = Mathf.Clamp(Mathf.RoundToInt(2f * Mathf.PI * r / 9f), 16, 64);
                 for (int i = 0; i < sides; i++)
                 {
                     var a = i * Mathf.PI * 2f / sides;

@@ -55,12 +55,12 @@ namespace HoleBuffs
         // finish wins at once; at the time limit, the most checkpoints, reached first.
         static ulong RaceWinner(bool timeUp)
         {
-            ulong best = 0UL; (int id, bool over, double sec) top = (0, false, 0);
+            ulong best = 0UL; (int checkpoints, bool over, double sec) top = (0, false, 0);
             foreach (var g in hostPlayers)
             {
                 var r = ParseRace(Member(g, MKeyResult));
-                if (r.id <= 0) continue;   // no checkpoint yet (or no report)
-                bool ahead = best == 0UL || (r.over != top.over ? r.over : r.id != top.id ? r.id > top.id : r.sec < top.sec);
+                if (r.checkpoints <= 0) continue;   // no checkpoint yet (or no report)
+                bool ahead = best == 0UL || (r.over != top.over ? r.over : r.checkpoints != top.checkpoints ? r.checkpoints > top.checkpoints : r.sec < top.sec);
                 if (ahead) { best = g; top = r; }
             }
             return best != 0UL && (top.over || timeUp) ? best : 0UL;
@@ -85,7 +85,7 @@ namespace HoleBuffs
         }
 
         // Target Practice: reports are "round:points:done:cm:shotRound:scoredRound", so
-        // ParseTarget's round field holds the points and balls the total cm. Decided after the
+        // ParseTarget reads them into points, done, cm, shotRound and scoredRound. Decided after the
         // host's third round, once every modded player is done, or at the time limit. Most
         // points wins (0 points wins nothing); a tie goes to the lower total distance.
         static ulong TargetWinner(bool timeUp)
@@ -95,7 +95,7 @@ namespace HoleBuffs
             foreach (var g in hostPlayers)
             {
                 var r = ParseTarget(Member(g, MKeyResult));
-                if (r.round > pts || (r.round == pts && pts > 0 && r.balls < cm)) { best = g; pts = r.round; cm = r.balls; }
+                if (r.points > pts || (r.points == pts && pts > 0 && r.cm < cm)) { best = g; pts = r.points; cm = r.cm; }
             }
             return best;
         }
