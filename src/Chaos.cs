@@ -552,7 +552,7 @@ namespace HoleBuffs
             // The knocker must be someone else and have an inventory. Fx.Ready("pinata", ...) also
             // gates the reward.
             if (victim == null || responsible == null || responsible == victim || responsible.Inventory == null) return;
-            if (BuffSync.StacksFor(responsible, "a_pinata") <= 0 || !Fx.Ready("pinata", responsible, null, StatusSeconds)) return;
+            if (BuffSync.StacksFor(responsible, "a_pinata") <= 0 || !Fx.Ready("pinata", responsible, null, 20f)) return;
             var at = Fx.Pos(victim);
             Burst(at, false);
             // Seen here already, so the host's own lobby read does not play it a second time.
