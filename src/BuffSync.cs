@@ -98,7 +98,7 @@ public static class BuffSync
     /// </summary>
     public static float MultFor(PlayerInfo player, string buffId) =>
         Buffs.MultFor(buffId, Buffs.Effective(Buffs.Get(buffId), StacksFor(player, buffId),
-            StacksFor(player, "fx_focus"), StacksFor(player, "z_mindful")));
+            StacksFor(player, Focus.SyncKey), StacksFor(player, "z_mindful")));
 
     /// <summary>
     /// Unlike StacksFor, Raw does no teammate swap, no cards-off check and no local shortcut. Even

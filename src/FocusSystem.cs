@@ -305,11 +305,11 @@ namespace HoleBuffs
             foreach (var kv in ambushed) yield return AmbushPrefix + kv.Key + ":" + kv.Value;
             foreach (var kv in gearHits) yield return GearPrefix + kv.Key + ":" + kv.Value;
             foreach (var kv in ballHits) yield return BallPrefix + kv.Key + ":" + kv.Value;
-            if (ItemLegends.FreeShots > 0) yield return "fx_free:" + ItemLegends.FreeShots;
-            if (ItemLegends.Lunches > 0)   yield return "fx_lunch:" + ItemLegends.Lunches;
-            if (ItemLegends.PlatesEarned > 0) yield return "fx_plate:" + ItemLegends.PlatesEarned;
-            if (ItemLegends.Trials > 0) yield return "fx_trial:" + ItemLegends.Trials;
-            if (ItemLegends.BeltItems > 0) yield return "fx_belt:" + ItemLegends.BeltItems;
+            if (ItemLegends.FreeShots > 0) yield return ItemLegends.FreeKey + ":" + ItemLegends.FreeShots;
+            if (ItemLegends.Lunches > 0)   yield return ItemLegends.LunchKey + ":" + ItemLegends.Lunches;
+            if (ItemLegends.PlatesEarned > 0) yield return ItemLegends.PlateKey + ":" + ItemLegends.PlatesEarned;
+            if (ItemLegends.Trials > 0) yield return ItemLegends.TrialKey + ":" + ItemLegends.Trials;
+            if (ItemLegends.BeltItems > 0) yield return ItemLegends.BeltKey + ":" + ItemLegends.BeltItems;
             foreach (var kv in marks)
                 if (kv.Value >= Time.time) yield return MarkPrefix + kv.Key + ":1";
         }
@@ -326,11 +326,11 @@ namespace HoleBuffs
             if (key == BrewKey)   { value = BrewArmed ? 1 : 0; return true; }
             if (key == Statuses.CubeKey) { value = Statuses.CubeShot ? 1 : 0; return true; }
             if (Chaos.TryLocal(key, out value)) return true;
-            if (key == "fx_free")   { value = ItemLegends.FreeShots; return true; }
-            if (key == "fx_lunch")  { value = ItemLegends.Lunches; return true; }
-            if (key == "fx_plate")  { value = ItemLegends.PlatesEarned; return true; }
-            if (key == "fx_trial")  { value = ItemLegends.Trials; return true; }
-            if (key == "fx_belt")   { value = ItemLegends.BeltItems; return true; }
+            if (key == ItemLegends.FreeKey)   { value = ItemLegends.FreeShots; return true; }
+            if (key == ItemLegends.LunchKey)  { value = ItemLegends.Lunches; return true; }
+            if (key == ItemLegends.PlateKey)  { value = ItemLegends.PlatesEarned; return true; }
+            if (key == ItemLegends.TrialKey)  { value = ItemLegends.Trials; return true; }
+            if (key == ItemLegends.BeltKey)   { value = ItemLegends.BeltItems; return true; }
             ulong g;
             // Every per-player key is a two-character prefix followed by the decimal guid, so all
             // prefixes must stay exactly two characters. The "fx_" keys never parse as a number

@@ -516,7 +516,7 @@ namespace HoleBuffs
 
                 if (byRival && IsLightningKnockout(knockoutType))
                 {
-                    int charged = BuffSync.StacksFor(responsiblePlayer, "fx_charge");
+                    int charged = BuffSync.StacksFor(responsiblePlayer, Focus.ChargeKey);
                     if (charged > 0 && Fx.Ready("thunderclap", responsiblePlayer, null, 3f))
                     {
                         Vector3 c = Fx.Pos(victim);

@@ -20,7 +20,7 @@ static class IceBallDampingPatch
             var info = __instance.Owner != null ? __instance.Owner.PlayerInfo : null;
             // Any stack count above zero gives the same factor: the ball keeps 12% of its normal
             // damping, and more cards add nothing.
-            if (info != null && BuffSync.StacksFor(info, "fx_iceball") > 0)
+            if (info != null && BuffSync.StacksFor(info, Chaos.IceBallKey) > 0)
                 __result *= 0.12f;
         }
         catch { }
@@ -36,7 +36,7 @@ static class IceBallSkidPatch
         try
         {
             var info = __instance.Owner != null ? __instance.Owner.PlayerInfo : null;
-            if (info == null || BuffSync.StacksFor(info, "fx_iceball") <= 0) return;
+            if (info == null || BuffSync.StacksFor(info, Chaos.IceBallKey) <= 0) return;
             if (!__instance.IsGrounded) return;
             var rb = __instance.Rigidbody;
             // Kinematic bodies are not simulated, so their velocity is left alone.

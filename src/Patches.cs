@@ -688,7 +688,7 @@ namespace HoleBuffs
                     if (nearby > 0) offense *= 1f + (BuffSync.MultFor(attacker, "d_crowd") - 1f) * nearby;
                 }
 
-                if (!plainSwing && !HitContext.IsDive && BuffSync.StacksFor(attacker, "fx_brew") > 0)
+                if (!plainSwing && !HitContext.IsDive && BuffSync.StacksFor(attacker, Focus.BrewKey) > 0)
                     offense *= BuffSync.MultFor(attacker, "d_blastbrew");
                 if (HitContext.IsProjectile) offense *= BuffSync.MultFor(attacker, "d_wreckingball");
                 if (attacker.IsSmokeBombInvisibilityActive) offense *= 1f + 0.3f * BuffSync.StacksFor(attacker, "c_ambush");

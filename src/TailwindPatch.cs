@@ -23,10 +23,10 @@ static class TailwindPatch
 
     static float Scale(float v)
     {
-        if (Fx.OwnerStacks("fx_nw") > 0) return 0f;             // Non-Windy: no wind on your ball
+        if (Fx.OwnerStacks(Focus.NoWindKey) > 0) return 0f;             // Non-Windy: no wind on your ball
         if (Chaos.IgnoresWind(Fx.Owner)) return 0f;             // Preferential Treatment
         // Each Glider stack removes 20%: two stacks leave 0.6, and five or more clamp to 0.
-        float glide = 1f - 0.20f * Fx.OwnerStacks("fx_streak"); // Glider: less wind per stack
+        float glide = 1f - 0.20f * Fx.OwnerStacks(Focus.StreakKey); // Glider: less wind per stack
         return v * Fx.OwnerMult("s_tailwind") * Mathf.Max(0f, glide);
     }
 
