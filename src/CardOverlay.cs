@@ -242,20 +242,20 @@ internal static class CardOverlay
 
         // Card rect
         int n = cards.Count;
-        float cardW = panel.width * 0.26f, gap = panel.width * 0.025f;
+        float maxW = panel.width * 0.26f, gap = panel.width * 0.025f;
         // Cards are at most 26% of the panel wide, and shrink so n cards fit with n+1 gaps. Max(1,
         // n) keeps an empty offer from dividing by zero. On a 1000 px panel, 3 cards stay 260
         // wide, while 5 cards get (1000 - 150) / 5 = 170.
-        float wMax = Mathf.Min(cardW, (panel.width - (n + 1) * gap) / Mathf.Max(1, n));
+        float cardW = Mathf.Min(maxW, (panel.width - (n + 1) * gap) / Mathf.Max(1, n));
         // Text scale follows the shrink but stops at 0.62, so narrow cards keep readable fonts
-        // even when wMax keeps falling. 170 / 260 gives 0.65.
-        float scale = Mathf.Clamp(wMax / cardW, 0.62f, 1f);
+        // even when cardW keeps falling. 170 / 260 gives 0.65.
+        float scale = Mathf.Clamp(cardW / maxW, 0.62f, 1f);
         // Cards start at 17% down the panel, or 26 px under the subtitle if that is lower.
         float cardTop = Mathf.Max(panel.y + panel.height * 0.17f, y + Px(26f));
         float cardH = panel.yMax - panel.height * 0.11f - cardTop;
         // Spacing is recomputed from the real card width so the leftover space is shared evenly.
         // With 3 cards of 260 px it is (1000 - 780) / 4 = 55.
-        float spacing = (panel.width - n * wMax) / (n + 1);
+        float spacing = (panel.width - n * cardW) / (n + 1);
         int clicked = -1;
         Event ev = Event.current;
         for (int i = 0; i < n; i++)
@@ -263,7 +263,7 @@ internal static class CardOverlay
             BuffDef def = cards[i];
             bool isSel = i == selected;
             // The selected card is raised 12 px.
-            var cardRect = new Rect(panel.x + spacing + i * (wMax + spacing), cardTop - (isSel ? Px(12f) : 0), wMax, cardH);
+            var cardRect = new Rect(panel.x + spacing + i * (cardW + spacing), cardTop - (isSel ? Px(12f) : 0), cardW, cardH);
             if (cardRect.Contains(ev.mousePosition))
             {
                 hovered = i;
@@ -526,14 +526,14 @@ internal static class CardOverlay
 
         // Card row
         int count = choices.Count;
-        float cardW = panel.width * 0.36f, gap = panel.width * 0.03f;
+        float maxW = panel.width * 0.36f, gap = panel.width * 0.03f;
         // The same fit rule as the card row, but cards may be 36% wide and text scale stops at
         // 0.55.
-        float wMax = Mathf.Min(cardW, (panel.width - (count + 1) * gap) / Mathf.Max(1, count));
-        float scale = Mathf.Clamp(wMax / cardW, 0.55f, 1f);
+        float cardW = Mathf.Min(maxW, (panel.width - (count + 1) * gap) / Mathf.Max(1, count));
+        float scale = Mathf.Clamp(cardW / maxW, 0.55f, 1f);
         float cardTop = y + Px(26f);
         float cardH = panel.yMax - Px(76f) - cardTop;
-        float spacing = (panel.width - count * wMax) / (count + 1);
+        float spacing = (panel.width - count * cardW) / (count + 1);
         int clicked = -1;
         Event ev = Event.current;
         for (int i = 0; i < count; i++)
@@ -541,7 +541,7 @@ internal static class CardOverlay
             ClassDef c = choices[i];
             bool isSel = i == selected;
             // The selected class card is raised 10 px.
-            var cardRect = new Rect(panel.x + spacing + i * (wMax + spacing), cardTop - (isSel ? Px(10f) : 0), wMax, cardH);
+            var cardRect = new Rect(panel.x + spacing + i * (cardW + spacing), cardTop - (isSel ? Px(10f) : 0), cardW, cardH);
             if (cardRect.Contains(ev.mousePosition))
             {
                 hovered = i;
