@@ -402,11 +402,11 @@ internal static class CardOverlay
         if (extra.Length > 0) lines.Add((extra, sStyle));
         // Total height of the bottom lines, counting 2 px after each one, used to anchor them to
         // the body's bottom.
-        float ySub = lines.Sum(l => Ui.Height(l.text, l.style, area.width) + Px(2f));
+        float subH = lines.Sum(l => Ui.Height(l.text, l.style, area.width) + Px(2f));
         // The level and note lines are pinned to the bottom of the body. They never sit higher
         // than 10 px under the description, so a long description pushes them down rather than
         // being overlapped.
-        float ySubY = Mathf.Max(ytxt + Px(10f * k), body.yMax - innerPad - ySub);
+        float ySubY = Mathf.Max(ytxt + Px(10f * k), body.yMax - innerPad - subH);
         Ui.Tex(new Rect(body.center.x - body.width * 0.25f, ySubY - Px(6f * k), body.width * 0.5f, Px(2f)),
             Ui.White, new Color(tierDrk.r, tierDrk.g, tierDrk.b, 0.35f));
         foreach (var line in lines)
