@@ -475,7 +475,7 @@ internal static class CardOverlay
                 c.Mechanic, Ui.Style(17, FontStyle.Italic, Ui.Muted, TextAnchor.MiddleLeft));
 
             float bulletY = iconRect.yMax + Px(10f);
-            var bullets = new Rect(card.x + Px(LeftX), 0, card.width - Px(32f), 0);
+            var bullets = new Rect(card.x + Px(16f), 0, card.width - Px(32f), 0);
             // How they get Focus first: the class challenge
             BuffDef cdef = Buffs.Get(Buffs.ChallengeId(c.Id));
             if (cdef != null)
