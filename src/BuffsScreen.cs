@@ -304,9 +304,9 @@ internal static class BuffsScreen
         if (def.ItemGroup != null) sub += $" · {Buffs.GroupName(def.ItemGroup)} card";
         else if (def.Tier == CardTier.Uncommon && def.Item != ItemType.None) sub += $" · {ItemOdds.Pretty(def.Item)} card";
         if (def.Experimental) sub += " · experimental";
-        var name = Ui.Style(23, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, false);
+        var nameStyle = Ui.Style(23, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, false);
         GUI.Label(new Rect(textRect.x, textRect.y, textRect.width, Px(30)),
-            $"<b>{def.Name}</b>  <size={Px(15)}><color=#8A7254>{sub}</color></size>", name);
+            $"<b>{def.Name}</b>  <size={Px(15)}><color=#8A7254>{sub}</color></size>", nameStyle);
 
         float yy = textRect.y + Px(30);
         Ui.Text(new Rect(textRect.x, 0, textRect.width, 0), ref yy, def.Description, Ui.Style(17, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, true));
