@@ -265,7 +265,7 @@ internal static class BuffsScreen
 
     private static void DrawRow(Rect r, BuffDef def, bool mine)
     {
-        var tc = def.Color;
+        var classCol = def.Color;
 
         // Plate is tier-colored and strong, so the rarity reads from across the room.
         Ui.Round(r, Ui.RoundSmall, Color.Lerp(Ui.TierColor(def.Tier), Color.white, 0.72f));
@@ -280,12 +280,12 @@ internal static class BuffsScreen
         // icon when there is no item or no sprite for it.
         if (def.Item != ItemType.None && Ui.ItemSprite(def.Item) != null)
         {
-            Ui.Tex(dot, Ui.Circle, Color.Lerp(tc, Color.white, 0.6f));
+            Ui.Tex(dot, Ui.Circle, Color.Lerp(classCol, Color.white, 0.6f));
             Ui.SpriteIn(new Rect(dot.x + dd * 0.15f, dot.y + dd * 0.15f, dd * 0.7f, dd * 0.7f), Ui.ItemSprite(def.Item));
         }
         else
         {
-            Ui.Tex(dot, Ui.Circle, tc);
+            Ui.Tex(dot, Ui.Circle, classCol);
             // If the card has no Icon, its Badge is used.
             Ui.Tex(new Rect(dot.x + dd * 0.18f, dot.y + dd * 0.18f, dd * 0.64f, dd * 0.64f), Ui.Icon(def.Icon ?? def.Badge), Color.white);
         }
@@ -312,7 +312,7 @@ internal static class BuffsScreen
         Ui.Text(new Rect(textRect.x, 0, textRect.width, 0), ref yy, def.Description, Ui.Style(17, FontStyle.Normal, Ui.Ink, TextAnchor.UpperLeft, true));
         if (!string.IsNullOrEmpty(def.Flavor))
             Ui.Text(new Rect(textRect.x, 0, textRect.width, 0), ref yy, "“" + def.Flavor + "”",
-                Ui.Style(15, FontStyle.Italic, Color.Lerp(tc, Ui.Ink, 0.45f), TextAnchor.UpperLeft, true));
+                Ui.Style(15, FontStyle.Italic, Color.Lerp(classCol, Ui.Ink, 0.45f), TextAnchor.UpperLeft, true));
 
         // Right column: where you are on this card.
         var pill = new Rect(r.xMax - Px(210), r.y + Px(10), Px(195), r.height - Px(20));

@@ -448,15 +448,15 @@ static class SettingsScreen
                 // section.
                 var cell = new Rect((i % 2) * (cw + chipGap), cy + (i / 2) * (chipH + chipGap), cw, chipH);
 
-                Color tc = b.Color;
-                Ui.Round(cell, Ui.RoundSmall, enabled ? Color.Lerp(tc, Color.white, 0.78f) : new Color(0.85f, 0.83f, 0.8f, 0.6f));
+                Color classCol = b.Color;
+                Ui.Round(cell, Ui.RoundSmall, enabled ? Color.Lerp(classCol, Color.white, 0.78f) : new Color(0.85f, 0.83f, 0.8f, 0.6f));
                 var sw = new Rect(cell.x + Ui.Px(5), cell.y + Ui.Px(5), chipH - Ui.Px(10), chipH - Ui.Px(10));
                 Ui.Tex(sw, Ui.Circle, enabled ? Ui.TierColor(b.Tier) : new Color(0.6f, 0.6f, 0.6f));
                 Ui.Tex(new Rect(sw.x + sw.width * 0.2f, sw.y + sw.height * 0.2f, sw.width * 0.6f, sw.height * 0.6f), Ui.Icon(Ui.TierIcon(b.Tier)), Color.white);
                 GUI.Label(new Rect(sw.xMax + Ui.Px(8), cell.y, cell.width - sw.width - Ui.Px(62), cell.height),
                     b.Name + (b.Experimental ? " *" : ""), Ui.Style(17, FontStyle.Bold, enabled ? Ui.Ink : Ui.Muted, TextAnchor.MiddleLeft, false));
                 GUI.Label(new Rect(cell.xMax - Ui.Px(56), cell.y, Ui.Px(48), cell.height), enabled ? "ON" : "OFF",
-                    Ui.Style(15, FontStyle.Bold, enabled ? Color.Lerp(tc, Ui.Ink, 0.3f) : Ui.Muted, TextAnchor.MiddleRight, false));
+                    Ui.Style(15, FontStyle.Bold, enabled ? Color.Lerp(classCol, Ui.Ink, 0.3f) : Ui.Muted, TextAnchor.MiddleRight, false));
 
                 // Clicks are read straight from MouseDown. Between BeginScrollView and
                 // EndScrollView, mousePosition is in scroll-content coordinates, the same space as
