@@ -270,9 +270,9 @@ static class SettingsScreen
         y += Ui.Px(18);
 
         // Two equal columns, with a 40px margin on each side and a 40px gap between them.
-        float m = Ui.Px(40), cw = (panel.width - Ui.Px(80) - m) / 2;
+        float gap = Ui.Px(40), cw = (panel.width - Ui.Px(80) - gap) / 2;
         var left = new Rect(panel.x + Ui.Px(40), y, cw, 0);
-        var right = new Rect(left.xMax + m, y, cw, 0);
+        var right = new Rect(left.xMax + gap, y, cw, 0);
 
         // The card list stops above this line, which leaves room for the legend and the buttons at
         // yMax − 80.
