@@ -203,11 +203,11 @@ namespace HoleBuffs
             {
                 // Hand size is CardsOffered clamped to 4..6 and limited by the pool. CardsOffered
                 // 3 gives 4 cards, and 8 gives 6.
-                var bigPool = Shuffle(MyPool().Where(b => b.Tier == CardTier.Legendary)).Take(Math.Max(r.CardsOffered, 4)).Take(6).ToList();
-                if (bigPool.Count > 0)
+                var legendaries = Shuffle(MyPool().Where(b => b.Tier == CardTier.Legendary)).Take(Math.Max(r.CardsOffered, 4)).Take(6).ToList();
+                if (legendaries.Count > 0)
                 {
                     offer.Kind = OfferKind.Legendary;
-                    offer.Cards = bigPool;
+                    offer.Cards = legendaries;
                     return offer;
                 }
                 // pool has no legendaries to show. fall through to the normal offer.
