@@ -335,7 +335,7 @@ namespace HoleBuffs
         }
 
         /// <summary>Number of the current hole: its index within the course plus one.</summary>
-        private static int LastHole
+        private static int CurrentHole
         {
             get
             {
@@ -403,7 +403,7 @@ namespace HoleBuffs
             }
 
             // On the last hole there is no next pick, so it just waits normally.
-            return IsLastHole(LastHole) ? v : Mathf.Max(v, PickSecondsFor(LastHole) + 3f);
+            return IsLastHole(CurrentHole) ? v : Mathf.Max(v, PickSecondsFor(CurrentHole) + 3f);
         }
 
         /// <summary>Delay after the course is finished: nothing is picked any more, it lasts at
@@ -460,7 +460,7 @@ namespace HoleBuffs
                 lastCheck = Time.time;
                 // Once true, this stays latched until the next Delay or FinishDelay call resets
                 // it.
-                allDone = StillPicking(LastHole) == 0;
+                allDone = StillPicking(CurrentHole) == 0;
 
                 if (allDone)
                 {
