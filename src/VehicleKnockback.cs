@@ -350,7 +350,7 @@ namespace HoleBuffs
             get
             {
                 // With PickTime 30 this is 30 + 30 = 60 s, and TeeStep allows 5 s more.
-                return Settings.Active.PickTime + FinishSeconds;
+                return Settings.Active.PickTime + 30f;
             }
         }
 
