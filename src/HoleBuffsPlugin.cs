@@ -820,10 +820,10 @@ namespace HoleBuffs
             bool isMe = me != null && me.PlayerId != null && me.PlayerId.Guid == guid;
             // The local player's classes come from Buffs.MyClasses. Other players' classes come
             // from synced "cls_" values above zero.
-            System.Collections.Generic.IEnumerable<ClassDef> mine = System.Linq.Enumerable.Where(
+            System.Collections.Generic.IEnumerable<ClassDef> classes = System.Linq.Enumerable.Where(
                 Buffs.Classes,
                 c => isMe ? Buffs.MyClasses.Contains(c.Id) : BuffSync.Raw(guid, "cls_" + c.Id) > 0);
-            return string.Join(" ", System.Linq.Enumerable.Select(mine,
+            return string.Join(" ", System.Linq.Enumerable.Select(classes,
                 c => "<color=" + Ui.HexOf(c.Color) + "><b>" + c.Short + "</b></color>"));
         }
     }
