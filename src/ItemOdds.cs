@@ -183,11 +183,11 @@ namespace HoleBuffs
                 if (Settings.Active.Mode != GameMode.Classes) return true;
 
                 // Used only for the log line below.
-                var mine = Buffs.Classes.Where(c => BuffSync.StacksFor(player, "cls_" + c.Id) > 0).ToList();
+                var classes = Buffs.Classes.Where(c => BuffSync.StacksFor(player, "cls_" + c.Id) > 0).ToList();
                 var table = ItemOdds.TableFor(player);
                 __result = ItemOdds.Pick(table);
                 Plugin.Log.LogInfo($"[HoleBuffs] Item box: {player.PlayerId?.PlayerNameNoRichText} " +
-                    $"({(mine.Count > 0 ? string.Join(" + ", mine.Select(c => c.Name)) : "no classes seen")}) got " +
+                    $"({(classes.Count > 0 ? string.Join(" + ", classes.Select(c => c.Name)) : "no classes seen")}) got " +
                     $"{ItemOdds.Pretty(__result)}.");
                 return false;
             }
