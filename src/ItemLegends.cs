@@ -243,8 +243,8 @@ namespace HoleBuffs
                 // Needs a clear line, or you'd just shoot other people's things.
                 if (Physics.Raycast(origin, (point - origin).normalized, out RaycastHit hit, dist + 1f, mask, QueryTriggerInteraction.Ignore))
                 {
-                    PlayerInfo over = hit.collider != null ? hit.collider.GetComponentInParent<PlayerInfo>() : null;
-                    if (over != p)
+                    PlayerInfo struck = hit.collider != null ? hit.collider.GetComponentInParent<PlayerInfo>() : null;
+                    if (struck != p)
                     {
                         continue;
                     }
