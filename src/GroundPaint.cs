@@ -158,7 +158,7 @@ public static class GroundPaint
     /// </summary>
     static List<Circle> Dec(string s, bool ice)
     {
-        var outc = new List<Circle>();
+        var decoded = new List<Circle>();
         foreach (var part in (s ?? "").Split(';'))
         {
             var f = part.Split(',');
@@ -167,9 +167,9 @@ public static class GroundPaint
             bool ok = true;
             for (int i = 0; i < 4; i++)
                 ok &= float.TryParse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i]);
-            if (ok) outc.Add(new Circle { x = v[0], y = v[1], z = v[2], r = v[3], ice = ice });
+            if (ok) decoded.Add(new Circle { x = v[0], y = v[1], z = v[2], r = v[3], ice = ice });
         }
-        return outc;
+        return decoded;
     }
 
     // ---- ours ------------------------------------------------------------
