@@ -56,8 +56,8 @@ namespace HoleBuffs
             if (__instance.DivingState != DivingState.Recovering) return;
             // For example, a mult of 0.5 lets the player rise after half the normal minimum ground
             // time.
-            float standard = GameManager.PlayerMovementSettings.DiveMinGroundTimeToGetUp * Buffs.GetUpTimeMult;
-            if (Time.timeAsDouble - __instance.DivingStateTimestamp < standard) return;   // we only act early
+            float minGroundTime = GameManager.PlayerMovementSettings.DiveMinGroundTimeToGetUp * Buffs.GetUpTimeMult;
+            if (Time.timeAsDouble - __instance.DivingStateTimestamp < minGroundTime) return;   // we only act early
             var info = __instance.PlayerInfo;
             __result = __instance.RawMoveVectorMagnitude > 0.1f || (info != null && info.WantsToPlayEmote);
         }
@@ -74,10 +74,10 @@ namespace HoleBuffs
         {
             if (!__instance.isLocalPlayer || Buffs.GetUpTimeMult == 1f) return;
             if (__instance.DivingState != DivingState.GettingUp) return;
-            float standard = GameManager.PlayerMovementSettings.DiveGetUpDuration * Buffs.GetUpTimeMult;
+            float duration = GameManager.PlayerMovementSettings.DiveGetUpDuration * Buffs.GetUpTimeMult;
             // Runs after the original. With a mult above 1, the game's own transition comes first,
             // so this only shortens.
-            if (Time.timeAsDouble - __instance.DivingStateTimestamp >= standard)
+            if (Time.timeAsDouble - __instance.DivingStateTimestamp >= duration)
                 setDivingState.Invoke(__instance, new object[] { DivingState.Normal });
         }
     }
