@@ -57,7 +57,7 @@ static class BellySlidePatch
             // leave a quarter.
             if (rb != null)
                 rb.linearDamping = GameManager.PlayerMovementSettings.DivingGroundLinearDamping
-                    / (1f + 1 * Buffs.Stacks("g_bellyslide"));
+                    / (1f + Buffs.Stacks("g_bellyslide"));
         }
         catch { }
     }

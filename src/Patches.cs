@@ -211,7 +211,7 @@ namespace HoleBuffs
 
             float mult = 1f;
             // Each stack adds 100% horizontal dive speed. Example: 2 stacks give × 3.
-            if (Buffs.Has("p_longdive")) mult *= 1f + 1f * Buffs.Stacks("p_longdive");
+            if (Buffs.Has("p_longdive")) mult *= 1f + Buffs.Stacks("p_longdive");
             if (mult == 1f) return;
 
             Vector3 v = player.Rigidbody.linearVelocity;
