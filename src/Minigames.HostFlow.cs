@@ -272,7 +272,7 @@ namespace HoleBuffs
                 if (hostGame == MiniGame.TargetPractice) { tpHostRound = 0; tpFinished = false; HostTargetRound(1); }
                 if (hostGame == MiniGame.Frogger && me0 != null)
                 {
-                    var sp = HostSpawn(); var sc = sp ?? Fx.Pos(me0);
+                    var sc = HostSpawn() ?? Fx.Pos(me0);
                     SetLobby(KeyStart, FormattableString.Invariant($"{sc.x:0.0},{sc.y:0.0},{sc.z:0.0},{StartZoneRadius.Value:0.0},{StartZoneSeconds.Value:0.0}"));
                     SetLobby(KeyZone, froggerZone.Value ?? "");
                 }
