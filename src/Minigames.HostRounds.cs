@@ -29,11 +29,11 @@ namespace HoleBuffs
                 if (string.IsNullOrEmpty(r) || !r.StartsWith(round + ":")) continue;
                 foreach (var entry in r.Substring(round.Length + 1).Split(','))
                 {
-                    var held = entry.Split('@');
+                    var bits = entry.Split('@');
                     // Each entry is "coin@time". Malformed entries and coins that already have an
                     // owner are skipped, so an owned coin never changes hands here.
-                    if (held.Length != 2 || !int.TryParse(held[0], out int c) ||
-                        !double.TryParse(held[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ||
+                    if (bits.Length != 2 || !int.TryParse(bits[0], out int c) ||
+                        !double.TryParse(bits[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double t) ||
                         coinOwner.ContainsKey(c)) continue;
                     // The earliest report time wins. On a tie, the player met first in hostPlayers
                     // keeps the coin, because the test is strictly less-than.
