@@ -401,8 +401,8 @@ namespace HoleBuffs
             spawnDone = true;
             var spot3 = new Vector3(flat[0], flat[1], flat[2]);
             var ids = Fx.Players().Where(p => p.PlayerId != null).Select(p => p.PlayerId.Guid).OrderBy(g => g).ToList();
-            int cnt = Math.Max(0, ids.IndexOf(me.PlayerId.Guid));
-            float ang = ids.Count > 0 ? cnt * Mathf.PI * 2f / ids.Count : 0f;
+            int index = Math.Max(0, ids.IndexOf(me.PlayerId.Guid));
+            float ang = ids.Count > 0 ? index * Mathf.PI * 2f / ids.Count : 0f;
             // A single player stands on the point itself. The spot is snapped to the ground and
             // lifted 0.3 m.
             var spot4 = Ground(spot3 + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * (ids.Count > 1 ? flat[3] : 0f)) + Vector3.up * 0.3f;
