@@ -479,7 +479,7 @@ namespace HoleBuffs
         {
             float ao = outer / LowerOuterScale;   // the ridge (top tier)
             var tl = new TierLayout { upperOuter = ao * 0.5f, upperInner = ao * 0.25f };
-            float upGap = UpRampGap / 2f + UpRampWidth;           // the ramps' outer rail
+            float outerGap = UpRampGap / 2f + UpRampWidth;           // the ramps' outer rail
             float innerGap = UpRampGap / 2f;
             // This is where a line offset innerGap sideways from the clock direction crosses the
             // upper ring's outer circle. For example, a radius of 20 with innerGap 5 gives
@@ -487,7 +487,7 @@ namespace HoleBuffs
             tl.rampEnd = Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - innerGap * innerGap));   // ramps run up to where their inner rail meets the ring
             // This is the same crossing for the ramps' outer rail, pulled 1 m inward and clamped
             // at 0. The gap between padEnd and rampEnd is filled by the lip block.
-            tl.padEnd = Mathf.Max(0f, Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - upGap * upGap)) - 1f);
+            tl.padEnd = Mathf.Max(0f, Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - outerGap * outerGap)) - 1f);
             tl.downEnd = outer - 1f;
             // The down-slope is set to 30 degrees. A LandingHeight of 2 puts the landing 2 / tan
             // 30° ≈ 3.46 m beyond downEnd.
