@@ -532,10 +532,10 @@ namespace HoleBuffs
                 Block(c + dir * padCentre + Vector3.up * (LandingHeight - 0.75f), Quaternion.LookRotation(dir),
                     new Vector3(LandingSize, RingThickness, LandingSize), col, true, true);
                 // The up-ramps, each with a lip under the upper ring's edge.
-                float up = UpRampGap / 2f + UpRampWidth / 2f;
+                float rampOffset = UpRampGap / 2f + UpRampWidth / 2f;
                 // The ramp centres sit gap/2 + width/2 to each side, so their inner rails lie
                 // gap/2 off the centre line. Layout's innerGap assumes this.
-                foreach (var sign in new[] { -up, up })
+                foreach (var sign in new[] { -rampOffset, rampOffset })
                 {
                     Plate(c + side * sign + dir * tl.landingInner + Vector3.up * LandingHeight, c + side * sign + dir * tl.rampEnd + Vector3.up * upper, UpRampWidth, col, false);
                     float lip = tl.rampEnd - tl.padEnd;
