@@ -476,9 +476,9 @@ namespace HoleBuffs
                 // next.
                 int cp = i / 2;
                 if (cpRenderers[i] == null) continue;
-                bool isNext = cp >= checkpoint;
-                cpRenderers[i].enabled = isNext;
-                if (isNext) SetColor(cpRenderers[i], CheckpointColor(cp - checkpoint));
+                bool ahead = cp >= checkpoint;
+                cpRenderers[i].enabled = ahead;
+                if (ahead) SetColor(cpRenderers[i], CheckpointColor(cp - checkpoint));
             }
         }
 
