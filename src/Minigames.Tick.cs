@@ -60,8 +60,8 @@ namespace HoleBuffs
             {
                 var hazT = AccessTools.TypeByName("MainOutOfBoundsHazard");
                 if (hazT != null) AccessTools.Method(hazT, "get_Type")?.Invoke(null, null);   // touches Instance
-                var hO = hazT != null ? AccessTools.Method(hazT, "get_Height")?.Invoke(null, null) : null;
-                if (hO is float wy) waterY = wy;
+                var height = hazT != null ? AccessTools.Method(hazT, "get_Height")?.Invoke(null, null) : null;
+                if (height is float wy) waterY = wy;
                 var secT = AccessTools.TypeByName("SecondaryOutOfBoundsHazard");
                 if (secT != null)
                 {
