@@ -60,8 +60,8 @@ namespace HoleBuffs
             {
                 var hazT = AccessTools.TypeByName("MainOutOfBoundsHazard");
                 if (hazT != null) AccessTools.Method(hazT, "get_Type")?.Invoke(null, null);   // touches Instance
-                var hO = hazT != null ? AccessTools.Method(hazT, "get_Height")?.Invoke(null, null) : null;
-                if (hO is float wy) waterY = wy;
+                var height = hazT != null ? AccessTools.Method(hazT, "get_Height")?.Invoke(null, null) : null;
+                if (height is float wy) waterY = wy;
                 var secT = AccessTools.TypeByName("SecondaryOutOfBoundsHazard");
                 if (secT != null)
                 {
@@ -401,8 +401,8 @@ namespace HoleBuffs
             spawnDone = true;
             var spot3 = new Vector3(flat[0], flat[1], flat[2]);
             var ids = Fx.Players().Where(p => p.PlayerId != null).Select(p => p.PlayerId.Guid).OrderBy(g => g).ToList();
-            int cnt = Math.Max(0, ids.IndexOf(me.PlayerId.Guid));
-            float ang = ids.Count > 0 ? cnt * Mathf.PI * 2f / ids.Count : 0f;
+            int index = Math.Max(0, ids.IndexOf(me.PlayerId.Guid));
+            float ang = ids.Count > 0 ? index * Mathf.PI * 2f / ids.Count : 0f;
             // A single player stands on the point itself. The spot is snapped to the ground and
             // lifted 0.3 m.
             var spot4 = Ground(spot3 + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * (ids.Count > 1 ? flat[3] : 0f)) + Vector3.up * 0.3f;
@@ -479,7 +479,7 @@ namespace HoleBuffs
         {
             float ao = outer / LowerOuterScale;   // the ridge (top tier)
             var tl = new TierLayout { upperOuter = ao * 0.5f, upperInner = ao * 0.25f };
-            float upGap = UpRampGap / 2f + UpRampWidth;           // the ramps' outer rail
+            float outerGap = UpRampGap / 2f + UpRampWidth;           // the ramps' outer rail
             float innerGap = UpRampGap / 2f;
             // This is where a line offset innerGap sideways from the clock direction crosses the
             // upper ring's outer circle. For example, a radius of 20 with innerGap 5 gives
@@ -487,7 +487,7 @@ namespace HoleBuffs
             tl.rampEnd = Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - innerGap * innerGap));   // ramps run up to where their inner rail meets the ring
             // This is the same crossing for the ramps' outer rail, pulled 1 m inward and clamped
             // at 0. The gap between padEnd and rampEnd is filled by the lip block.
-            tl.padEnd = Mathf.Max(0f, Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - upGap * upGap)) - 1f);
+            tl.padEnd = Mathf.Max(0f, Mathf.Sqrt(Mathf.Max(0f, tl.upperOuter * tl.upperOuter - outerGap * outerGap)) - 1f);
             tl.downEnd = outer - 1f;
             // The down-slope is set to 30 degrees. A LandingHeight of 2 puts the landing 2 / tan
             // 30° ≈ 3.46 m beyond downEnd.
@@ -532,10 +532,10 @@ namespace HoleBuffs
                 Block(c + dir * padCentre + Vector3.up * (LandingHeight - 0.75f), Quaternion.LookRotation(dir),
                     new Vector3(LandingSize, RingThickness, LandingSize), col, true, true);
                 // The up-ramps, each with a lip under the upper ring's edge.
-                float up = UpRampGap / 2f + UpRampWidth / 2f;
+                float rampOffset = UpRampGap / 2f + UpRampWidth / 2f;
                 // The ramp centres sit gap/2 + width/2 to each side, so their inner rails lie
                 // gap/2 off the centre line. Layout's innerGap assumes this.
-                foreach (var sign in new[] { -up, up })
+                foreach (var sign in new[] { -rampOffset, rampOffset })
                 {
                     Plate(c + side * sign + dir * tl.landingInner + Vector3.up * LandingHeight, c + side * sign + dir * tl.rampEnd + Vector3.up * upper, UpRampWidth, col, false);
                     float lip = tl.rampEnd - tl.padEnd;
