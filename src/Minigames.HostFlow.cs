@@ -328,11 +328,11 @@ namespace HoleBuffs
         }
 
         /// <summary>
-        /// Closest to Pin is capped at 90 s, Lightning Dodge at DodgeSeconds, and Coin Rush at 75 s;
+        /// Closest to Pin and Lightning Dodge are capped at DodgeSeconds, and Coin Rush at 75 s;
         /// Target Practice gets at least 120 s. With a 90 s limit, Coin Rush runs 75 s and Target
         /// Practice 120 s.
         /// </summary>
-        static float Limit => hostGame == MiniGame.ClosestToPin ? Mathf.Min(90f, timeLimit.Value) : hostGame == MiniGame.CoinRush ? Mathf.Min(75f, timeLimit.Value) : hostGame == MiniGame.LightningDodge ? Mathf.Min(DodgeSeconds, timeLimit.Value) : hostGame == MiniGame.TargetPractice ? Mathf.Max(120f, timeLimit.Value) : timeLimit.Value;
+        static float Limit => hostGame == MiniGame.ClosestToPin ? Mathf.Min(DodgeSeconds, timeLimit.Value) : hostGame == MiniGame.CoinRush ? Mathf.Min(75f, timeLimit.Value) : hostGame == MiniGame.LightningDodge ? Mathf.Min(DodgeSeconds, timeLimit.Value) : hostGame == MiniGame.TargetPractice ? Mathf.Max(120f, timeLimit.Value) : timeLimit.Value;
         /// <summary>
         /// Leave on the no-winner sentinel, once the winner marks this round done, PickTime + 8 s
         /// after the win, or when the winner is no longer present.
