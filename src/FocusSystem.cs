@@ -750,7 +750,7 @@ namespace HoleBuffs
         /// <summary>Thunderball (Common, host): every player whose ball struck a Stormball holder
         /// is struck by lightning in return, once per new hit seen in the synced ball-hit counters,
         /// debounced per pair.</summary>
-        private static readonly Dictionary<string, int> tbSeen = new Dictionary<string, int>();   // "hitter/owner" -> hits last seen
+        private static readonly Dictionary<string, int> tbSeen = new Dictionary<string, int>();   // "victim/owner" -> hits last seen
         private static void HostThunderball()
         {
             if (Time.unscaledTime < nextTb) return;
@@ -762,12 +762,12 @@ namespace HoleBuffs
                 int stacks = BuffSync.StacksFor(owner, "c_stormball");
                 if (stacks <= 0) continue;
                 ulong gOwner = owner.PlayerId.Guid;
-                foreach (var hitter in ps)
+                foreach (var victim in ps)
                 {
-                    if (hitter == owner) continue;
-                    ulong gH = hitter.PlayerId.Guid;
-                    int now = BuffSync.Raw(gH, BallPrefix + gOwner);
-                    string k = gH + "/" + gOwner;
+                    if (victim == owner) continue;
+                    ulong gVictim = victim.PlayerId.Guid;
+                    int now = BuffSync.Raw(gVictim, BallPrefix + gOwner);
+                    string k = gVictim + "/" + gOwner;
                     int prev;
                     bool seen = tbSeen.TryGetValue(k, out prev);
                     // The baseline moves on every pass, even when the debounce below blocks the
@@ -776,8 +776,8 @@ namespace HoleBuffs
                     tbSeen[k] = now;                                    // baseline is always current
                     if (!seen || now <= prev) continue;                 // first sight, or nothing new
                     // The debounce shrinks with each Stormball stack, down to 4s.
-                    if (Fx.Ready("thunderball", owner, hitter, Mathf.Max(4f, 12f - 2f * stacks)))
-                        Fx.StrikePlayer(hitter, owner);
+                    if (Fx.Ready("thunderball", owner, victim, Mathf.Max(4f, 12f - 2f * stacks)))
+                        Fx.StrikePlayer(victim, owner);
                 }
             }
         }
