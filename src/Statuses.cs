@@ -154,7 +154,7 @@ namespace HoleBuffs
             if (slowPending > 0f && Time.time - slowHitAt > 0.4f)
             {
                 PlayerMovement mv = me.Movement;
-                if (mv != null && !mv.IsKnockedOutOrRecovering && mv.DivingState == 0)
+                if (mv != null && !mv.IsKnockedOutOrRecovering && mv.DivingState == DivingState.None)
                 {
                     // A slow still running keeps the stronger multiplier. Its end time only ever
                     // moves later.
