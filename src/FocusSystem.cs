@@ -747,8 +747,8 @@ namespace HoleBuffs
             BuffSync.PublishLocal();
         }
 
-        /// <summary>Thunderball (Common, host): every player whose ball struck a Stormball holder
-        /// is struck by lightning in return, once per new hit seen in the synced ball-hit counters,
+        /// <summary>Thunderball (Common, host): every player that a Stormball holder's ball struck
+        /// is struck by lightning, once per new hit seen in the synced ball-hit counters,
         /// debounced per pair.</summary>
         private static readonly Dictionary<string, int> tbSeen = new Dictionary<string, int>();   // "victim/owner" -> hits last seen
         private static void HostThunderball()
