@@ -758,7 +758,7 @@ namespace HoleBuffs
                 + FormattableString.Invariant($":{lastCpTime:0.000}"));
         }
 
-        // ---- the survival end, called from FroggerHitPatch ------------------------------
+        // ---- the survival end, called from Ctx_TrafficCollision --------------------------
 
         public static void OnTrafficHit()
         {
