@@ -26,7 +26,7 @@ namespace HoleBuffs
         private static readonly Dictionary<string, Param> byKey = new();
         // Players who aren't hosting follow whatever the host tuned.
         private static readonly Dictionary<string, float> hostValues = new();
-        private static string lastPublished, lastRead;
+        private static string lastRead;
         private static float nextSync;
 
         private static void P(string section, string key, string label, float min, float max, float def, string help, bool toggle = false)
@@ -161,9 +161,9 @@ namespace HoleBuffs
                     // left out.
                     string s = string.Join(";", all.Where(p => !p.Key.StartsWith("Preview") && Mathf.Abs(p.Value - p.Default) > 0.0001f)
                         .Select(p => p.Key + "=" + p.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)));
-                    // Lobby data is written only when the string changes or the lobby doesn't hold
-                    // it (a new lobby, or a write that failed).
-                    if (s != lastPublished || s != Chaos.Lobby("hb_tune")) { lastPublished = s; Chaos.SetLobby("hb_tune", s); }
+                    // Lobby data is written only when the lobby doesn't hold this string: it
+                    // changed, the lobby is new, or a write failed.
+                    if (s != Chaos.Lobby("hb_tune")) Chaos.SetLobby("hb_tune", s);
                     hostValues.Clear(); // hosts don't need these, but never follow a stale one
                     return;
                 }
